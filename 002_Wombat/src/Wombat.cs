@@ -3,9 +3,9 @@ using System;
 using System.IO;
 using System.Collections.Generic;
 using System.Net;
+using System.Web;
 using System.Windows;
 using Microsoft.Phone.Controls;
-using Microsoft.Phone.Info;
 using System.Threading;
 using System.Security.Cryptography;
 using System.Text;
@@ -16,7 +16,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input.Touch;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Advertising.Mobile.Xna;
-using Microsoft.Phone.Tasks;
 using System.Collections;
 #endregion
 
@@ -121,7 +120,8 @@ namespace Wombat
         Web250x250,
         Web250x125,
         Web160x600,
-        AnimatedCorner200x200
+        AnimatedCorner200x200,
+        SideBar300x600
     }
 
     public static class WombatLib

@@ -4,8 +4,6 @@ using System.IO.IsolatedStorage;
 using System.Linq;
 using System.Net;
 using System.Windows;
-using System.Windows.Resources;
-using System.Windows.Threading;
 using System.Windows.Controls;
 using System.Xml.Linq;
 using Microsoft.Advertising.Mobile.Xna;

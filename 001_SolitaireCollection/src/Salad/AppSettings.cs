@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 
-using Salad.Solitaires.Freecell;
 
 using SolitaireCollection;
 
@@ -26,10 +25,10 @@ namespace Salad
         [DataMember]
         public bool ReviewedGameAlready = false;
         /// <summary>
-        /// Null means there is no game in progress to resume.
+        /// NoGameInProgress means there is no game in progress to resume.
         /// </summary>
         [DataMember]
-        public CurrentGame CurrentGame = null;
+        public CurrentGame CurrentGame = CurrentGame.NoGameInProgress;
         [DataMember]
         public int BackgroundTheme = 0;
         [DataMember]
@@ -37,15 +36,15 @@ namespace Salad
         [DataMember]
         public SpiderGameMode SpiderMode = SpiderGameMode.Mini;
         [DataMember]
-        public SpiderGameDifficulty SpiderDifficulty = SpiderGameDifficulty.OneSuit;
+        public SpiderGameDifficulty SpiderDifficulty = SpiderGameDifficulty.Beginner;
         [DataMember]
         public KlondikeDrawMode KlondikeDraw = KlondikeDrawMode.OneCard;
         [DataMember]
-        public KlondikeScoringMode KlondikeScoring = KlondikeScoringMode.Vegas;
+        public KlondikeScoringMode KlondikeScoring = KlondikeScoringMode.VegasScoring;
         [DataMember]
-        public KlondikeDifficulty KlondikeDifficulty = KlondikeDifficulty.Beginner;
+        public KlondikeDifficulty KlondikeDifficulty = KlondikeDifficulty.Easy;
         [DataMember]
-        public FreeCellDifficulty FreeCellDifficulty = FreeCellDifficulty.Beginner;
+        public FreeCellDifficulty FreeCellDifficulty = FreeCellDifficulty.Easy;
         [DataMember]
         public int KlondikeOneDrawGamesPlayed = 0;
         [DataMember]

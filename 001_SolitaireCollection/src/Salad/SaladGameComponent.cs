@@ -110,7 +110,7 @@ namespace Salad
         /// </summary>
         /// <param name="drawMode">The draw mode to add with all the buttons inside of it</param>
         /// <param name="buttons">The specific buttons to add to the draw mode</param>
-        public void InitializeDrawMode(DrawMode drawMode, GameButton[] buttons)
+        public void InitializeDrawMode(DrawMode drawMode, GameButton[] buttons = null)
         {
             // A null button set becomes an empty array, so loops over DrawMode.Buttons stay valid
             // and the press lists are left unchanged.

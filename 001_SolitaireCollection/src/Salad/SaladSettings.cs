@@ -1,7 +1,6 @@
 using System.IO.IsolatedStorage;
 using System.Linq;
 using System.Runtime.Serialization;
-using Microsoft.Phone.Info;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Graphics;
 using SolitaireCollection;

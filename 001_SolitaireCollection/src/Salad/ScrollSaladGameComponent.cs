@@ -108,7 +108,7 @@ namespace Salad {
                 scrollTouchId = -1;
             }
 
-            scrollOffset -= l.GetScrollWheelDelta();
+            scrollOffset -= saladGame.GetScrollWheelDelta();
             updateScrollInfo( gameTime );
         }
 
@@ -163,7 +163,7 @@ namespace Salad {
             if ( isVerticalScroll ) {
             // The bar position follows the offset clamped to 0 through the max, so it stops at the
             // ends during overscroll; Math.Max avoids dividing by zero when the content fits.
-            l.Util.DrawRectangle( batch,
+            saladGame.Util.DrawRectangle( batch,
                 new Rectangle ( scrollerRect.X + scrollerRect.Width - SCROLL_BAR_WIDTH * 2,
                 ( int )( scrollerRect.Y + SCROLL_BAR_WIDTH + MathHelper.Clamp( scrollOffset, 0,
                 maxScrollOffset ) / Math.Max( 1, maxScrollOffset ) * ( scrollerRect.Height
@@ -171,7 +171,7 @@ namespace Salad {
                     SCROLL_BAR_WIDTH,
                     ( int )( scrollBarDrawIndex + 0.5f ) ), color );
             } else {
-                l.Util.DrawRectangle( batch,
+                saladGame.Util.DrawRectangle( batch,
                     new Rectangle ( ( int )( scrollerRect.X + MIN_SCROLL_BAR_HEIGHT +
                     MathHelper.Clamp( scrollOffset, 0,
                     maxScrollOffset ) / Math.Max( 1, maxScrollOffset ) * ( scrollerRect.Width

@@ -2,16 +2,13 @@ using System;
 using System.Diagnostics;
 using System.Resources;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Navigation;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Shell;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework;
-using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Input.Touch;
-using System.Windows.Resources;
 namespace SolitaireCollection
 {
     public partial class App : Application

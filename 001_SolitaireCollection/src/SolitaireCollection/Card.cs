@@ -376,7 +376,7 @@ namespace SolitaireCollection
             cards.Clear();
             // Rebuilds a full ordered deck before shuffling, so the same seed always gives the
             // same deal.
-            for (int rank = 0; rank < (int)(Rank.King + 1); rank++)
+            for (int rank = 0; rank < (int)(Rank.Ace + 1); rank++)
                 for (int suit = 0; suit < (int)(Suit.Spades + 1); suit++)
                     cards.Add(new Card((Rank)rank, (Suit)suit));
 

@@ -28,7 +28,7 @@ namespace SolitaireCollection
         public FreeCellModel(Salad.SaladGame game)
             : base(game)
         {
-            l = game;
+            saladGame = game;
 
             stacks = new List<Card>[NUM_STACKS];
             for (int x = 0; x < stacks.Length; x++)

@@ -1,14 +1,12 @@
 #region Using clauses
 
 using System;
-using System.Windows;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO.IsolatedStorage;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input.Touch;
-using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Shell;
 using Salad;
@@ -145,21 +143,21 @@ namespace SolitaireCollection
             // A null GameTime positions the cards without a real frame time.
             UpdateCards(null);
 
-            this.newGameDialog = new FreeCellNewGame(this.l);
+            this.newGameDialog = new FreeCellNewGame(this.saladGame);
             RegisterChild(this.newGameDialog);
-            this.themeDialog = new ThemeDialog(this.l);
+            this.themeDialog = new ThemeDialog(this.saladGame);
             RegisterChild(this.themeDialog);
-            this.instructionsDialog = new InstructionsDialog(this.l);
+            this.instructionsDialog = new InstructionsDialog(this.saladGame);
             RegisterChild(this.instructionsDialog);
-            this.statsDialog = new StatisticsDialog(this.l);
+            this.statsDialog = new StatisticsDialog(this.saladGame);
             RegisterChild(this.statsDialog);
-            this.restartDialog = new RestartDialog(this.l);
+            this.restartDialog = new RestartDialog(this.saladGame);
             RegisterChild(restartDialog);
         }
 
         internal override void OnBackButton()
         {
-            l.StartTransition("mainMenu");
+            saladGame.StartTransition("mainMenu");
         }
 
         #region Menu handling
@@ -271,7 +269,7 @@ namespace SolitaireCollection
                 }
             }
             else if (!HasHint(this.playWinAnim))
-                l.SoundsEngine.PlaySoundEffect("sounds/nohint");
+                saladGame.SoundsEngine.PlaySoundEffect("sounds/nohint");
         }
 
         private void undoButton_Click(object sender, System.EventArgs e)
@@ -281,11 +279,11 @@ namespace SolitaireCollection
             if (Undo())
             {
                 KillHint();
-                l.SoundsEngine.PlaySoundEffect("sounds/undo");
+                saladGame.SoundsEngine.PlaySoundEffect("sounds/undo");
             }
             else
             {
-                l.SoundsEngine.PlaySoundEffect("sounds/nohint");
+                saladGame.SoundsEngine.PlaySoundEffect("sounds/nohint");
             }
             // Auto-moves stop after an undo, or they would play the undone card straight back. The
             // next successful player move turns them on again in UpdateUserInput.
@@ -301,7 +299,7 @@ namespace SolitaireCollection
             // its start, and while the win or deal animation is running.
             if (!this.CanUndo() || this.playWinAnim || this.playDealAnim)
             {
-                l.SoundsEngine.PlaySoundEffect("sounds/nohint");
+                saladGame.SoundsEngine.PlaySoundEffect("sounds/nohint");
                 return;
             }
             if (GamePage.Current != null)
@@ -358,7 +356,7 @@ namespace SolitaireCollection
                 if (GamePage.Current != null)
                     GamePage.Current.HideAd();
             }
-            else if (!l.IsTransitioning)
+            else if (!saladGame.IsTransitioning)
                 SetupAdvertising();
         }
 
@@ -454,7 +452,7 @@ namespace SolitaireCollection
 
             // The ad is shown only when nothing needs the space: no dialog, no overlong column, no
             // transition and no paused auto-move.
-            if (!GamePage.Current.AdVisible && !drewItAll && !PauseAutoMove && !l.IsTransitioning &&
+            if (!GamePage.Current.AdVisible && !drewItAll && !PauseAutoMove && !saladGame.IsTransitioning &&
                 !newGameDialog.Visible && !themeDialog.Visible && !instructionsDialog.Visible && !restartDialog.Visible &&
                 !statsDialog.Visible)
                 SetupAdvertising();
@@ -508,7 +506,7 @@ namespace SolitaireCollection
                     // Starting velocity: 2.5 to 7 pixels per frame to the left, and 1.25 to 2.25
                     // pixels per frame downward.
                     winAnimVels[c] = new Vector2((float)rand.NextDouble() * -4.5f - 2.5f, (float)rand.NextDouble() + 1.25f);
-                    l.SoundsEngine.PlaySoundEffect("sounds/cardselect");
+                    saladGame.SoundsEngine.PlaySoundEffect("sounds/cardselect");
 
                     winAnimCard++;
                     if (winAnimCard < 52)
@@ -912,7 +910,7 @@ namespace SolitaireCollection
                                 }
 
                                 if (tryScroll)
-                                    l.SoundsEngine.PlaySoundEffect("sounds/cardsit");
+                                    saladGame.SoundsEngine.PlaySoundEffect("sounds/cardsit");
                                 // Selection is always cleared after a drop, whether or not the
                                 // move happened, so a failed drop is not kept as a tap selection.
                                 Deselect(false);   // deselect will always happen
@@ -965,7 +963,7 @@ namespace SolitaireCollection
                                 }
 
                                 if (tryScroll)
-                                    l.SoundsEngine.PlaySoundEffect("sounds/cardsit");
+                                    saladGame.SoundsEngine.PlaySoundEffect("sounds/cardsit");
 
                                 Deselect(false);
                             }
@@ -1045,7 +1043,7 @@ namespace SolitaireCollection
                                 selectedStack = -1;
                                 selectedStackIndex = -1;
                                 gState = FreeCellGestureState.PressedCard;
-                                l.SoundsEngine.PlaySoundEffect("sounds/cardselect");
+                                saladGame.SoundsEngine.PlaySoundEffect("sounds/cardselect");
                             }
                         }
                     }
@@ -1135,7 +1133,7 @@ namespace SolitaireCollection
                                 selectedStack = i;
                                 selectedStackIndex = -1;
                                 gState = FreeCellGestureState.PressedCard;
-                                l.SoundsEngine.PlaySoundEffect("sounds/cardselect");
+                                saladGame.SoundsEngine.PlaySoundEffect("sounds/cardselect");
                             }
                         }
 
@@ -1153,7 +1151,7 @@ namespace SolitaireCollection
                                     selectedCard = null;
                                     selectedStack = i;
                                     selectedStackIndex = j;
-                                    l.SoundsEngine.PlaySoundEffect("sounds/cardselect");
+                                    saladGame.SoundsEngine.PlaySoundEffect("sounds/cardselect");
                                 }
                             }
                         }
@@ -1470,7 +1468,7 @@ namespace SolitaireCollection
 
             if (GameInProgress)
             {
-                if (!l.IsTransitioning || !playWinAnim)
+                if (!saladGame.IsTransitioning || !playWinAnim)
                 {
                     // Two passes: resting cards first, then marked (dealing) and dragged cards, so
                     // moving cards are always on top.
@@ -1487,7 +1485,7 @@ namespace SolitaireCollection
                 }
             }
 
-            if (displayingStackError && !l.IsTransitioning && GameInProgress)
+            if (displayingStackError && !saladGame.IsTransitioning && GameInProgress)
             {
                 Texture2D overlayTexture = AssetHelper.GetTexture("freecell/stackerror");
                 Color colour = Color.White;

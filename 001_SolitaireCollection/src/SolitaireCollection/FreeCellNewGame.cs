@@ -3,7 +3,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Graphics;
 using Salad;
-using WombatLib;
 
 namespace SolitaireCollection {
     // The new game dialog for FreeCell. Allows setting the game number to play
@@ -56,7 +55,7 @@ namespace SolitaireCollection {
             get {
                 // The model is looked up by name on each access, so it must be registered before
                 // any back press or start reaches this dialog.
-                return l [ "freeCellModel" ] as FreeCellModelUI;
+                return saladGame [ "freeCellModel" ] as FreeCellModelUI;
             }
         }
 
@@ -128,7 +127,7 @@ namespace SolitaireCollection {
                 ChildPopOut();
             } else {
                 ChildPopOut();
-                l.StartTransition( "mainMenu" );
+                saladGame.StartTransition( "mainMenu" );
             }
         }
 

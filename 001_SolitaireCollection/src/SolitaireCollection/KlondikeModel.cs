@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.IO.IsolatedStorage;
 using System.Linq;
 using System.Text;
-using WombatLib;
 
 namespace SolitaireCollection {
     public class KlondikeModel : SaladGameComponent, IAppSettings {
@@ -131,7 +130,7 @@ namespace SolitaireCollection {
             showingDealCards = 0;
 
             Deck deck = new Deck();
-            if (AppSettingsManager.AppSettings.KlondikeDifficulty == KlondikeDifficultyMode.EasyDifficulty) {
+            if (AppSettingsManager.AppSettings.KlondikeDifficulty == KlondikeDifficulty.Easy) {
                 var random = new Random();
                 deck.Shuffle(KlondikeLevelData.EASY_LEVELS[random.Next(KlondikeLevelData.EASY_LEVELS.Length)]);
             }

@@ -267,15 +267,15 @@ namespace SolitaireCollection
             InitializeDrawMode(landscapeDraw);
             UpdateCards(null);
 
-            this.newGameDialog = new KlondikeNewGame(l);
+            this.newGameDialog = new KlondikeNewGame(saladGame);
             this.RegisterChild(this.newGameDialog);
-            this.themeDialog = new ThemeDialog(l);
+            this.themeDialog = new ThemeDialog(saladGame);
             this.RegisterChild(this.themeDialog);
-            this.instructionsDialog = new InstructionsDialog(l);
+            this.instructionsDialog = new InstructionsDialog(saladGame);
             this.RegisterChild(this.instructionsDialog);
-            this.statsDialog = new StatisticsDialog(l);
+            this.statsDialog = new StatisticsDialog(saladGame);
             this.RegisterChild(this.statsDialog);
-            this.restartDialog = new RestartDialog(l);
+            this.restartDialog = new RestartDialog(saladGame);
             this.RegisterChild(this.restartDialog);
 
             this.HoldingBackButtonTime = TimeSpan.Zero;
@@ -319,7 +319,7 @@ namespace SolitaireCollection
 
                 return;
             }
-            else if (this.l.IsTransitioning == true)
+            else if (this.saladGame.IsTransitioning == true)
             {
                 return;
             }
@@ -396,7 +396,7 @@ namespace SolitaireCollection
 
         internal override void OnBackButton()
         {
-            l.StartTransition("mainMenu");
+            saladGame.StartTransition("mainMenu");
         }
 
         private void SetupAppBar()
@@ -517,7 +517,7 @@ namespace SolitaireCollection
             }
             else if (this.HasHint(playWinAnim) == false)
             {
-                l.SoundsEngine.PlaySoundEffect("sounds/nohint");
+                saladGame.SoundsEngine.PlaySoundEffect("sounds/nohint");
             }
         }
 
@@ -528,11 +528,11 @@ namespace SolitaireCollection
                 if (this.Undo())
                 {
                     this.KillHint();
-                    l.SoundsEngine.PlaySoundEffect("sounds/undo");
+                    saladGame.SoundsEngine.PlaySoundEffect("sounds/undo");
                 }
                 else
                 {
-                    l.SoundsEngine.PlaySoundEffect("sounds/nohint");
+                    saladGame.SoundsEngine.PlaySoundEffect("sounds/nohint");
                 }
 
                 // Pausing auto-move after an undo stops the undone card from being moved straight
@@ -561,7 +561,7 @@ namespace SolitaireCollection
                     return;
                 }
 
-                l.SoundsEngine.PlaySoundEffect("sounds/nohint");
+                saladGame.SoundsEngine.PlaySoundEffect("sounds/nohint");
             }
         }
 
@@ -697,7 +697,7 @@ namespace SolitaireCollection
                 return;
             }
 
-            if (GamePage.Current.AdVisible == false && this.l.IsTransitioning == false &&
+            if (GamePage.Current.AdVisible == false && this.saladGame.IsTransitioning == false &&
                 this.newGameDialog.Visible == false && this.themeDialog.Visible == false &&
                 this.instructionsDialog.Visible == false && this.restartDialog.Visible == false &&
                 this.statsDialog.Visible == false)
@@ -761,7 +761,7 @@ namespace SolitaireCollection
                     winAnimVels[card] = new Vector2(
                         (float)rand.NextDouble() * -4.5f - 2.5f,
                         (float)rand.NextDouble() + 1.25f);
-                    l.SoundsEngine.PlaySoundEffect("sounds/cardselect");
+                    saladGame.SoundsEngine.PlaySoundEffect("sounds/cardselect");
 
                     winAnimCard++;
                     if(winAnimCard < 52)
@@ -1295,13 +1295,13 @@ namespace SolitaireCollection
                         if (Salad.AppSettingsManager.AppSettings.KlondikeScoring == KlondikeScoringMode.VegasScoring && vegasDecks >= 3)
                         {
                             //disable dragging, you're out of decks
-                            l.SoundsEngine.PlaySoundEffect("sounds/nohint");
+                            saladGame.SoundsEngine.PlaySoundEffect("sounds/nohint");
                         }
                         else
                         {
                             DeckCards(false);
                             gState = KlondikeGestureState.PressedDeck;
-                            l.SoundsEngine.PlaySoundEffect("sounds/cardselect");
+                            saladGame.SoundsEngine.PlaySoundEffect("sounds/cardselect");
                         }
                     }
                     else if (showingDealCards > 0)
@@ -1318,7 +1318,7 @@ namespace SolitaireCollection
                             selectedCard = dealtPile.Last();
                             selectedStack = -1;
                             dealtCardSelected = true;
-                            l.SoundsEngine.PlaySoundEffect("sounds/cardselect");
+                            saladGame.SoundsEngine.PlaySoundEffect("sounds/cardselect");
                         }
                     }
 
@@ -1349,7 +1349,7 @@ namespace SolitaireCollection
                             {
                                 selectedCard = holes[holeIndex].Last();
                                 selectedStack = -1;
-                                l.SoundsEngine.PlaySoundEffect("sounds/cardselect");
+                                saladGame.SoundsEngine.PlaySoundEffect("sounds/cardselect");
                                 gState = KlondikeGestureState.PressedCard;
                                 holeCardSelected = true;
                                 holeSelected = holeIndex;
@@ -1434,7 +1434,7 @@ namespace SolitaireCollection
                                 selectedStack = stack;
                                 selectedStackIndex = -1;
                                 gState = KlondikeGestureState.PressedCard;
-                                l.SoundsEngine.PlaySoundEffect("sounds/cardselect");
+                                saladGame.SoundsEngine.PlaySoundEffect("sounds/cardselect");
                             }
                         }
                         // No top card was hit, so look for a face-up card deeper in the stack.
@@ -1484,7 +1484,7 @@ namespace SolitaireCollection
                                                 }
                                             }
                                         }
-                                        l.SoundsEngine.PlaySoundEffect("sounds/cardselect");
+                                        saladGame.SoundsEngine.PlaySoundEffect("sounds/cardselect");
                                     }
                                 }
                             }
@@ -1819,7 +1819,7 @@ namespace SolitaireCollection
 
                             if (doDoubleTapAction)
                             {
-                                l.SoundsEngine.PlaySoundEffect("sounds/cardsit");
+                                saladGame.SoundsEngine.PlaySoundEffect("sounds/cardsit");
                             }
 
                             Deselect(false);
@@ -2048,9 +2048,9 @@ namespace SolitaireCollection
             {
                 // Cards are drawn in two passes. Cards that are moving, dragged or glowing go
                 // second, so they appear above the rest.
-                if (!(l.IsTransitioning == true && playWinAnim == true))
+                if (!(saladGame.IsTransitioning == true && playWinAnim == true))
                 {
-                    if (!playDealAnim || l.IsTransitioning == false)
+                    if (!playDealAnim || saladGame.IsTransitioning == false)
                     {
                         foreach (Card card in allCards)
                         {
@@ -2076,9 +2076,9 @@ namespace SolitaireCollection
             #region Draw Marked Cards
             if (GameInProgress)
             {
-                if (!(l.IsTransitioning == true && playWinAnim == true))
+                if (!(saladGame.IsTransitioning == true && playWinAnim == true))
                 {
-                    if (!playDealAnim || l.IsTransitioning == false)
+                    if (!playDealAnim || saladGame.IsTransitioning == false)
                     {
                         foreach (Card card in allCards)
                         {

@@ -33,7 +33,7 @@ namespace SolitaireCollection
 
         public KlondikeModelUI Model
         {
-            get { return l["klondikeModel"] as KlondikeModelUI; }
+            get { return saladGame["klondikeModel"] as KlondikeModelUI; }
         }
 
         /// <summary>
@@ -269,7 +269,7 @@ namespace SolitaireCollection
             else
             {
                 ChildPopOut();
-                l.StartTransition("mainMenu");
+                saladGame.StartTransition("mainMenu");
             }
         }
 

@@ -68,7 +68,7 @@ namespace SolitaireCollection
     new GameButton(new Vector2(208, 760), "mainmenu/reviewbutton", 1.0f),
    });
 
-   reviewDialog = new ReviewDialog(l);
+   reviewDialog = new ReviewDialog(saladGame);
    RegisterChild(reviewDialog);
   }
   protected override void OnVisibleChanged(Object sender, EventArgs args)
@@ -115,19 +115,19 @@ namespace SolitaireCollection
   {
    if (button == KLONDIKE_BUTTON)
    {
-    l.StartTransition("klondikeModel");
+    saladGame.StartTransition("klondikeModel");
    }
    else if (button == SPIDER_BUTTON)
    {
-    l.StartTransition("spiderModel");
+    saladGame.StartTransition("spiderModel");
    }
    else if (button == TRIPEAKS_BUTTON)
    {
-    l.StartTransition("triPeaksModel");
+    saladGame.StartTransition("triPeaksModel");
    }
    else if (button == FREE_CELL_BUTTON)
    {
-    l.StartTransition("freeCellModel");
+    saladGame.StartTransition("freeCellModel");
    }
    else if (button == SOUND_BUTTON)
    {
@@ -137,7 +137,7 @@ namespace SolitaireCollection
     {
      // The click sound plays only after the toggle, so it is heard when turning sound on and not
      // when turning it off.
-     l.SoundsEngine.PlaySoundEffect("sounds/button");
+     saladGame.SoundsEngine.PlaySoundEffect("sounds/button");
     }
    }
    else if (button == REVIEW_BUTTON)

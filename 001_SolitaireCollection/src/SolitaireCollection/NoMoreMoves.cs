@@ -1,7 +1,6 @@
 using System;
 
 using Microsoft.Xna.Framework;
-using Microsoft.Phone.Tasks;
 
 using Salad;
 
@@ -44,7 +43,7 @@ namespace SolitaireCollection {
             ButtonSelected(KEEP_TRYING_BUTTON);
         }
         public override void ButtonSelected(int button) {
-            SpiderModelUI model = (SpiderModelUI)game.myModels["spiderModel"];
+            SpiderModelUI model = (SpiderModelUI)saladGame["spiderModel"];
             switch (button) {
                 case RESTART_BUTTON:
                     // Trim the undo stack down to its first entry, which holds the deal as it was
@@ -66,7 +65,7 @@ namespace SolitaireCollection {
                     // Only a new deal counts as a game played, and it counts for whichever mode is
                     // active. Restarting the same deal or choosing keep trying leaves both
                     // counters unchanged.
-                    if (AppSettingsManager.AppSettings.SpiderMode == SpiderMode.Classic) {
+                    if (AppSettingsManager.AppSettings.SpiderMode == SpiderGameMode.Regular) {
                         AppSettingsManager.AppSettings.SpiderClassicGamesPlayed++;
                     } else {
                         AppSettingsManager.AppSettings.SpiderMiniGamesPlayed++;

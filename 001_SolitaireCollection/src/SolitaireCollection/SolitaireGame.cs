@@ -20,6 +20,77 @@ namespace SolitaireCollection
         List<Asset> Assets;
 
         /// <summary>
+        /// Registers the screens, the loading screen first, and defines every asset they load; the
+        /// last step restores the saved game or opens the main menu.
+        /// </summary>
+        public SolitaireGame()
+            : base("SolitaireCollection", DisplayOrientation.Portrait | DisplayOrientation.LandscapeLeft | DisplayOrientation.LandscapeRight,
+                Color.Black, Color.White)
+        {
+            AddLoadingScreenComponent(new LoadingScreen(this));
+            AddSaladComponent("mainMenu", new MainMenu(this));
+            AddSaladComponent("klondikeModel", new KlondikeModelUI(this));
+            AddSaladComponent("spiderModel", new SpiderModelUI(this));
+            AddSaladComponent("triPeaksModel", new TriPeaksModelUI(this));
+            AddSaladComponent("freeCellModel", new FreeCellModelUI(this));
+
+            Assets = new List<Asset>();
+            Assets.Add(new Asset("mainmenu/title", typeof(Texture2D), LoadType.PreLoad));
+            Assets.Add(new Asset("themes/background0", typeof(Texture2D), LoadType.PreLoad));
+            foreach (string key in new string[] {
+                "themes/background1", "themes/background2", "themes/background3",
+                "portraitstartbutton", "landscapestartbutton", "yesbutton", "reviewdialog", "restartdialog",
+                "klondike/landscapenewgamedialog", "klondike/portraitnewgamedialog", "klondike/onedraw", "klondike/threedraw",
+                "klondike/easybutton", "klondike/hardbutton", "klondike/classicbutton", "klondike/vegasbutton",
+                "klondike/noscorebutton", "klondike/scoreselector", "klondike/modeselector",
+                "spider/landscapenewgamedialog", "spider/portraitnewgamedialog", "spider/beginnerbutton",
+                "spider/intermediatebutton", "spider/expertbutton", "spider/classicbutton", "spider/minibutton",
+                "spider/difficultyselector", "spider/modeselector", "spider/restartgamebutton", "spider/keeptryingbutton",
+                "spider/gameovernewgamebutton", "spider/gameoverdialog", "spider/invalidmove", "spider/spiderwalk",
+                "spider/spiderblink",
+                "tripeaks/newgamedialog", "tripeaks/newgamebutton", "tripeaks/mainmenubutton",
+                "freecell/landscapenewgamedialog", "freecell/portraitnewgamedialog", "freecell/easybutton",
+                "freecell/hardbutton", "freecell/custombutton", "freecell/numberbutton", "freecell/defaulttitle",
+                "freecell/modeselector", "freecell/stackerror",
+                "statistics/dialog", "statistics/closebutton", "statistics/gameswon", "statistics/klondikescores",
+                "statistics/spiderscores", "statistics/tripeaksscores",
+                "instructions/instructions0_0", "instructions/instructions0_1", "instructions/instructions1_0",
+                "instructions/instructions1_1", "instructions/instructions2_0", "instructions/instructions2_1",
+                "instructions/instructions3_0", "instructions/instructions3_1",
+                "themesettings/landscapedisplaydialog", "themesettings/portraitdisplaydialog",
+                "themesettings/cardselector", "themesettings/backgroundselect",
+                "themesettings/backgroundbutton0", "themesettings/backgroundbutton1",
+                "themesettings/backgroundbutton2", "themesettings/backgroundbutton3",
+                "themesettings/cardback0", "themesettings/cardback1", "themesettings/cardback2", "themesettings/cardback3" })
+            {
+                Assets.Add(new Asset(key, typeof(Texture2D), LoadType.Demand));
+            }
+            foreach (string key in new string[] {
+                "mainmenu/klondikebutton", "mainmenu/spiderbutton", "mainmenu/tripeaksbutton", "mainmenu/freecellbutton",
+                "mainmenu/soundbutton", "mainmenu/reviewbutton",
+                "cards/cards71", "cards/cards62", "cards/cards54", "cards/cards43",
+                "cards/cardback71", "cards/cardback62", "cards/cardback54", "cards/cardback43",
+                "themes/stackborder71", "themes/stackborder62", "themes/stackborder54", "themes/stackborder43",
+                "themes/holeborder62", "themes/holeborder54", "themes/threecard71", "themes/threecard62", "deckover", "deckrestart",
+                "scoring/scoretimelarge", "scoring/scoretimesmall", "scoring/scoremoveslarge", "scoring/scoremovessmall" })
+            {
+                Assets.Add(new Asset(key, typeof(Texture2D)));
+            }
+            foreach (string key in new string[] {
+                "fonts/Segoe16", "fonts/Segoe24", "fonts/Segoe48Number", "fonts/Consolas12", "fonts/Consolas16", "fonts/Consolas22" })
+            {
+                Assets.Add(new Asset(key, typeof(SpriteFont)));
+            }
+            foreach (string key in new string[] {
+                "sounds/button", "sounds/cardselect", "sounds/cardsit", "sounds/nohint", "sounds/undo", "sounds/gameover" })
+            {
+                Assets.Add(new Asset(key, typeof(SoundEffect)));
+            }
+            Assets.Add(new Asset(LoadSavedGame));
+            AssetHelper.DefineAssets(this, Assets);
+        }
+
+        /// <summary>
         /// Clears the main menu's rate-task flag once the app is back in front.
         /// </summary>
         public override void OnActivated(object sender, EventArgs args)

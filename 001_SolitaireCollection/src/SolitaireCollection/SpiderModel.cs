@@ -220,7 +220,7 @@ namespace SolitaireCollection
                 AppSettingsManager.AppSettings.ExpertHighScore = Math.Max(AppSettingsManager.AppSettings.ExpertHighScore, Score);
             }
 
-            if (AppSettingsManager.AppSettings.SpiderMode == SpiderGameMode.Normal)
+            if (AppSettingsManager.AppSettings.SpiderMode == SpiderGameMode.Regular)
             {
                 AppSettingsManager.AppSettings.SpiderClassicGamesWon++;
             }

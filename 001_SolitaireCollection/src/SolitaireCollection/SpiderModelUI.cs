@@ -201,22 +201,22 @@ namespace SolitaireCollection
 
             LastAdUpdateTime = new DateTime(0);
 
-            noMoreMovesDialog = new NoMoreMoves(Launcher);
+            noMoreMovesDialog = new NoMoreMoves(saladGame);
             RegisterChild(noMoreMovesDialog);
 
-            newGameDialog = new SpiderNewGame(Launcher);
+            newGameDialog = new SpiderNewGame(saladGame);
             RegisterChild(newGameDialog);
 
-            themeDialog = new ThemeDialog(Launcher);
+            themeDialog = new ThemeDialog(saladGame);
             RegisterChild(themeDialog);
 
-            instructionsDialog = new InstructionsDialog(Launcher);
+            instructionsDialog = new InstructionsDialog(saladGame);
             RegisterChild(instructionsDialog);
 
-            statsDialog = new StatisticsDialog(Launcher);
+            statsDialog = new StatisticsDialog(saladGame);
             RegisterChild(statsDialog);
 
-            restartDialog = new RestartDialog(Launcher);
+            restartDialog = new RestartDialog(saladGame);
             RegisterChild(restartDialog);
         }
 
@@ -379,7 +379,7 @@ namespace SolitaireCollection
                     GamePage.Current.HideAd();
                 }
             }
-            else if (!Launcher.IsTransitioning)
+            else if (!saladGame.IsTransitioning)
             {
                 SetupAdvertising();
             }
@@ -538,7 +538,7 @@ namespace SolitaireCollection
                 }
                 else
                 {
-                    Launcher.SoundsEngine.PlaySoundEffect("sounds/nohint");
+                    saladGame.SoundsEngine.PlaySoundEffect("sounds/nohint");
                 }
             }
         }
@@ -651,11 +651,11 @@ namespace SolitaireCollection
 
                 if (RestoreUndo())
                 {
-                    Launcher.SoundsEngine.PlaySoundEffect("sounds/undo");
+                    saladGame.SoundsEngine.PlaySoundEffect("sounds/undo");
                 }
                 else
                 {
-                    Launcher.SoundsEngine.PlaySoundEffect("sounds/nohint");
+                    saladGame.SoundsEngine.PlaySoundEffect("sounds/nohint");
                 }
 
                 ShowingCannotDeckAnimation = false;
@@ -665,7 +665,7 @@ namespace SolitaireCollection
             }
             else if (button == MAIN_MENU_BUTTON)
             {
-                Launcher.StartTransition("mainMenu");
+                saladGame.StartTransition("mainMenu");
             }
             else if (button == HINT_BUTTON)
             {
@@ -677,7 +677,7 @@ namespace SolitaireCollection
                 if (hint.Key.Key == -1)
                 {
                     // No valid hints
-                    Launcher.SoundsEngine.PlaySoundEffect("sounds/nohint");
+                    saladGame.SoundsEngine.PlaySoundEffect("sounds/nohint");
                 }
                 else
                 {
@@ -693,7 +693,7 @@ namespace SolitaireCollection
 
         internal override void OnBackButton()
         {
-            Launcher.StartTransition("mainMenu");
+            saladGame.StartTransition("mainMenu");
         }
 
         #endregion
@@ -719,7 +719,7 @@ namespace SolitaireCollection
             }
 
             // Handle Ad stuff
-            if (!GamePage.Current.AdVisible && !Launcher.IsTransitioning &&
+            if (!GamePage.Current.AdVisible && !saladGame.IsTransitioning &&
                 !newGameDialog.Visible && !themeDialog.Visible &&
                 !instructionsDialog.Visible && !restartDialog.Visible &&
                 !statsDialog.Visible && !noMoreMovesDialog.Visible)
@@ -803,7 +803,7 @@ namespace SolitaireCollection
                     {
                         SpiderTime = TimeSpan.Zero;
                         SpiderAnim = SpiderAnimState.SpiderBlinking;
-                        Launcher.SoundsEngine.PlaySoundEffect("sounds/gameover");
+                        saladGame.SoundsEngine.PlaySoundEffect("sounds/gameover");
 
                     }
                 }
@@ -967,7 +967,7 @@ namespace SolitaireCollection
                                 {
                                     ButtonSelected(DECK_BUTTON);
 
-                                    Launcher.SoundsEngine.PlaySoundEffect("sounds/cardselect");
+                                    saladGame.SoundsEngine.PlaySoundEffect("sounds/cardselect");
                                     return;
                                 }
                             }
@@ -1059,7 +1059,7 @@ namespace SolitaireCollection
                                     selectedStack = closestStack;
                                     selectedStackIndex = closestStackIndex;
 
-                                    Launcher.SoundsEngine.PlaySoundEffect("sounds/cardselect");
+                                    saladGame.SoundsEngine.PlaySoundEffect("sounds/cardselect");
                                 }
 
                                 AnimatingHint = false;
@@ -1673,7 +1673,7 @@ namespace SolitaireCollection
             #endregion Draw Score
 
             // Draw the spider
-            if (!Launcher.IsTransitioning && AnimatingSpider)
+            if (!saladGame.IsTransitioning && AnimatingSpider)
             {
                 Texture2D spiderAsset = AssetHelper.GetTexture("spider/spiderwalk");
                 int numFrames = 4;

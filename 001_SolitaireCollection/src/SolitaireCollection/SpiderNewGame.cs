@@ -29,7 +29,7 @@ namespace SolitaireCollection
 
         public SpiderModelUI Model
         {
-            get { return l["spiderModel"] as SpiderModelUI; }
+            get { return saladGame["spiderModel"] as SpiderModelUI; }
         }
 
         /// <summary>
@@ -158,7 +158,7 @@ namespace SolitaireCollection
             else
             {
                 ChildPopOut();
-                l.StartTransition("mainMenu");
+                saladGame.StartTransition("mainMenu");
             }
         }
 

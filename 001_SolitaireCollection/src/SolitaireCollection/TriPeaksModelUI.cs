@@ -8,7 +8,6 @@ using Microsoft.Xna.Framework.Input.Touch;
 using Salad;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Shell;
-using WombatLib;
 
 namespace SolitaireCollection
 {

@@ -17,7 +17,7 @@ namespace SolitaireCollection
 
         public TriPeaksModelUI Model
         {
-            get { return l["triPeaksModel"] as TriPeaksModelUI; }
+            get { return saladGame["triPeaksModel"] as TriPeaksModelUI; }
         }
 
         public DrawMode landscapeDraw = new DrawMode(800, 480);
@@ -56,7 +56,7 @@ namespace SolitaireCollection
             else
             {
                 ChildPopOut();
-                l.StartTransition("mainMenu");
+                saladGame.StartTransition("mainMenu");
             }
         }
 
@@ -71,7 +71,7 @@ namespace SolitaireCollection
             }
             else if (button == MAIN_MENU_BUTTON)
             {
-                l.StartTransition("mainMenu");
+                saladGame.StartTransition("mainMenu");
                 ChildPopOut();
             }
         }

@@ -1,7 +1,6 @@
 using System;
 using System.Net;
 using System.IO;
-using System.Windows;
 using System.Windows.Threading;
 using Microsoft.Phone.Shell;
 

@@ -1,9 +1,6 @@
 using System;
 using System.Text;
-using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Ink;
-using System.Windows.Media.Animation;
 using Microsoft.Phone.Tasks;
 using System.IO.IsolatedStorage;
 

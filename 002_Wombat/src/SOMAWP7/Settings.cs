@@ -1,13 +1,9 @@
 using System;
-using System.Windows;
 using System.IO.IsolatedStorage;
 using System.Linq;
 using System.Windows.Controls;
-using System.Windows.Ink;
 using System.Windows.Input;
-using System.Windows.Media.Animation;
 using System.Security.Cryptography;
-using Microsoft.Phone.Shell;
 using Microsoft.Phone.Info;
 using System.Windows.Threading;
 using System.Text;
