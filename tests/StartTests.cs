@@ -16,9 +16,9 @@ namespace Tests
         [Fact]
         public void TheProgramLoadsItsAssetsAndOpensTheMainMenu()
         {
-            Assert.True(running.RunUntil(() => running.App.Game["mainMenu"].Enabled));
+            Assert.True(running.ReachedMainMenu);
             Assert.True(AssetHelper.Loaded);
-            Assert.False(running.App.Game["loadingScreen"].Visible);
+            Assert.False(running.Game["loadingScreen"].Visible);
         }
     }
 }

@@ -141,7 +141,7 @@ namespace SolitaireCollection {
                 // list are drawn again, so a normal deal avoids the easy deals.
                 do
                      seed = random.Next();
-                while (Array.BinarySearch(KlondikeLevelData.EASY_LEVELS, seed) > 0);
+                while (Array.BinarySearch(KlondikeLevelData.EASY_LEVELS, seed) >= 0);
                 deck.Shuffle(seed);
             }
 
@@ -641,8 +641,8 @@ namespace SolitaireCollection {
                 KillHint();
                 SaveBackState();
                 // Moving from the first face-up card turns over the next face-down card and scores
-                // 5. When no face-down cards remain, Max keeps the value at 0.
-                if (index == stackReveals[start]) {
+                // 5. With no face-down card left, nothing is turned and nothing is scored.
+                if (index == stackReveals[start] && stackReveals[start] > 0) {
                     stackReveals[start] = Math.Max(0, stackReveals[start] - 1);
                     scoring(5);
                 }
@@ -665,8 +665,9 @@ namespace SolitaireCollection {
                 KillHint();
                 Card bot = stacks[start].Last();
                 SaveBackState();
-                // The moved card was the only face-up one, so the card beneath it is turned over.
-                if (stackReveals[start] == stacks[start].Count - 1) {
+                // The moved card was the only face-up one, so a face-down card beneath it, if any,
+                // is turned over and scores 5.
+                if (stackReveals[start] == stacks[start].Count - 1 && stackReveals[start] > 0) {
                     scoring(5);
                     stackReveals[start] = Math.Max(0, stackReveals[start] - 1);
                 }

@@ -2096,9 +2096,10 @@ namespace SolitaireCollection
             #region Draw Score and Time
             if (Salad.AppSettingsManager.AppSettings.KlondikeScoring != KlondikeScoringMode.NoScoring)
             {
-                int minutes = elapsedTime.Minutes;
+                int minutes = (int)elapsedTime.TotalMinutes;
                 int seconds = elapsedTime.Seconds;
-                // Shows minutes:seconds with seconds zero-padded, e.g. 3 min 7 s gives "3:07".
+                // Shows whole minutes:seconds with seconds zero-padded, e.g. 3 min 7 s gives "3:07"
+                // and 1 h 0 min 5 s gives "60:05".
                 string time = minutes + ":" + seconds.ToString("00", System.Globalization.CultureInfo.InvariantCulture);
                 Vector2 pos1 = new Vector2();
                 Vector2 pos2 = new Vector2();
