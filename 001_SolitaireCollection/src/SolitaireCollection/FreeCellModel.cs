@@ -338,14 +338,14 @@ namespace SolitaireCollection
                     { 
                         for (int y = 0; y < NUM_HOLES; y++)
                         {
-                            // Each later hole is checked against the card that is now the new top
-                            // of the stack. Because of this, one pass can send several cards from
-                            // the same stack.
+                            // Only the card that passed CanAutoMoveCard moves. The card it uncovers
+                            // is checked on the next pass.
                             if (MoveStackToHole(x, y))
                             {
                                 allCards.Remove(card);
                                 allCards.Add(card);
                                 anyMove = true;
+                                break;
                             }
                         }
                     }
