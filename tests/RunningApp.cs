@@ -58,16 +58,17 @@ namespace Tests
                 Phone.RunOneFrame();
         }
 
-        /// <summary>Slides to a screen as the program does, and waits until it takes input.</summary>
+        /// <summary>Slides to a screen as the player does, through the main menu, and waits until
+        /// it takes input.</summary>
         public void Open(string name)
         {
-            if (!Game[name].Enabled || Game.IsTransitioning)
-            {
-                RunUntil(() => !Game.IsTransitioning);
-                if (!Game[name].Enabled)
-                    Game.StartTransition(name);
-                Assert.True(RunUntil(() => Game[name].Enabled && !Game.IsTransitioning));
-            }
+            RunUntil(() => !Game.IsTransitioning);
+            if (Game[name].Enabled)
+                return;
+            if (name != "mainMenu")
+                Open("mainMenu");
+            Game.StartTransition(name);
+            Assert.True(RunUntil(() => Game[name].Enabled && !Game.IsTransitioning));
         }
 
         public void Tap(Vector2 position)
