@@ -87,6 +87,9 @@ namespace Tests
                 ["GameInProgress"] = true,
                 ["BackStackCount"] = 0,
             });
+            running.Frames(2);
+            if (F.ActiveChild != null)
+                running.Phone.Back();
             running.Frames(10);
         }
 

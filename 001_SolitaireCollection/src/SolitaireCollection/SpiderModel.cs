@@ -161,9 +161,8 @@ namespace SolitaireCollection
                 };
                 for (int i = 0; i < 2; i++)
                 {
-                    // Both decks get the same tick seed, so if Deck shuffles only from the seed,
-                    // the two decks come out in the same order.
-                    decks[i].Shuffle(Environment.TickCount);
+                    // Each deck gets its own seed, so the two decks come out in different orders.
+                    decks[i].Shuffle(Environment.TickCount + i);
                 }
 
                 int curDealt = 0;
@@ -516,6 +515,12 @@ namespace SolitaireCollection
                     fullUndoState = true;
                     break;
                 }
+            }
+            // A one-card destination has no links for the loop to count: twelve cards moving onto
+            // it can make a whole set as well.
+            if (stacks[destStack].Count == 1 && cardsMoving == Card.AllRanks.Count - 1)
+            {
+                fullUndoState = true;
             }
 
             if (fullUndoState)

@@ -60,11 +60,12 @@ namespace SolitaireCollection
         {
             get
             {
+                // In portrait the ten classic columns need the smaller cards to fit in 480 pixels.
                 if (AppSettingsManager.AppSettings.SpiderMode == SpiderGameMode.Mini)
                 {
                     if (DrawMode == portraitDraw)
                     {
-                        return CardSize.Mini43;
+                        return CardSize.Small54;
                     }
                     else
                     {
@@ -75,7 +76,7 @@ namespace SolitaireCollection
                 {
                     if (DrawMode == portraitDraw)
                     {
-                        return CardSize.Small54;
+                        return CardSize.Mini43;
                     }
                     else
                     {
@@ -245,7 +246,8 @@ namespace SolitaireCollection
                 }
             }
 
-            UpdateCards(null);
+            // A hint may still be glowing, and a glowing card's Update reads the frame time.
+            UpdateCards(new GameTime());
         }
 
 
@@ -1463,7 +1465,9 @@ namespace SolitaireCollection
 
                 if (RemoveCards())
                 {
-                    SetsRemoved++;
+                    // removedCards was emptied just above, so it holds this call's sets, which a
+                    // stock deal can complete more than one of.
+                    SetsRemoved += removedCards.Count / Card.AllRanks.Count;
                 }
             }
         }
