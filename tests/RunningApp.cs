@@ -58,25 +58,40 @@ namespace Tests
                 Phone.RunOneFrame();
         }
 
-        /// <summary>Slides to a screen as the player does, through the main menu, and waits until
-        /// it takes input.</summary>
+        /// <summary>Goes to a screen as the player does: Back to the main menu (closing what is
+        /// open on the way), then its button's transition; waits until the screen takes input.</summary>
         public void Open(string name)
         {
+            SaladGameComponent menu = Game["mainMenu"];
             RunUntil(() => !Game.IsTransitioning);
             if (Game[name].Enabled)
                 return;
+            for (int i = 0; i < 5 && !menu.Enabled; i++)
+            {
+                Phone.Back();
+                Frames(2);
+                RunUntil(() => !Game.IsTransitioning);
+            }
+            // Every fifth game played the menu asks for a review; the player closes it.
+            if (menu.ActiveChild != null)
+            {
+                Phone.Back();
+                Frames(2);
+            }
             if (name != "mainMenu")
-                Open("mainMenu");
-            Game.StartTransition(name);
-            Assert.True(RunUntil(() => Game[name].Enabled && !Game.IsTransitioning));
+            {
+                Game.StartTransition(name);
+                Assert.True(RunUntil(() => Game[name].Enabled && !Game.IsTransitioning));
+            }
         }
 
+        /// <summary>A press, a lift, and a frame with the finger away.</summary>
         public void Tap(Vector2 position)
         {
             Phone.Touch(TouchLocationState.Pressed, position);
             Frames(1);
             Phone.Touch(TouchLocationState.Released, position);
-            Frames(1);
+            Frames(2);
         }
 
         public void DoubleTap(Vector2 position)

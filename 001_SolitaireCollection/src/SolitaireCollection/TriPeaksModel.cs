@@ -549,6 +549,15 @@ namespace SolitaireCollection
         {
             // The dictionary is cleared first, so only keys for the current history depth remain.
             dict.Clear();
+
+            // With no game in progress (none dealt yet, or one ended) only the flag is written;
+            // LoadSettings then finds no "row" and leaves the model unchanged.
+            if (!GameInProgress)
+            {
+                dict["GameInProgress"] = false;
+                return dict;
+            }
+
             dict["row"] = SerializeCardListArray(row);
             dict["dealtPile"] = SerializeCardList(dealtPile);
             dict["deckPile"] = SerializeCardList(deckPile);

@@ -431,7 +431,9 @@ namespace SolitaireCollection
         {
             if (ActiveChild == null)
             {
-                if (Undo())
+                // Like Restart, Undo is refused while the win animation runs, as the animation
+                // needs every card in the two piles.
+                if (!playWinAnim && Undo())
                 {
                     KillHint();
                     game.SoundsEngine.PlaySoundEffect("sounds/undo");
@@ -988,9 +990,9 @@ namespace SolitaireCollection
                         CardBonus = 100;
                     }
                     // The time bonus is inversely proportional to the play time. For example, 170
-                    // seconds gives 1000. If ElapsedTime were zero, the division by 0.0 gives
-                    // infinity, and the cast to int does not yield a meaningful bonus.
-                    TimeBonus = (int)(170000 / ElapsedTime.TotalSeconds);
+                    // seconds gives 1000. The clock starts with the first deck tap, so a game won
+                    // without one has 0 seconds; times under a second count as one second.
+                    TimeBonus = (int)(170000 / Math.Max(1, ElapsedTime.TotalSeconds));
                     AppSettingsManager.AppSettings.TriPeaksGamesWon++;
                     // The high score uses FinalScore, which is taken after the bonuses above are
                     // set.
@@ -1051,7 +1053,7 @@ namespace SolitaireCollection
             FontMode fontMode = FontMode.LeftJustify;
             int width = 0;
             {
-                int minutes = ElapsedTime.Minutes;
+                int minutes = (int)ElapsedTime.TotalMinutes;
                 int seconds = ElapsedTime.Seconds;
                 string time = String.Format(CultureInfo.InvariantCulture, "{0}:{1}", minutes, seconds.ToString("00"));
                 if (DrawMode == portraitDraw)
