@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel;
-using System.IO;
 using System.Reflection;
 using Microsoft.Xna.Framework.Audio;
 using Salad;
@@ -21,23 +20,6 @@ namespace Tests
         }
 
         MainMenu Menu { get { return running.Screen<MainMenu>("mainMenu"); } }
-
-        /// <summary>What the program prints while the action runs (the phone stand-in prints the tasks it shows).</summary>
-        static string Printed(Action action)
-        {
-            TextWriter console = Console.Out;
-            var printed = new StringWriter();
-            Console.SetOut(printed);
-            try
-            {
-                action();
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
-            return printed.ToString();
-        }
 
         [Fact]
         public void TheSoundButtonTurnsEffectsOffAndOnAndTheChoiceIsKept()
@@ -71,16 +53,16 @@ namespace Tests
             running.Open("mainMenu");
             AppSettingsManager.AppSettings.ReviewedGameAlready = false;
 
-            string printed = Printed(() => running.TapButton(Menu, MainMenu.REVIEW_BUTTON));
+            string printed = RunningApp.Printed(() => running.TapButton(Menu, MainMenu.REVIEW_BUTTON));
             Assert.Contains("review", printed);
             Assert.True(AppSettingsManager.AppSettings.ReviewedGameAlready);
             running.Frames(2);
             Assert.False(Menu.ShowingRateTask);
 
             Menu.ShowingRateTask = true;
-            Assert.DoesNotContain("review", Printed(() => running.TapButton(Menu, MainMenu.REVIEW_BUTTON)));
+            Assert.DoesNotContain("review", RunningApp.Printed(() => running.TapButton(Menu, MainMenu.REVIEW_BUTTON)));
             running.Game.OnActivated(this, EventArgs.Empty);
-            Assert.Contains("review", Printed(() => running.TapButton(Menu, MainMenu.REVIEW_BUTTON)));
+            Assert.Contains("review", RunningApp.Printed(() => running.TapButton(Menu, MainMenu.REVIEW_BUTTON)));
         }
 
         /// <summary>Goes into TriPeaks (starting a game there if asked) and comes back with Back.</summary>
@@ -130,7 +112,7 @@ namespace Tests
 
             VisitTriPeaks();
             prompt = Assert.IsType<ReviewDialog>(Menu.ActiveChild);
-            Assert.Contains("review", Printed(() => running.TapButton(prompt, ReviewDialog.YES_BUTTON)));
+            Assert.Contains("review", RunningApp.Printed(() => running.TapButton(prompt, ReviewDialog.YES_BUTTON)));
             Assert.True(settings.ReviewedGameAlready);
             Assert.Null(Menu.ActiveChild);
             VisitTriPeaks();

@@ -1,10 +1,13 @@
 using System;
 using System.IO.IsolatedStorage;
+using System.Net;
+using System.Net.Sockets;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input.Touch;
 using PhoneStandIn;
 using Salad;
 using SolitaireCollection;
+using StandIn;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -13,14 +16,21 @@ namespace Tests
 {
     /// <summary>
     /// The program as it starts: the real App, run frame by frame by the phone stand-in, up to its
-    /// main menu. There is one per test run, as the application and its assets are the process's
-    /// own. Touches are given in the screen's base coordinates (480x800 or 800x480).
+    /// main menu, with its servers' stand-ins on a free loopback port. There is one per test run,
+    /// as the application and its assets are the process's own. Touches are given in the screen's
+    /// base coordinates (480x800 or 800x480).
     /// </summary>
     public sealed class RunningApp : IDisposable
     {
+        // Game.RunOneFrame leaves out what MonoGame's run loop does after each frame: the work
+        // other threads hand to the UI thread (textures made on network threads).
+        static readonly System.Reflection.MethodInfo RunUIThreadWork = typeof(Microsoft.Xna.Framework.Game).Assembly
+            .GetType("Microsoft.Xna.Framework.Threading").GetMethod("Run", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
+
         public App App { get; private set; }
         public PhoneHost Phone { get; private set; }
         public SaladGame Game { get { return App.Game; } }
+        public StandInServers Servers { get; private set; }
         public bool ReachedMainMenu { get; private set; }
 
         public RunningApp()
@@ -30,6 +40,14 @@ namespace Tests
                 if (store.FileExists("settings.dat"))
                     store.DeleteFile("settings.dat");
             }
+            var port = new TcpListener(IPAddress.Loopback, 0);
+            port.Start();
+            Servers = new StandInServers(((IPEndPoint)port.LocalEndpoint).Port);
+            port.Stop();
+            Servers.Start();
+            Environment.SetEnvironmentVariable("ELBEREX_SESSION_URL", Servers.BaseUrl + "/session");
+            Environment.SetEnvironmentVariable("ELBEREX_ADREQUEST_URL", Servers.BaseUrl + "/adrequest");
+            Environment.SetEnvironmentVariable("SMAATO_AD_URL", Servers.BaseUrl + "/soma");
             App = new App();
             Phone = new PhoneHost(App, typeof(GamePage));
             ReachedMainMenu = RunUntil(() => Game["mainMenu"].Enabled);
@@ -47,7 +65,7 @@ namespace Tests
             {
                 if (condition())
                     return true;
-                Phone.RunOneFrame();
+                Frame();
             }
             return condition();
         }
@@ -55,7 +73,13 @@ namespace Tests
         public void Frames(int count)
         {
             for (int i = 0; i < count; i++)
-                Phone.RunOneFrame();
+                Frame();
+        }
+
+        void Frame()
+        {
+            Phone.RunOneFrame();
+            RunUIThreadWork.Invoke(null, null);
         }
 
         /// <summary>Goes to a screen as the player does: Back to the main menu (closing what is
@@ -119,6 +143,24 @@ namespace Tests
             Tap(component.DrawMode.Buttons[button].Center);
         }
 
+        /// <summary>What the program prints while the action runs (the phone stand-in prints the
+        /// tasks it shows).</summary>
+        public static string Printed(Action action)
+        {
+            System.IO.TextWriter console = Console.Out;
+            var printed = new System.IO.StringWriter();
+            Console.SetOut(printed);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            return printed.ToString();
+        }
+
         /// <summary>F1, F2, ...: the application bar's buttons, then its menu items.</summary>
         public void AppBar(int index)
         {
@@ -129,6 +171,7 @@ namespace Tests
         public void Dispose()
         {
             Phone.Dispose();
+            Servers.Dispose();
         }
     }
 

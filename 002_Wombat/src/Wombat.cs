@@ -682,8 +682,9 @@ namespace Wombat
             Capability.Inneractive,
             Capability.Smaato
         };
-        private static readonly string SESSION_URL = "https://data.elberex.example/session";
-        private static readonly string ADREQ_URL = "https://data.elberex.example/adrequest";
+        // ELBEREX_SESSION_URL and ELBEREX_ADREQUEST_URL point these at another server.
+        private static readonly string SESSION_URL = Environment.GetEnvironmentVariable("ELBEREX_SESSION_URL") ?? "https://data.elberex.example/session";
+        private static readonly string ADREQ_URL = Environment.GetEnvironmentVariable("ELBEREX_ADREQUEST_URL") ?? "https://data.elberex.example/adrequest";
         private static HttpWebRequest sessionReq;
         private static string sessionError;
         private static long sessionId;

@@ -9,9 +9,9 @@ namespace Wombat.SOMAWP7
     public class Globals
     {
         /// <summary>
-        /// Request URL for Mobile Ad Request Protocol (MARP)
+        /// Request URL for Mobile Ad Request Protocol (MARP); SMAATO_AD_URL points it at another server.
         /// </summary>
-        public static string HttpUrl = "http://soma.smaato.net/oapi/reqAd.jsp";
+        public static string HttpUrl = Environment.GetEnvironmentVariable("SMAATO_AD_URL") ?? "http://soma.smaato.net/oapi/reqAd.jsp";
         public static string appPath = "SOMA";
         public static int adImageCount = 0;
         public static int htmlFileCount = 0;
