@@ -84,6 +84,7 @@ namespace Tests
             string State() => animState.GetValue(Banner).ToString();
             Assert.True(running.RunUntil(() => State().StartsWith("Showing"), 60));
             string other = State() == "ShowingPage1" ? "Page2" : "Page1";
+            typeof(DrawableWombatAd).GetField("nextData", Private).SetValue(Banner, null);
             typeof(DrawableWombatAd).GetField("animTime", Private).SetValue(Banner, TimeSpan.FromSeconds(4.4));
             Assert.True(running.RunUntil(() => State() == "FadingTo" + other, 10));
             Assert.True(running.RunUntil(() => State() == "Showing" + other, 30));
