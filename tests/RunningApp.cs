@@ -48,6 +48,7 @@ namespace Tests
             Environment.SetEnvironmentVariable("ELBEREX_SESSION_URL", Servers.BaseUrl + "/session");
             Environment.SetEnvironmentVariable("ELBEREX_ADREQUEST_URL", Servers.BaseUrl + "/adrequest");
             Environment.SetEnvironmentVariable("SMAATO_AD_URL", Servers.BaseUrl + "/soma");
+            Environment.SetEnvironmentVariable("LEADERBOARD_URL", Servers.BaseUrl);
             App = new App();
             Phone = new PhoneHost(App, typeof(GamePage));
             ReachedMainMenu = RunUntil(() => Game["mainMenu"].Enabled);

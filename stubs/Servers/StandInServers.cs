@@ -1,6 +1,7 @@
 // Stand-in for the servers the project talks to, which can't be had here: the ElbeRex ad server
-// (Wombat's sessions, ads, banner images and clicks) and the Smaato ad server (Wombat.SOMAWP7).
-// One small HTTP server on 127.0.0.1 answers them from the requests it gets and prints each one.
+// (Wombat's sessions, ads, banner images and clicks), the Smaato ad server (Wombat.SOMAWP7) and the
+// leaderboard (Salad.HighScoreManager), which keeps the scores it is sent in memory. One small HTTP
+// server on 127.0.0.1 answers them from the requests it gets and prints each one.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -30,6 +31,14 @@ namespace StandIn
         long lastSession = 1000;
         int clicks;
         int somaBeacons;
+        readonly List<Score> scores = new List<Score>();
+
+        sealed class Score
+        {
+            public string Game, PlayerId, Name;
+            public int Value;
+            public DateTime Time;
+        }
 
         public StandInServers(int port)
         {
@@ -51,6 +60,8 @@ namespace StandIn
         public bool HideAds { get; set; }
         /// <summary>Refuses every session request (HTTP 503), as a server that is down.</summary>
         public bool RefuseSessions { get; set; }
+        /// <summary>Refuses every leaderboard request (HTTP 503), as a server that is down.</summary>
+        public bool LeaderboardDown { get; set; }
 
         public int Clicks { get { return clicks; } }
         public int SomaBeacons { get { return somaBeacons; } }
@@ -112,6 +123,12 @@ namespace StandIn
                     Interlocked.Increment(ref somaBeacons);
                     Text(context, "");
                 }
+                else if (LeaderboardDown && (path == "/scores" || path == "/scoresubmit"))
+                    Status(context, 503);
+                else if (path == "/scores")
+                    Scores(context);
+                else if (path == "/scoresubmit")
+                    SubmitScore(context);
                 else
                     Status(context, 404);
             }
@@ -186,6 +203,84 @@ namespace StandIn
                 return;
             }
             Text(context, "image:" + BaseUrl + "/soma/image.png\nurl:" + BaseUrl + "/click/soma\nbeacon:" + BaseUrl + "/soma/beacon\n");
+        }
+
+        /// <summary>
+        /// Keeps a submitted score if its check is the one the game computes from it.
+        /// </summary>
+        void SubmitScore(HttpListenerContext context)
+        {
+            string body = new StreamReader(context.Request.InputStream).ReadToEnd();
+            Console.WriteLine("  " + body);
+            var form = System.Web.HttpUtility.ParseQueryString(body);
+            int value;
+            long check;
+            if (!int.TryParse(form["score"], out value) || !long.TryParse(form["check"], out check) || check != value * 553105253L % 353868013L)
+            {
+                context.Response.StatusCode = 400;
+                Text(context, "error:bad score\n");
+                return;
+            }
+            lock (scores)
+                scores.Add(new Score { Game = form["game"], PlayerId = form["playerid"], Name = form["name"], Value = value, Time = DateTime.Now });
+            Text(context, "ok\n");
+        }
+
+        /// <summary>Each player's best score in a game, best first; weekly counts the last seven days.</summary>
+        List<Score> Board(string game, bool weekly)
+        {
+            lock (scores)
+            {
+                return scores.Where(s => s.Game == game && (!weekly || s.Time > DateTime.Now.AddDays(-7)))
+                    .GroupBy(s => s.PlayerId).Select(g => g.OrderByDescending(s => s.Value).First())
+                    .OrderByDescending(s => s.Value).ThenBy(s => s.Time).ToList();
+            }
+        }
+
+        /// <summary>
+        /// mode=rank answers a player's high score, games played and ranks. Otherwise "top:N" and
+        /// the rows "rank|playerId|name|score" from N (the player's own row when a player is named).
+        /// </summary>
+        void Scores(HttpListenerContext context)
+        {
+            var query = context.Request.QueryString;
+            string game = query["game"], player = query["playerid"];
+            var text = new StringBuilder();
+            if (query["mode"] == "rank")
+            {
+                List<Score> played;
+                lock (scores)
+                    played = scores.Where(s => s.Game == game && s.PlayerId == player).ToList();
+                if (played.Count == 0)
+                {
+                    Text(context, "error:unknown player\n");
+                    return;
+                }
+                int weekly = Board(game, true).FindIndex(s => s.PlayerId == player);
+                text.Append("highScore:").Append(played.Max(s => s.Value)).Append('\n');
+                text.Append("gamesPlayed:").Append(played.Count).Append('\n');
+                text.Append("weeklyRank:").Append(weekly < 0 ? -1 : weekly + 1).Append('\n');
+                text.Append("alltimeRank:").Append(Board(game, false).FindIndex(s => s.PlayerId == player) + 1).Append('\n');
+                Text(context, text.ToString());
+                return;
+            }
+
+            List<Score> board = Board(game, query["mode"] == "weekly");
+            if (board.Count == 0)
+            {
+                Text(context, "error:no scores yet\n");
+                return;
+            }
+            int top, count;
+            int.TryParse(query["top"], out top);
+            if (!int.TryParse(query["count"], out count))
+                count = 10;
+            if (player != null && board.Any(s => s.PlayerId == player))
+                top = board.FindIndex(s => s.PlayerId == player);
+            text.Append("top:").Append(top).Append('\n');
+            for (int i = top; i < Math.Min(board.Count, top + count); i++)
+                text.Append(i + 1).Append('|').Append(board[i].PlayerId).Append('|').Append(board[i].Name).Append('|').Append(board[i].Value).Append('\n');
+            Text(context, text.ToString());
         }
 
         static void Text(HttpListenerContext context, string text)

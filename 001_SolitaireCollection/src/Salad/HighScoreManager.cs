@@ -38,6 +38,9 @@ namespace Salad {
 
         private static Random rand = new Random();
 
+        // LEADERBOARD_URL points the leaderboard's requests at another server.
+        private static readonly string LEADERBOARD_URL = Environment.GetEnvironmentVariable("LEADERBOARD_URL") ?? "https://scores.leaderboard.example";
+
         public bool IsSaving {
             get {
                 // The saving flag clears itself once SAVE_TIMEOUT (6000 ms) has passed since the
@@ -171,7 +174,7 @@ namespace Salad {
             try {
                 // The nonce is the current time in milliseconds modulo 100000. It makes each URL
                 // differ so a cached response is not reused.
-                string url = "https://scores.leaderboard.example/scores?game=" + gameName + "&nonce=" + DateTime.Now.Ticks / 10000 % 100000 ;
+                string url = LEADERBOARD_URL + "/scores?game=" + gameName + "&nonce=" + DateTime.Now.Ticks / 10000 % 100000 ;
                 if (weekly) {
                     url += "&mode=weekly";
                 }
@@ -284,7 +287,7 @@ namespace Salad {
 
             if (online) {
                 try {
-                    HttpWebRequest req = WebRequest.Create("https://scores.leaderboard.example/scoresubmit?nonce=" + DateTime.Now.Ticks / 10000 % 100000) as HttpWebRequest;
+                    HttpWebRequest req = WebRequest.Create(LEADERBOARD_URL + "/scoresubmit?nonce=" + DateTime.Now.Ticks / 10000 % 100000) as HttpWebRequest;
                     req.Method = "POST";
                     req.ContentType = "application/x-www-form-urlencoded";
 
@@ -401,7 +404,7 @@ namespace Salad {
             RankingsOffline = false;
             try {
                 LoadingRankingRecord = true;
-                string url = "https://scores.leaderboard.example/scores?game=" + gameName + "&nonce=" + DateTime.Now.Ticks / 10000 % 100000;
+                string url = LEADERBOARD_URL + "/scores?game=" + gameName + "&nonce=" + DateTime.Now.Ticks / 10000 % 100000;
                 if (playerId != null) {
                     url += "&playerid=" + HttpUtility.UrlEncode(playerId);
                 }
