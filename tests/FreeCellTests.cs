@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.GamerServices;
@@ -30,11 +29,9 @@ namespace Tests
         FreeCellModelUI F { get { return running.Screen<FreeCellModelUI>("freeCellModel"); } }
         AppSettings Settings { get { return AppSettingsManager.AppSettings; } }
 
-        T Field<T>(string name)
+        V Field<V>(string name)
         {
-            FieldInfo field = typeof(FreeCellModel).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)
-                ?? typeof(FreeCellModelUI).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic);
-            return (T)field.GetValue(F);
+            return RunningApp.Field<V>(F, name);
         }
 
         List<Card>[] Columns { get { return Field<List<Card>[]>("stacks"); } }
@@ -227,7 +224,7 @@ namespace Tests
             running.AppBar(1);
             running.Frames(2);
             Assert.True(F.showHint);
-            Assert.Contains(F.allCards(), c => c.Glowing);
+            Assert.Contains(Field<List<Card>>("allCards"), c => c.Glowing);
 
             running.Tap(Top(Columns[0], 0));
             running.Tap(Cell(1));
@@ -239,23 +236,7 @@ namespace Tests
             Assert.Equal(dealt, Columns.Select(c => c.ToList()).ToArray());
             Assert.All(Cells, Assert.Null);
 
-            running.AppBar(2);
-            Assert.IsType<FreeCellNewGame>(F.ActiveChild);
-            running.Phone.Back();
-            running.Frames(2);
-            running.AppBar(4);
-            Assert.IsType<ThemeDialog>(F.ActiveChild);
-            running.Phone.Back();
-            running.Frames(2);
-            running.AppBar(5);
-            Assert.Equal(CurrentGame.FreeCell, Assert.IsType<StatisticsDialog>(F.ActiveChild).CurrentGame);
-            running.Phone.Back();
-            running.Frames(2);
-            running.AppBar(6);
-            Assert.IsType<InstructionsDialog>(F.ActiveChild);
-            running.Phone.Back();
-            running.Frames(2);
-            Assert.Null(F.ActiveChild);
+            running.OpenTheBarDialogs(F, typeof(FreeCellNewGame), CurrentGame.FreeCell);
         }
 
         [Fact]
@@ -264,7 +245,7 @@ namespace Tests
             int won = Settings.FreeCellGamesWon;
             Arrange(new[] { Pile("KH") }, new[] { Run('C', 13), Run('D', 13), Run('H', 12), Run('S', 13) }, new Card[0], pauseAutoMove: false);
             Assert.True(running.RunUntil(() => F.GameWon, 30));
-            Assert.True(running.RunUntil(() => F.allCards().Any(c => c.RenderPos.X < 150), 60));
+            Assert.True(running.RunUntil(() => Field<List<Card>>("allCards").Any(c => c.RenderPos.X < 150), 60));
             Assert.Equal(won + 1, Settings.FreeCellGamesWon);
             Assert.True(running.RunUntil(() => F.ActiveChild is FreeCellNewGame, 900));
             Assert.False(F.GameInProgress);
@@ -306,14 +287,6 @@ namespace Tests
             running.Phone.Turn();
             running.Frames(30);
             Assert.Equal(5 + 59 * 7, Columns[7][0].RenderPos.X);
-        }
-    }
-
-    static class FreeCellModelExtensions
-    {
-        public static List<Card> allCards(this FreeCellModel model)
-        {
-            return (List<Card>)typeof(FreeCellModel).GetField("allCards", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(model);
         }
     }
 }

@@ -306,11 +306,10 @@ namespace Tests
             running.AppBar(6);
             var help = Assert.IsType<InstructionsDialog>(K.ActiveChild);
             running.Frames(25);
-            var scrollOffset = typeof(ScrollSaladGameComponent).GetField("scrollOffset", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
-            float offset = (float)scrollOffset.GetValue(help);
+            float offset = RunningApp.Field<float>(help, "scrollOffset");
             running.Drag(new Vector2(240, 600), new Vector2(240, 200));
             running.Frames(10);
-            Assert.NotEqual(offset, (float)scrollOffset.GetValue(help));
+            Assert.NotEqual(offset, RunningApp.Field<float>(help, "scrollOffset"));
             running.Phone.Back();
             running.Frames(2);
             Assert.Null(K.ActiveChild);

@@ -144,6 +144,44 @@ namespace Tests
             Tap(component.DrawMode.Buttons[button].Center);
         }
 
+        /// <summary>
+        /// The application bar's menu, as every game screen has it: New Game opens the screen's
+        /// new-game dialog, then the theme, statistics (of this game) and how-to-play dialogs open
+        /// and Back closes each.
+        /// </summary>
+        public void OpenTheBarDialogs(SaladGameComponent screen, Type newGameDialog, CurrentGame game)
+        {
+            AppBar(2);
+            Assert.IsType(newGameDialog, screen.ActiveChild);
+            Phone.Back();
+            Frames(2);
+            AppBar(4);
+            Assert.IsType<ThemeDialog>(screen.ActiveChild);
+            Phone.Back();
+            Frames(2);
+            AppBar(5);
+            Assert.Equal(game, Assert.IsType<StatisticsDialog>(screen.ActiveChild).CurrentGame);
+            Phone.Back();
+            Frames(2);
+            AppBar(6);
+            Assert.IsType<InstructionsDialog>(screen.ActiveChild);
+            Phone.Back();
+            Frames(2);
+            Assert.Null(screen.ActiveChild);
+        }
+
+        /// <summary>A field the program keeps to itself, read the way the debugger would.</summary>
+        public static V Field<V>(object owner, string name)
+        {
+            for (Type type = owner.GetType(); type != null; type = type.BaseType)
+            {
+                var field = type.GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public);
+                if (field != null)
+                    return (V)field.GetValue(owner);
+            }
+            throw new ArgumentException(name);
+        }
+
         /// <summary>What the program prints while the action runs (the phone stand-in prints the
         /// tasks it shows).</summary>
         public static string Printed(Action action)

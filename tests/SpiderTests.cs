@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using System.Text;
 using Microsoft.Xna.Framework;
 using Salad;
@@ -25,11 +24,9 @@ namespace Tests
         SpiderModelUI S { get { return running.Screen<SpiderModelUI>("spiderModel"); } }
         AppSettings Settings { get { return AppSettingsManager.AppSettings; } }
 
-        T Field<T>(string name)
+        V Field<V>(string name)
         {
-            FieldInfo field = typeof(SpiderModel).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)
-                ?? typeof(SpiderModelUI).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic);
-            return (T)field.GetValue(S);
+            return RunningApp.Field<V>(S, name);
         }
 
         List<Card>[] Columns { get { return Field<List<Card>[]>("stacks"); } }
@@ -251,23 +248,7 @@ namespace Tests
             Assert.Equal(8, Stock.Count);
             Assert.Equal(0, S.MovesMade);
 
-            running.AppBar(2);
-            Assert.IsType<SpiderNewGame>(S.ActiveChild);
-            running.Phone.Back();
-            running.Frames(2);
-            running.AppBar(4);
-            Assert.IsType<ThemeDialog>(S.ActiveChild);
-            running.Phone.Back();
-            running.Frames(2);
-            running.AppBar(5);
-            Assert.Equal(CurrentGame.Spider, Assert.IsType<StatisticsDialog>(S.ActiveChild).CurrentGame);
-            running.Phone.Back();
-            running.Frames(2);
-            running.AppBar(6);
-            Assert.IsType<InstructionsDialog>(S.ActiveChild);
-            running.Phone.Back();
-            running.Frames(2);
-            Assert.Null(S.ActiveChild);
+            running.OpenTheBarDialogs(S, typeof(SpiderNewGame), CurrentGame.Spider);
         }
 
         [Fact]

@@ -29,9 +29,7 @@ namespace Tests
 
         V Field<V>(string name)
         {
-            FieldInfo field = typeof(TriPeaksModel).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)
-                ?? typeof(TriPeaksModelUI).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic);
-            return (V)field.GetValue(T);
+            return RunningApp.Field<V>(T, name);
         }
 
         Card[][] Rows { get { return Field<Card[][]>("row"); } }
@@ -252,23 +250,7 @@ namespace Tests
             Assert.Equal(waste, Waste);
             Assert.Equal(TimeSpan.Zero, T.ElapsedTime);
 
-            running.AppBar(2);
-            Assert.IsType<TripeaksNewGame>(T.ActiveChild);
-            running.Phone.Back();
-            running.Frames(2);
-            running.AppBar(4);
-            Assert.IsType<ThemeDialog>(T.ActiveChild);
-            running.Phone.Back();
-            running.Frames(2);
-            running.AppBar(5);
-            Assert.Equal(CurrentGame.TriPeaks, Assert.IsType<StatisticsDialog>(T.ActiveChild).CurrentGame);
-            running.Phone.Back();
-            running.Frames(2);
-            running.AppBar(6);
-            Assert.IsType<InstructionsDialog>(T.ActiveChild);
-            running.Phone.Back();
-            running.Frames(2);
-            Assert.Null(T.ActiveChild);
+            running.OpenTheBarDialogs(T, typeof(TripeaksNewGame), CurrentGame.TriPeaks);
         }
 
         [Fact]
