@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using Salad;
 using Xunit;
 
@@ -92,6 +93,27 @@ namespace Tests
             Assert.Equal(2, scores.RankingRecord.GamesPlayed);
             Assert.Equal(10, scores.RankingRecord.AllTimeRank);
             Assert.Equal(10, scores.RankingRecord.WeeeklyRank);
+        }
+
+        [Fact]
+        public void AnAbortedPageRequestLeavesTheNewerOneLoadingAndTheRankRequestRunning()
+        {
+            HighScoreManager scores = running.Game.GetScoreManager("klondike-abort");
+            for (int i = 1; i <= 6; i++)
+                Submit(scores, "a" + i, "A" + i, i * 10);
+
+            scores.RefreshRankingRecord("a1");
+            scores.RequestGlobalScore(0, 2, false, null);
+            scores.RequestGlobalScore(3, 2, false, null);
+            // The answers come on network threads; the page is read the moment loading ends.
+            Assert.True(SpinWait.SpinUntil(() => !scores.IsLoading, 5000));
+            var page = new List<ScoreRecord>();
+            Assert.Null(scores.GetGlobalScores(3, 2, page));
+            Assert.Equal(new[] { 30, 20 }, page.Select(s => s.Score));
+
+            Assert.True(running.RunUntil(() => !scores.LoadingRankingRecord, 150));
+            Assert.False(scores.RankingsOffline);
+            Assert.Equal(6, scores.RankingRecord.AllTimeRank);
         }
 
         [Fact]

@@ -156,9 +156,9 @@ namespace Salad
    {
     blendAlpha = new BlendState();
     blendAlpha.ColorWriteChannels = ColorWriteChannels.Alpha;
-    blendAlpha.AlphaDestinationBlend = Blend.One;
+    blendAlpha.AlphaDestinationBlend = Blend.Zero;
     blendAlpha.ColorDestinationBlend = Blend.One;
-    blendAlpha.AlphaSourceBlend = Blend.Zero;
+    blendAlpha.AlphaSourceBlend = Blend.One;
     blendAlpha.ColorSourceBlend = Blend.Zero;
    }
 
@@ -169,7 +169,7 @@ namespace Salad
    // Restores the back buffer as the render target; leaving the target set would send later
    // drawing to this texture.
    graphics.SetRenderTarget(null);
-
+   texture.Dispose();
 
    return render;
   }
@@ -223,13 +223,14 @@ namespace Salad
    if (!demandedAssets.ContainsKey(key))
     return false;
 
-   var texture = data[key] as IDisposable;
    data.Remove(key);
 
    onDemand[key] = demandedAssets[key];
    demandedAssets.Remove(key);
 
-   texture.Dispose();
+   // Unloading through the content manager disposes the object and drops it from the manager's
+   // cache, so a later Demand loads it afresh.
+   game.Content.UnloadAsset(key);
 
    return true;
   }

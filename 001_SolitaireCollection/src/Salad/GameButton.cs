@@ -36,9 +36,6 @@ namespace Salad
             Sound = BUTTON_SOUND;
         }
 
-        /// <summary>
-        /// The sound argument is ignored here, and Sound is always BUTTON_SOUND.
-        /// </summary>
         public GameButton(Vector2 position, string buttonTex, string pressedTex, string sound, float scale = 1.0f)
         {
             Center = position;
@@ -48,7 +45,7 @@ namespace Salad
             Caption = "";
             ButtonFont = "";
             Scale = scale;
-            Sound = BUTTON_SOUND;
+            Sound = sound;
         }
 
         public GameButton(Vector2 position, string buttonTex, string sound, float scale = 1.0f)

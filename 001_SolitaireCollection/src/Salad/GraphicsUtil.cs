@@ -26,11 +26,9 @@ namespace Salad
             double angle = Math.Atan2(end.Y - start.Y, end.X - start.X) - MathHelper.PiOver2;
             float y = end.Y - start.Y;
             float x = end.X - start.X;
-            // A horizontal line has y equal to 0, which gives an infinite or NaN slope. A vertical
-            // line has x equal to 0, which gives a slope of zero.
-            float slope = -x / y;
-
-            Vector2 offset = new Vector2(1.0f, slope);
+            // The offset is perpendicular to the line, on the side the rotated rectangle grows
+            // away from, for horizontal and vertical lines alike.
+            Vector2 offset = new Vector2(-y, x);
             offset.Normalize();
             offset *= width / 2.0f;
 

@@ -95,12 +95,14 @@ namespace Salad {
 
             // The result is the current error text, and null when the last fetch returned rows.
             int start = topIndex - globalTopIndex;
-            for (int i = start; i < start + count; i++) {
-                if (i < 0 || i >= curGlobalScores.Count) {
-                    break;
-                }
+            lock (curGlobalScores) {
+                for (int i = start; i < start + count; i++) {
+                    if (i < 0 || i >= curGlobalScores.Count) {
+                        break;
+                    }
 
-                result.Add(curGlobalScores[i]);
+                    result.Add(curGlobalScores[i]);
+                }
             }
 
             return globalError;
@@ -201,12 +203,13 @@ namespace Salad {
         private void GlobalScoresResponse(IAsyncResult result) {
             try {
                 HttpWebRequest request = result.AsyncState as HttpWebRequest;
-                HttpWebResponse response = request.EndGetResponse(result) as HttpWebResponse;
-                StreamReader reader = new StreamReader(response.GetResponseStream());
+                using HttpWebResponse response = request.EndGetResponse(result) as HttpWebResponse;
+                using StreamReader reader = new StreamReader(response.GetResponseStream());
 
-                // The cache is cleared before parsing, so a failed parse leaves the list partly
-                // filled while globalError is set.
-                curGlobalScores.Clear();
+                // The rows are parsed into a list of their own and then replace the cache under its
+                // lock, so readers on the UI thread never see a part of a page. A failed parse
+                // leaves the previous page while globalError is set.
+                List<ScoreRecord> scores = new List<ScoreRecord>();
                 for (string line; (line = reader.ReadLine()) != null; ) {
                     if (line.StartsWith("top:", StringComparison.OrdinalIgnoreCase)) {
                         // The server can replace the requested top index, for example when
@@ -225,12 +228,16 @@ namespace Salad {
                     scoreRecord.Rank = int.Parse(split[0], CultureInfo.InvariantCulture.NumberFormat);
                     scoreRecord.PlayerId = split[1];
 
-                    curGlobalScores.Add(scoreRecord);
+                    scores.Add(scoreRecord);
+                }
+                lock (curGlobalScores) {
+                    curGlobalScores.Clear();
+                    curGlobalScores.AddRange(scores);
                 }
 
                 // An error line followed by rows is overridden; the error stays only when no rows
                 // arrived.
-                if (curGlobalScores.Count > 0) {
+                if (scores.Count > 0) {
                     globalError = null;
                 }
 
@@ -242,12 +249,11 @@ namespace Salad {
                 response.Close();
             } catch (WebException e) {
                 // A cancelled request comes from RequestGlobalScore aborting it for a newer one,
-                // so it is not reported as an error.
+                // so it is not reported as an error, and the newer request keeps the loading state.
                 if (e.Status == WebExceptionStatus.RequestCanceled) {
-                    globalError = null;
-                } else {
-                    globalError = GENERAL_ERROR;
+                    return;
                 }
+                globalError = GENERAL_ERROR;
                 IsLoading = false;
             } catch (Exception e) {
                 globalError = GENERAL_ERROR;
@@ -394,8 +400,8 @@ namespace Salad {
         public bool LoadingRankingRecord;
         public bool RankingsOffline;
         /// <summary>
-        /// The call is ignored while a rank request is still pending. It shares globalReq with the
-        /// score requests but never aborts them.
+        /// The call is ignored while a rank request is still pending. Its request is its own, so
+        /// score requests neither abort it nor are kept from aborting each other.
         /// </summary>
         public void RefreshRankingRecord(string playerId) {
             if (LoadingRankingRecord) {
@@ -410,8 +416,8 @@ namespace Salad {
                 }
                 url += "&mode=rank";
 
-                globalReq = WebRequest.Create(url) as HttpWebRequest;
-                globalReq.BeginGetResponse(RankResponse, globalReq);
+                HttpWebRequest rankReq = WebRequest.Create(url) as HttpWebRequest;
+                rankReq.BeginGetResponse(RankResponse, rankReq);
             } catch (Exception e) {
                 LoadingRankingRecord = false;
                 RankingsOffline = true;

@@ -235,7 +235,7 @@ namespace Salad
         {
             // The first background ever set has no cross-fade. Setting the same image again does
             // not restart the fade, but lastBackgroundImage is still overwritten.
-            if (this.lastBackgroundImage != null && background != backgroundImage)
+            if (this.backgroundImage != null && background != backgroundImage)
             {
                 backgroundTransitionTime = BaseTransitionTime;
             }
@@ -375,10 +375,9 @@ namespace Salad
                 // Computing our threshold for selection.
                 float modeAr = (float)mode.BaseWidth / (float)mode.BaseHeight;
                 float modeArLower = modeAr * 0.8f;
-                // The upper bound is clamped to 1.0, so a landscape device ratio never falls
-                // inside any band. For example, a mode with ratio 0.6 accepts device ratios from
-                // 0.48 to 0.72.
-                float modeArUpper = Math.Min(1.0f, modeAr * 1.2f);
+                // For example, a mode with ratio 0.6 accepts device ratios from 0.48 to 0.72, and a
+                // landscape mode with ratio 1.67 those from 1.33 to 2.0.
+                float modeArUpper = modeAr * 1.2f;
 
                 // Computing the device's aspect ratio.
                 float deviceAr = (float)screenWidth / (float)screenHeight;
@@ -392,11 +391,10 @@ namespace Salad
                     // No translation necessary when populating the screen perfectly.
                     mode.Translate.X = mode.Translate.Y = 0;
 
-                    // Inside the acceptable aspect-ratio band, the negated difference makes the
-                    // farthest-in-band mode win the "less than" test. The band is capped at 1.0,
-                    // so only modes with an aspect ratio at or below 1 after the 0.8x scale can
-                    // match.
-                    float ourDiff = -Math.Abs(deviceAr - modeAr);
+                    // Inside the acceptable aspect-ratio band, the closest mode wins the "less than"
+                    // test. An in-band difference is at most a fifth of the mode's ratio, so less 1 it
+                    // stays negative.
+                    float ourDiff = Math.Abs(deviceAr - modeAr) - 1.0f;
                     // Mixing in-band (negative) and out-of-band (positive) differences means any
                     // in-band mode beats every letterboxed mode.
                     if (best == null || ourDiff < bestArDiff)

@@ -502,7 +502,7 @@ namespace Salad
                     {
                         // There is no break here, so every clickable button under the finger is
                         // pressed and plays its sound. Overlapping buttons each take the same
-                        // touch id.
+                        // touch id, and moving or lifting that finger updates each of them.
                         for (int j = 0; j < DrawMode.Buttons.Length; j++)
                         {
                             if (DrawMode.Buttons[j].Contains(t.Position))
@@ -535,7 +535,6 @@ namespace Salad
                                 // Sliding off a button un-highlights it but keeps the touch id, so
                                 // sliding back on re-arms it.
                                 buttonPressed[j] = DrawMode.Buttons[j].Contains(t.Position);
-                                break;
                             }
                         }
                     }
@@ -554,7 +553,6 @@ namespace Salad
 
                                 buttonPressed[j] = false;
                                 buttonTouchId[j] = -1;
-                                break;
                             }
                         }
                     }

@@ -82,9 +82,10 @@ namespace Salad {
                         TouchLocation prevLoc;
                         if ( isScrolling && location.Id == scrollTouchId
                           && location.TryGetPreviousLocation( out prevLoc ) ) {
-                            // Positive when the finger moves up, increasing the offset so content
-                            // scrolls down. Only Y is read, even for horizontal scrollers.
-                            float amt = prevLoc.Position.Y - location.Position.Y;
+                            // Positive when the finger moves up (or left, for a horizontal
+                            // scroller), increasing the offset so content scrolls down.
+                            float amt = isVerticalScroll ? prevLoc.Position.Y - location.Position.Y
+                                : prevLoc.Position.X - location.Position.X;
 
                             // Exponential filter the scroller velocity.
                             scrollVel += VELOCITY_FILTER
