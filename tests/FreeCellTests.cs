@@ -240,6 +240,16 @@ namespace Tests
         }
 
         [Fact]
+        public void AHintFromAFreeCellToAnEmptyColumnLightsTheCellCard()
+        {
+            Arrange(new List<Card>[0], new List<Card>[0], new[] { C("5H"), C("6D"), C("7C"), C("8S") });
+            running.AppBar(1);
+            running.Frames(2);
+            Assert.True(F.showHint);
+            Assert.True(Cells[0].Glowing);
+        }
+
+        [Fact]
         public void AWonGameIsCountedAndAnimatedThenTheDialogOpens()
         {
             int won = Settings.FreeCellGamesWon;

@@ -181,7 +181,8 @@ namespace Tests
             Assert.Equal(15, T.BaseScore);
             running.Frames(5);
             Assert.False(Rows[2][0].Revealed);
-            running.Tap(At(3, 1));
+            // Hit near its top, where it lies over the covered card above it.
+            running.Tap(Rows[3][1].RenderPos + new Vector2(30, 10));
             Assert.Equal(15 + 120, T.BaseScore);
             running.Frames(5);
             Assert.True(Rows[2][0].Revealed);

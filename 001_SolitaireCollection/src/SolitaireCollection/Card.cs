@@ -303,9 +303,9 @@ namespace SolitaireCollection
                 }
                 TimeSpan tTotal = EndMark - StartMark;
                 // Cubic ease-in. Halfway through the time, the card has covered 0.5³ = 0.125 of
-                // the distance.
-                RenderPos.X = MarkPosStart.X + (float)Math.Pow(tDelta.Ticks / (float)tTotal.Ticks, 3) * (MarkPosGoal.X - MarkPosStart.X);
-                RenderPos.Y = MarkPosStart.Y + (float)Math.Pow(tDelta.Ticks / (float)tTotal.Ticks, 3) * (MarkPosGoal.Y - MarkPosStart.Y);
+                // the distance. A card already at its goal has no time to divide by.
+                RenderPos.X = MarkPosStart.X + (float)Math.Pow(tDelta.Ticks / (float)Math.Max(1, tTotal.Ticks), 3) * (MarkPosGoal.X - MarkPosStart.X);
+                RenderPos.Y = MarkPosStart.Y + (float)Math.Pow(tDelta.Ticks / (float)Math.Max(1, tTotal.Ticks), 3) * (MarkPosGoal.Y - MarkPosStart.Y);
             }
             return false;
         }

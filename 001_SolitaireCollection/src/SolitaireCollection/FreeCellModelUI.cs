@@ -1375,8 +1375,10 @@ namespace SolitaireCollection
                 }
                 else if (hintSourceX == 111)
                 {
+                    // A negative hintDestY is an empty column, shown by its pulsing border.
                     freecells[hintSourceY].Glowing = true;
-                    stacks[hintDestX][hintDestY].Glowing = true;
+                    if (hintDestY >= 0)
+                        stacks[hintDestX][hintDestY].Glowing = true;
                 }
                 else if (hintDestX == 111)
                 {

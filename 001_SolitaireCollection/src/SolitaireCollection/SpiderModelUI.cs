@@ -1325,9 +1325,8 @@ namespace SolitaireCollection
                     c.Glowing = true;
 
                     // The first card visited is the top card, at Count - 1. The flag is cleared
-                    // when the second card is reached, so that card and everything below it get no
-                    // glow.
-                    if (i < deckCards.Count - 1)
+                    // there, so every card below it gets no glow.
+                    if (i == deckCards.Count - 1)
                     {
                         animateHintsForDeck = false;
                     }

@@ -839,8 +839,9 @@ namespace SolitaireCollection
                             RemoveCard(selRowIndex, selIndex);
                         }
                     }
-                    // Cards are scanned from the bottom row upward. A hit on a covered card clears
-                    // the selection, and a hit on a visible card selects it.
+                    // Cards are scanned from the bottom row upward. A hit on a visible card selects
+                    // it, and a hit on a covered card clears the selection unless a visible card
+                    // lying over it was hit first.
                     for (int k = 3; k >= 0; k--)
                     {
                         for (int j = 0; j < row[k].Length; j++)
@@ -860,7 +861,7 @@ namespace SolitaireCollection
                                         PressingCard = true;
                                         game.SoundsEngine.PlaySoundEffect("sounds/cardselect");
                                     }
-                                    else
+                                    else if (gState != TriPeaksGestureState.PressedCard)
                                         selectedCard = lastSelectedCard = null;
                                 }
                             }
