@@ -215,8 +215,10 @@ namespace Wombat
                 }
                 reqUrl.Append("&nonce=");
                 // The random nonce gives each URL a distinct value, which stops the platform from
-                // answering repeat requests from its HTTP cache.
-                reqUrl.Append(rand.Next(1000000));
+                // answering repeat requests from its HTTP cache. The UI and network threads both
+                // send requests, so the shared Random is locked.
+                lock (rand)
+                    reqUrl.Append(rand.Next(1000000));
 
                 // create request
                 HttpWebRequest req = HttpWebRequest.Create(
@@ -244,8 +246,8 @@ namespace Wombat
 
             try
             {
-                HttpWebResponse rsp = adData.WebRequest.EndGetResponse(result) as HttpWebResponse;
-                StreamReader rdr = new StreamReader(rsp.GetResponseStream());
+                using HttpWebResponse rsp = adData.WebRequest.EndGetResponse(result) as HttpWebResponse;
+                using StreamReader rdr = new StreamReader(rsp.GetResponseStream());
 
                 string error = null;
                 string adResult = null;
@@ -265,7 +267,7 @@ namespace Wombat
                     else if (line.StartsWith("type:"))
                     {
                         // A non-numeric type value throws here, and the generic catch below turns
-                        // that into a fallback.
+                        // that into a fallback; the reader and response are disposed on the way.
                         adData.Type = (AdType)int.Parse(line.Substring(line.IndexOf(":") + 1));
                     }
                     else if (line.StartsWith("url:"))
@@ -366,9 +368,9 @@ namespace Wombat
 
             try
             {
-                HttpWebResponse rsp = adData.WebRequest.EndGetResponse(result) as HttpWebResponse;
+                using HttpWebResponse rsp = adData.WebRequest.EndGetResponse(result) as HttpWebResponse;
 
-                Stream responseStream = rsp.GetResponseStream();
+                using Stream responseStream = rsp.GetResponseStream();
                 // The body is copied into memory before the response is closed, because the
                 // texture is decoded after the stream is gone.
                 Stream cacheStream = createCacheStream(rsp.GetResponseStream());
@@ -493,8 +495,8 @@ namespace Wombat
             try
             {
                 HttpWebRequest req = result.AsyncState as HttpWebRequest;
-                HttpWebResponse rsp = req.EndGetResponse(result) as HttpWebResponse;
-                StreamReader rdr = new StreamReader(rsp.GetResponseStream());
+                using HttpWebResponse rsp = req.EndGetResponse(result) as HttpWebResponse;
+                using StreamReader rdr = new StreamReader(rsp.GetResponseStream());
                 // The default of -1 equals INVALID_SESSION, so a reply with no session line makes
                 // later requests fail at once.
                 long session = -1L;

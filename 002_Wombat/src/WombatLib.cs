@@ -567,8 +567,8 @@ namespace Wombat
 						// Set up the ad
 						somaAd = new SomaAdViewer();
 						somaAd.AdError += somaAd_AdError;
-						// int.Parse throws on a non-numeric id. That exception is swallowed by the
-						// catch below, so no viewer is added, but showingSoma stays true.
+						// int.Parse throws on a non-numeric id. The catch below then moves on to the
+						// next fallback, as an ad error does.
 						somaAd.Adspace = int.Parse(WombatLib.SomaAdSpaceId);
 						somaAd.Pub = int.Parse(WombatLib.SomaPublisherId);
 						
@@ -581,7 +581,7 @@ namespace Wombat
 					}
 					catch (Exception)
 					{
-						
+						ShowNextAd(data);
 					}
 				});
 			}
@@ -685,7 +685,7 @@ namespace Wombat
 					}
 					catch (Exception)
 					{
-						
+						ShowNextAd(data);
 					}
 				});
 			}

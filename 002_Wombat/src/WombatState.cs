@@ -58,7 +58,7 @@ namespace Wombat
             string anid = Microsoft.Phone.Info.UserExtendedProperties.GetValue("ANID") as string;
             // The length check makes sure Substring(2, 32) is in range, which needs at least 34
             // characters.
-            if ((anid != null) && (anid.Length > 35))
+            if ((anid != null) && (anid.Length >= 34))
             {
                 anid = anid.Substring(2, 32);
                 var enc = new UTF8Encoding();

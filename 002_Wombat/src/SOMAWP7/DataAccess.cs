@@ -154,6 +154,7 @@ namespace Wombat.SOMAWP7
                     HttpWebResponse response = (HttpWebResponse)we.Response;
                     somaAd.errorMessage3 = response.StatusDescription.ToString();
                     somaAd.errorMessage1 = response.StatusCode.ToString();
+                    response.Close();
                 }
             }
             catch (IOException ioe)
@@ -280,6 +281,7 @@ namespace Wombat.SOMAWP7
                     HttpWebResponse response = (HttpWebResponse)we.Response;
                     somaAd.errorMessage3 = response.StatusDescription.ToString();
                     somaAd.errorMessage1 = response.StatusCode.ToString();
+                    response.Close();
                 }
             }
             catch (Exception ex)
