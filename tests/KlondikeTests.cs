@@ -111,8 +111,7 @@ namespace Tests
             Assert.Equal(KlondikeDrawMode.ThreeCard, dialog.curDraw);
             Assert.Equal(KlondikeScoringMode.NoScoring, dialog.curScoring);
             Assert.Equal(KlondikeDifficulty.Hard, dialog.curDifficulty);
-            running.Phone.Back();
-            running.Frames(2);
+            running.Back();
             Assert.Null(K.ActiveChild);
         }
 
@@ -294,14 +293,12 @@ namespace Tests
             running.TapButton(theme, ThemeDialog.CARD_BACK_FIRST + 3);
             Assert.Equal(2, Settings.BackgroundTheme);
             Assert.Equal(3, Settings.CardTheme);
-            running.Phone.Back();
-            running.Frames(2);
+            running.Back();
 
             running.AppBar(5);
             var stats = Assert.IsType<StatisticsDialog>(K.ActiveChild);
             Assert.Equal(CurrentGame.Klondike, stats.CurrentGame);
-            running.Phone.Back();
-            running.Frames(2);
+            running.Back();
 
             running.AppBar(6);
             var help = Assert.IsType<InstructionsDialog>(K.ActiveChild);
@@ -310,8 +307,7 @@ namespace Tests
             running.Drag(new Vector2(240, 600), new Vector2(240, 200));
             running.Frames(10);
             Assert.NotEqual(offset, RunningApp.Field<float>(help, "scrollOffset"));
-            running.Phone.Back();
-            running.Frames(2);
+            running.Back();
             Assert.Null(K.ActiveChild);
         }
 

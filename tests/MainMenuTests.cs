@@ -81,8 +81,7 @@ namespace Tests
             }
             while (!Menu.Enabled)
             {
-                running.Phone.Back();
-                running.Frames(2);
+                running.Back();
                 running.RunUntil(() => !running.Game.IsTransitioning);
             }
         }
@@ -106,8 +105,7 @@ namespace Tests
 
             VisitTriPeaks();
             Assert.IsType<ReviewDialog>(Menu.ActiveChild);
-            running.Phone.Back();
-            running.Frames(2);
+            running.Back();
             Assert.Null(Menu.ActiveChild);
 
             VisitTriPeaks();

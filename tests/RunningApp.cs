@@ -93,15 +93,13 @@ namespace Tests
                 return;
             for (int i = 0; i < 5 && !menu.Enabled; i++)
             {
-                Phone.Back();
-                Frames(2);
+                Back();
                 RunUntil(() => !Game.IsTransitioning);
             }
             // Every fifth game played the menu asks for a review; the player closes it.
             if (menu.ActiveChild != null)
             {
-                Phone.Back();
-                Frames(2);
+                Back();
             }
             if (name != "mainMenu")
             {
@@ -116,6 +114,13 @@ namespace Tests
             Phone.Touch(TouchLocationState.Pressed, position);
             Frames(1);
             Phone.Touch(TouchLocationState.Released, position);
+            Frames(2);
+        }
+
+        /// <summary>The phone's Back key, and two frames for the screen to answer it.</summary>
+        public void Back()
+        {
+            Phone.Back();
             Frames(2);
         }
 
@@ -153,20 +158,16 @@ namespace Tests
         {
             AppBar(2);
             Assert.IsType(newGameDialog, screen.ActiveChild);
-            Phone.Back();
-            Frames(2);
+            Back();
             AppBar(4);
             Assert.IsType<ThemeDialog>(screen.ActiveChild);
-            Phone.Back();
-            Frames(2);
+            Back();
             AppBar(5);
             Assert.Equal(game, Assert.IsType<StatisticsDialog>(screen.ActiveChild).CurrentGame);
-            Phone.Back();
-            Frames(2);
+            Back();
             AppBar(6);
             Assert.IsType<InstructionsDialog>(screen.ActiveChild);
-            Phone.Back();
-            Frames(2);
+            Back();
             Assert.Null(screen.ActiveChild);
         }
 
