@@ -38,8 +38,7 @@ namespace Salad
   /// </summary>
   public static string CreatePlayerId()
   {
-   object id0 = UserExtendedProperties.GetValue("ANID");
-   string anidString = id0 as string;
+   string anidString = UserExtendedProperties.GetValue("ANID") as string;
    // Length over 35 guarantees Substring(2, 32) stays in range, since it needs at least 34
    // characters.
    if (anidString != null && anidString.Length > 35)
@@ -65,8 +64,6 @@ namespace Salad
 
   public static void LoadSettings()
   {
-   DateTime before = DateTime.Now;
-
    try
    {
     using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
@@ -106,8 +103,6 @@ namespace Salad
   /// </summary>
   public static void SaveSettings()
   {
-   DateTime before = DateTime.Now;
-
    try
    {
     using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())

@@ -595,14 +595,13 @@ namespace Salad
                 // Cross-fading from the last background to the new one.
                 if (lastBackgroundImage != null && backgroundTransitionTime != TimeSpan.Zero)
                 {
-                    // Although it is named oldAlpha, this weight belongs to the new background,
-                    // drawn on top of the old one. It rises from 0 when the fade starts to 1 when
-                    // backgroundTransitionTime reaches zero.
-                    float oldAlpha = 1.0f - (float)
+                    // The weight of the new background, drawn on top of the old one. It rises from 0
+                    // when the fade starts to 1 when backgroundTransitionTime reaches zero.
+                    float newAlpha = 1.0f - (float)
                         (backgroundTransitionTime.TotalSeconds /
                         BaseTransitionTime.TotalSeconds);
                     gameBatch.Draw(AssetHelper.GetTexture(lastBackgroundImage), new Rectangle(0, 0, GraphicsDevice.Viewport.Width, GraphicsDevice.Viewport.Height), Color.White);
-                    gameBatch.Draw(AssetHelper.GetTexture(backgroundImage), new Rectangle(0, 0, GraphicsDevice.Viewport.Width, GraphicsDevice.Viewport.Height), Color.White * oldAlpha);
+                    gameBatch.Draw(AssetHelper.GetTexture(backgroundImage), new Rectangle(0, 0, GraphicsDevice.Viewport.Width, GraphicsDevice.Viewport.Height), Color.White * newAlpha);
                 }
                 else
                 {

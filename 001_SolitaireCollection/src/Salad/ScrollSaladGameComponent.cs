@@ -30,7 +30,7 @@ namespace Salad {
         protected float maxScrollOffset;
         protected float scrollVel;
         protected float scrollMoved;
-        protected float scrollBarDrawIndex;
+        protected float scrollBarLength;
 
         // Instantiates the class.
         public ScrollSaladGameComponent( SaladGame game )
@@ -65,10 +65,10 @@ namespace Salad {
         // Also checks the scroll wheel.
         public override void Update( GameTime gameTime ) {
             base.Update( gameTime );
-            TouchCollection oldState = GetTrueTouchState();
-            if ( oldState.Count > 0 ) {
-                for ( int i = 0; i < oldState.Count; i++ ) {
-                    TouchLocation location = oldState[i];
+            TouchCollection touches = GetTrueTouchState();
+            if ( touches.Count > 0 ) {
+                for ( int i = 0; i < touches.Count; i++ ) {
+                    TouchLocation location = touches[i];
                     // Only a press that starts inside the scroll rectangle begins a drag; later
                     // moves of other touches are ignored.
                     if ( location.State == TouchLocationState.Pressed ) {
@@ -149,12 +149,12 @@ namespace Salad {
                 // Bar length is the visible share of the content, at least 20 percent, times the
                 // rectangle size less 120. For a height of 600 and a max offset of 600, the share
                 // is 0.5 and the length is 240.
-                scrollBarDrawIndex = MathHelper.Clamp( scrollerRect.Height
+                scrollBarLength = MathHelper.Clamp( scrollerRect.Height
                     / ( maxScrollOffset + scrollerRect.Height ), 0.2f, 1f )
                     * ( scrollerRect.Height - 120 );
             }
             else {
-                scrollBarDrawIndex = MathHelper.Clamp( scrollerRect.Width
+                scrollBarLength = MathHelper.Clamp( scrollerRect.Width
                     / ( maxScrollOffset + scrollerRect.Width ), 0.2f, 1f )
                     * ( scrollerRect.Width - 120 );
             }
@@ -168,17 +168,17 @@ namespace Salad {
                 new Rectangle ( scrollerRect.X + scrollerRect.Width - SCROLL_BAR_WIDTH * 2,
                 ( int )( scrollerRect.Y + SCROLL_BAR_WIDTH + MathHelper.Clamp( scrollOffset, 0,
                 maxScrollOffset ) / Math.Max( 1, maxScrollOffset ) * ( scrollerRect.Height
-                 - scrollBarDrawIndex - SCROLL_BAR_WIDTH * 2 ) + 0.5f ),
+                 - scrollBarLength - SCROLL_BAR_WIDTH * 2 ) + 0.5f ),
                     SCROLL_BAR_WIDTH,
-                    ( int )( scrollBarDrawIndex + 0.5f ) ), color );
+                    ( int )( scrollBarLength + 0.5f ) ), color );
             } else {
                 saladGame.Util.DrawRectangle( batch,
                     new Rectangle ( ( int )( scrollerRect.X + MIN_SCROLL_BAR_HEIGHT +
                     MathHelper.Clamp( scrollOffset, 0,
                     maxScrollOffset ) / Math.Max( 1, maxScrollOffset ) * ( scrollerRect.Width
-                     - scrollBarDrawIndex - MIN_SCROLL_BAR_HEIGHT * 2 ) + 0.5f ),
+                     - scrollBarLength - MIN_SCROLL_BAR_HEIGHT * 2 ) + 0.5f ),
                         scrollerRect.Y + scrollerRect.Height - SCROLL_BAR_WIDTH * 2,
-                        ( int )( scrollBarDrawIndex + 0.5f ),
+                        ( int )( scrollBarLength + 0.5f ),
                         SCROLL_BAR_WIDTH ), color );
             }
         }
