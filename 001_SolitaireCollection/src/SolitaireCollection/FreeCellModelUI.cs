@@ -106,7 +106,7 @@ namespace SolitaireCollection
             {
                 if (this.DrawMode == portraitDraw)
                     return (DrawMode.BaseWidth - CurrentCardWidth * 8) / 9;
-                return (DrawMode.BaseWidth - 72 - CurrentCardWidth * 8) / 9;
+                return (DrawMode.BaseWidth - SolitaireGame.APP_BAR_WIDTH - CurrentCardWidth * 8) / 9;
             }
         }
 
@@ -393,7 +393,7 @@ namespace SolitaireCollection
             if (DrawMode == portraitDraw)
                 GamePage.Current.ShowAd(new Rectangle(0, 648, 480, 80));
             else if (GamePage.Current.Orientation == PageOrientation.LandscapeRight)
-                GamePage.Current.ShowAd(new Rectangle(72, 400, 480, 80));
+                GamePage.Current.ShowAd(new Rectangle(SolitaireGame.APP_BAR_WIDTH, 400, 480, 80));
             else
                 GamePage.Current.ShowAd(new Rectangle(0, 400, 480, 80));
         }
@@ -524,10 +524,10 @@ namespace SolitaireCollection
                     // On reaching the floor (72 pixels higher in portrait) the vertical speed is
                     // reversed and cut to 85%, and the card is pinned to the floor line so it
                     // cannot sink below it.
-                    if (c.RenderPos.Y > DrawMode.BaseHeight - c.CardHeight - (DrawMode == portraitDraw ? 72 : 0))
+                    if (c.RenderPos.Y > DrawMode.BaseHeight - c.CardHeight - (DrawMode == portraitDraw ? SolitaireGame.APP_BAR_WIDTH : 0))
                     {
                         winAnimVels[c] *= new Vector2(1f, -0.85f);
-                         c.Update(gameTime, new Vector2(c.RenderPos.X, DrawMode.BaseHeight - c.CardHeight - (DrawMode == portraitDraw ? 72 : 0)));
+                         c.Update(gameTime, new Vector2(c.RenderPos.X, DrawMode.BaseHeight - c.CardHeight - (DrawMode == portraitDraw ? SolitaireGame.APP_BAR_WIDTH : 0)));
                     }
                     // Gravity of 1 pixel per frame, added every frame after the bounce check.
                     winAnimVels[c] += new Vector2(0f, 1f);
@@ -685,7 +685,7 @@ namespace SolitaireCollection
             Vector2 offset = Vector2.Zero;
             if (DrawMode == landscapeDraw && GamePage.Current.Orientation == PageOrientation.LandscapeRight)
             {
-                offset.X = -72;
+                offset.X = -SolitaireGame.APP_BAR_WIDTH;
             }
 
             Vector2 pos;
@@ -1410,7 +1410,7 @@ namespace SolitaireCollection
             // offset in UpdateUserInput.
             if (DrawMode == landscapeDraw && GamePage.Current.Orientation == PageOrientation.LandscapeRight)
             {
-                batch.TranslateContext(new Vector2(72, 0));
+                batch.TranslateContext(new Vector2(SolitaireGame.APP_BAR_WIDTH, 0));
             }
             Texture2D stackBord;
             if (DrawMode == landscapeDraw)
@@ -1505,9 +1505,9 @@ namespace SolitaireCollection
                 // The overlay is centred in the area that is not taken by the 72-pixel strip: to
                 // the side in landscape, below in portrait.
                 if (DrawMode == landscapeDraw)
-                    batch.Draw(overlayTexture, new Vector2(DrawMode.BaseWidth - overlayTexture.Width - 72, DrawMode.BaseHeight - overlayTexture.Height) / 2, colour);
+                    batch.Draw(overlayTexture, new Vector2(DrawMode.BaseWidth - overlayTexture.Width - SolitaireGame.APP_BAR_WIDTH, DrawMode.BaseHeight - overlayTexture.Height) / 2, colour);
                 else
-                    batch.Draw(overlayTexture, new Vector2(DrawMode.BaseWidth - overlayTexture.Width, DrawMode.BaseHeight - overlayTexture.Height - 72) / 2, colour);
+                    batch.Draw(overlayTexture, new Vector2(DrawMode.BaseWidth - overlayTexture.Width, DrawMode.BaseHeight - overlayTexture.Height - SolitaireGame.APP_BAR_WIDTH) / 2, colour);
             }
 
             batch.RestoreContext();

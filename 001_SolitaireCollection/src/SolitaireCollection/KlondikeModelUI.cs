@@ -347,7 +347,7 @@ namespace SolitaireCollection
                     {
                         // LandscapeLeft has the home/back etc. buttons on the right.
                         GamePage.Current.ShowAd(new Rectangle(
-                            72,
+                            SolitaireGame.APP_BAR_WIDTH,
                             0,
                             480,
                             AUTO_MOVE_RECT_HEIGHT));
@@ -785,7 +785,7 @@ namespace SolitaireCollection
                     card.RenderPos += winAnimVels[card];
                     // The floor is the screen bottom less the card height. In portrait it sits 72
                     // px higher still.
-                    if (card.RenderPos.Y > DrawMode.BaseHeight - card.CardHeight - (DrawMode == portraitDraw ? 72 : 0))
+                    if (card.RenderPos.Y > DrawMode.BaseHeight - card.CardHeight - (DrawMode == portraitDraw ? SolitaireGame.APP_BAR_WIDTH : 0))
                     {
                         // On hitting the floor, a card bounces up with 85% of its vertical speed
                         // and is clamped to the floor line.
@@ -794,7 +794,7 @@ namespace SolitaireCollection
                             gameTime,
                             new Vector2(
                                 card.RenderPos.X,
-                                DrawMode.BaseHeight - card.CardHeight - (DrawMode == portraitDraw ? 72 : 0)));
+                                DrawMode.BaseHeight - card.CardHeight - (DrawMode == portraitDraw ? SolitaireGame.APP_BAR_WIDTH : 0)));
                     }
                     // Gravity: vertical speed grows by 1 px per frame, every frame.
                     winAnimVels[card] = winAnimVels[card] + new Vector2(0, 1);
@@ -1258,7 +1258,7 @@ namespace SolitaireCollection
             // SetupAdvertising). Touches are shifted back by the same amount so hit tests line up.
             if (DrawMode == landscapeDraw && GamePage.Current.Orientation == Microsoft.Phone.Controls.PageOrientation.LandscapeLeft)
             {
-                correctedTouchPos.X = -72;
+                correctedTouchPos.X = -SolitaireGame.APP_BAR_WIDTH;
             }
             // while the deal animation plays, a new touch only ends it
             if (playDealAnim)
@@ -1957,7 +1957,7 @@ namespace SolitaireCollection
             // placement.
             if (this.DrawMode == this.landscapeDraw && GamePage.Current.Orientation == Microsoft.Phone.Controls.PageOrientation.LandscapeLeft)
             {
-                this.batch.TranslateContext(new Vector2(72, 0));
+                this.batch.TranslateContext(new Vector2(SolitaireGame.APP_BAR_WIDTH, 0));
             }
 
             #region Draw Card Decks and holes

@@ -34,7 +34,7 @@ namespace SolitaireCollection
                 {
                     // In landscape, 72 pixels are kept back from the width and used by the
                     // LandscapeLeft offset in Draw and in input.
-                    return (DrawMode.BaseWidth - 72 - CurrentCardWidth * NumStacks) / (NumStacks + 1);
+                    return (DrawMode.BaseWidth - SolitaireGame.APP_BAR_WIDTH - CurrentCardWidth * NumStacks) / (NumStacks + 1);
                 }
             }
         
@@ -283,7 +283,7 @@ namespace SolitaireCollection
                 }
                 else
                 {
-                    deckPos = new Vector2(DrawMode.BaseWidth - 5 - CurrentCardWidth - 72, exposedDeckYPos);
+                    deckPos = new Vector2(DrawMode.BaseWidth - 5 - CurrentCardWidth - SolitaireGame.APP_BAR_WIDTH, exposedDeckYPos);
                 }
 
                 if (AppSettingsManager.AppSettings.SpiderMode == SpiderGameMode.Mini)
@@ -403,7 +403,7 @@ namespace SolitaireCollection
                     {
                         // In LandscapeLeft the ad moves 72 pixels right to match the shifted game
                         // area.
-                        GamePage.Current.ShowAd(new Rectangle(72, 400, 480, EXPOSED_DECK_HEIGHT));
+                        GamePage.Current.ShowAd(new Rectangle(SolitaireGame.APP_BAR_WIDTH, 400, 480, EXPOSED_DECK_HEIGHT));
                     }
                     else
                     {
@@ -866,7 +866,7 @@ namespace SolitaireCollection
             // are shifted back by the same amount to line up with the card coordinates.
             if (DrawMode == landscapeDraw && GamePage.Current.Orientation == PageOrientation.LandscapeLeft)
             {
-                translationVector.X = -72;
+                translationVector.X = -SolitaireGame.APP_BAR_WIDTH;
             }
 
             bool doubleTap = false;
@@ -1435,7 +1435,7 @@ namespace SolitaireCollection
                 for (int i = 0; i < deckCards.Count; i++)
                 {
                     deckCards[i].Update(gameTime, 
-                        new Vector2(DrawMode.BaseWidth - 5 - deckCards[i].CardWidth - i / NumStacks * TOP_MARGIN - 72, deckBaseline));
+                        new Vector2(DrawMode.BaseWidth - 5 - deckCards[i].CardWidth - i / NumStacks * TOP_MARGIN - SolitaireGame.APP_BAR_WIDTH, deckBaseline));
                 }
             }
 
@@ -1533,7 +1533,7 @@ namespace SolitaireCollection
             if (DrawMode == landscapeDraw
                 && GamePage.Current.Orientation == PageOrientation.LandscapeLeft)
             {
-                batch.TranslateContext(new Vector2(72, 0));
+                batch.TranslateContext(new Vector2(SolitaireGame.APP_BAR_WIDTH, 0));
             }
 
             Texture2D stackBorder;

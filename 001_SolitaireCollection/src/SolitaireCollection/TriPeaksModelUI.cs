@@ -303,7 +303,7 @@ namespace SolitaireCollection
                 }
                 else if (GamePage.Current.Orientation == PageOrientation.LandscapeRight)
                 {
-                    GamePage.Current.ShowAd(new Rectangle(72, 400, 480, 80));
+                    GamePage.Current.ShowAd(new Rectangle(SolitaireGame.APP_BAR_WIDTH, 400, 480, 80));
                 }
                 else
                 {
@@ -644,12 +644,12 @@ namespace SolitaireCollection
                     // The floor is the bottom of the screen less one card height. In portrait it
                     // is raised a further 72 pixels. A card that passes the floor bounces back
                     // with 95% of its vertical speed, so each bounce is lower than the last.
-                    if (c.RenderPos.Y > DrawMode.BaseHeight - c.CardHeight - (DrawMode == portraitDraw ? 72 : 0))
+                    if (c.RenderPos.Y > DrawMode.BaseHeight - c.CardHeight - (DrawMode == portraitDraw ? SolitaireGame.APP_BAR_WIDTH : 0))
                     {
                         winAnimVels[c] = winAnimVels[c] * new Vector2(1.0f, -0.95f);
                         // The card is clamped to the floor line so it cannot sink below it before
                         // the reversed velocity carries it back up.
-                        c.Update(gameTime, new Vector2(c.RenderPos.X, DrawMode.BaseHeight - c.CardHeight - (DrawMode == portraitDraw ? 72 : 0)));
+                        c.Update(gameTime, new Vector2(c.RenderPos.X, DrawMode.BaseHeight - c.CardHeight - (DrawMode == portraitDraw ? SolitaireGame.APP_BAR_WIDTH : 0)));
                     }
                     winAnimVels[c] = winAnimVels[c] + new Vector2(0, 1);
                 }
@@ -789,7 +789,7 @@ namespace SolitaireCollection
             // shifted back by the same amount to hit-test in layout coordinates.
             if (DrawMode == landscapeDraw && GamePage.Current.Orientation == PageOrientation.LandscapeRight)
             {
-                orientationOffset.X = -72;
+                orientationOffset.X = -SolitaireGame.APP_BAR_WIDTH;
             }
             if (tc.Count > 0)
             {
@@ -1016,7 +1016,7 @@ namespace SolitaireCollection
             // in SetupAdvertising.
             if (DrawMode == landscapeDraw && GamePage.Current.Orientation == PageOrientation.LandscapeRight)
             {
-                batch.TranslateContext(new Vector2(72, 0));
+                batch.TranslateContext(new Vector2(SolitaireGame.APP_BAR_WIDTH, 0));
             }
 
             if (GameInProgress && !playWinAnim && !ShowingScorePopup)
