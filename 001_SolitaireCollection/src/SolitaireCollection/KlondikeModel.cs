@@ -281,7 +281,6 @@ namespace SolitaireCollection {
             allCards.Clear();
             for (int i = 0; i < STACKS; i++) {
                 for (int c = 0; c < stacks[i].Count; c++) {
-                    Card card = stacks[i][c];
                     allCards.Add(stacks[i][c]);
                 }
             }
@@ -842,12 +841,12 @@ namespace SolitaireCollection {
             GameInProgress = (bool)dict["GameInProgress"];
             PauseAutoMove = (bool)dict["PauseAutoMove"];
 
-            int num = (int)dict["BackStackCount"];
+            int backStackCount = (int)dict["BackStackCount"];
             backStack.Clear();
             // Pushes from the highest index, the oldest snapshot, down to 0, so the newest ends on
             // top as when saved. Each snapshot is copied from the fields through SaveBackState, so
             // the fields are loaded first and overwritten by the current state afterwards.
-            for (int i = num - 1; i >= 0; --i) {
+            for (int i = backStackCount - 1; i >= 0; --i) {
                 this.stacks = DeserializeCardListArray(dict["BackStacks" + i] as string);
                 this.holes = DeserializeCardListArray(dict["BackHoles" + i] as string);
                 this.dealtPile = DeserializeCardList(dict["BackDealtPile" + i] as string);

@@ -459,7 +459,7 @@ namespace SolitaireCollection
                 GamePage.Current.HideAd();
             }
 
-            this.instructionsDialog.SetGameIndex(0);
+            this.instructionsDialog.SetGameIndex(InstructionsDialog.KLONDIKE_INDEX);
             this.instructionsDialog.ChildFadeIn();
         }
 
@@ -505,7 +505,7 @@ namespace SolitaireCollection
             {
                 this.showHint = true;
 
-                if (this.hintSourceX == -77)
+                if (this.hintSourceX == NO_HINT_CONST)
                 {
                     KeyValuePair<KeyValuePair<int, int>, KeyValuePair<int, int>> moveInfo = this.GetHint();
 
@@ -602,7 +602,7 @@ namespace SolitaireCollection
                 return false;
             }
 
-            Suit[] holeSuits = new Suit[4];
+            Suit[] holeSuits = new Suit[HOLES];
             Dictionary<Suit, int> holeIndicesOfSuits = new Dictionary<Suit, int>(4);
             holeIndicesOfSuits[Suit.Clubs] = -1;
             holeIndicesOfSuits[Suit.Hearts] = -1;
@@ -611,7 +611,7 @@ namespace SolitaireCollection
 
             // Order in which suits are handed to empty holes.
             Suit[] suitPriority = new Suit[4] { Suit.Hearts, default(Suit), Suit.Spades, Suit.Diamonds };
-            for (int holeIndex = 0; holeIndex < 4; holeIndex++)
+            for (int holeIndex = 0; holeIndex < HOLES; holeIndex++)
             {
                 if (this.holes[holeIndex].Count > 0)
                 {
@@ -632,7 +632,7 @@ namespace SolitaireCollection
             // must go with the red suit and spades with black, because Ace is low
             // when it comes to auto moving (to avoid immediately undoing auto
             // moves).
-            for (int holeIndex = 0; holeIndex < 4; holeIndex++)
+            for (int holeIndex = 0; holeIndex < HOLES; holeIndex++)
             {
                 if (holeSuits[holeIndex] == Suit.NoCard)
                 {
@@ -651,7 +651,7 @@ namespace SolitaireCollection
             while (this.holes.Sum(hole => hole.Count) != 52)
             {
                 // now try to move any available cards to the holes
-                for (int i = 0; i < 7; i++)
+                for (int i = 0; i < STACKS; i++)
                 {
                     if (this.stacks[i].Count > 0)
                     {
@@ -754,7 +754,7 @@ namespace SolitaireCollection
                     // Peels cards off the top of each hole in turn. Cards 0..3 are index 12 of
                     // holes 0..3, cards 4..7 are index 11, and so on. This requires every hole to
                     // hold 13 cards, which is the case once the game is won.
-                    Card card = holes[winAnimCard % 4][12 - winAnimCard / 4];
+                    Card card = holes[winAnimCard % HOLES][12 - winAnimCard / HOLES];
 
                     // Every launched card moves left at 2.5 to 7 px per frame and starts falling
                     // at 1.25 to 2.25 px per frame.
@@ -789,7 +789,7 @@ namespace SolitaireCollection
                     {
                         // On hitting the floor, a card bounces up with 85% of its vertical speed
                         // and is clamped to the floor line.
-                        winAnimVels[card] = winAnimVels[card] * new Vector2(1, -0.85f); ;
+                        winAnimVels[card] = winAnimVels[card] * new Vector2(1, -0.85f);
                         card.Update(
                             gameTime,
                             new Vector2(
@@ -823,7 +823,7 @@ namespace SolitaireCollection
             {
                 // The Max(0, …) keeps short stacks at full height instead of stretching them. The
                 // float divisor is never zero here because the stack holds at least one card.
-                dispHeight = (int)(CARD_SHORT_DISPLAY_HEIGHT - System.Math.Max(0, (normHeight - MAX_STACK_HEIGHT) / ((float)stackReveals[stack] / 4 + (float)(stacks[stack].Count - stackReveals[stack]))));
+                dispHeight = (int)(CARD_SHORT_DISPLAY_HEIGHT - System.Math.Max(0, (normHeight - MAX_STACK_HEIGHT) / ((float)stackReveals[stack] / 4 + (stacks[stack].Count - stackReveals[stack]))));
             }
             return dispHeight;
         }
@@ -840,7 +840,7 @@ namespace SolitaireCollection
                 card.Size = this.CurrentCardSize;
             }
 
-            for (int stack = 0; stack < 7; stack++)
+            for (int stack = 0; stack < STACKS; stack++)
             {
                 for (int stackCard = 0; stackCard < this.stacks[stack].Count; stackCard++)
                 {
@@ -849,7 +849,7 @@ namespace SolitaireCollection
                 }
             }
 
-            for (int hole = 0; hole < 4; hole++)
+            for (int hole = 0; hole < HOLES; hole++)
             {
                 for (int holeCard = 0; holeCard < this.holes[hole].Count; holeCard++)
                 {
@@ -892,7 +892,7 @@ namespace SolitaireCollection
                 {
                     // During a hint, every card that is not glowing is dimmed, but only if some
                     // card is glowing.
-                    card.Darkened = !card.Glowing && this.allCards.Any(car=>car.Glowing);
+                    card.Darkened = !card.Glowing && this.allCards.Any(c => c.Glowing);
                     
                 }
                 else
@@ -1019,7 +1019,7 @@ namespace SolitaireCollection
 
                 if (this.showHint)
                 {
-                    card.Darkened = this.hintSourceX == -88;
+                    card.Darkened = this.hintSourceX == DECK_HINT_CONST;
                 }
                 else
                 {
@@ -1044,7 +1044,7 @@ namespace SolitaireCollection
             #endregion
 
             #region Stacks
-            for (int i = 0; i < 7; i++)
+            for (int i = 0; i < STACKS; i++)
             {
                 for (int j = 0; j < this.stacks[i].Count; j++)
                 {
@@ -1054,7 +1054,7 @@ namespace SolitaireCollection
 
                      if (this.showHint)
                      {
-                         card.Darkened = this.hintSourceX == -88 && this.deckPile.Count == 0
+                         card.Darkened = this.hintSourceX == DECK_HINT_CONST && this.deckPile.Count == 0
                                          || 
                                          !card.Glowing && this.allCards.Any(c => c.Glowing);
                      }
@@ -1088,7 +1088,7 @@ namespace SolitaireCollection
 
             #region Holes
 
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < HOLES; i++)
             {
                 // Holes are walked top-down while playing, but bottom-up once the game is won. In
                 // both cases the order in which cards are re-inserted leaves the top card drawn
@@ -1111,7 +1111,7 @@ namespace SolitaireCollection
                     if (this.showHint)
                     {
                         card.Darkened = (!card.Glowing && this.allCards.Any(c => c.Glowing)) ||
-                            (this.showHint && this.hintSourceX == -88 && this.deckPile.Count == 0);
+                            (this.showHint && this.hintSourceX == DECK_HINT_CONST && this.deckPile.Count == 0);
                     }
                     else
                     {
@@ -1182,9 +1182,9 @@ namespace SolitaireCollection
         {
             base.KillHint();
             showHint = false;
-            // -77 marks that no hint has been fetched. hintButton_Click only calls GetHint while
-            // the source is still -77, so a hint already showing is not recomputed.
-            hintSourceX = hintSourceY = hintDestX = hintDestY = -77;
+            // NO_HINT_CONST marks that no hint has been fetched. hintButton_Click only calls GetHint
+            // while the source is still NO_HINT_CONST, so a hint already showing is not recomputed.
+            hintSourceX = hintSourceY = hintDestX = hintDestY = NO_HINT_CONST;
             hintTime = TimeSpan.Zero;
             foreach (Card card in allCards)
             {
@@ -1204,20 +1204,20 @@ namespace SolitaireCollection
                 }
                 else
                 {
-                    // Hint coordinates use negative sentinels: -88 means the source is the deck,
-                    // -66 the dealt pile, and -55 as a destination X means a hole indexed by
-                    // hintDestY. A negative hintDestY means an empty stack, so no card glows; its
-                    // border pulses in Draw instead.
-                    if (hintSourceX == -88) // Deck
+                    // Hint coordinates use negative sentinels: DECK_HINT_CONST means the source is
+                    // the deck, DEALT_PILE_HINT_CONST the dealt pile, and HOLE_HINT_CONST as a
+                    // destination X means a hole indexed by hintDestY. A negative hintDestY means an
+                    // empty stack, so no card glows; its border pulses in Draw instead.
+                    if (hintSourceX == DECK_HINT_CONST) // Deck
                     {
                         if (deckPile.Count > 0)
                             deckPile.Last().Glowing = true;
                     }
-                    else if (hintSourceX == -66) // Dealtpile
+                    else if (hintSourceX == DEALT_PILE_HINT_CONST) // Dealtpile
                     {
                         dealtPile.Last().Glowing = true;
 
-                        if (hintDestX == -55) // hole
+                        if (hintDestX == HOLE_HINT_CONST) // hole
                         {
                             if (holes[hintDestY].Count > 0)
                                 holes[hintDestY].Last().Glowing = true;
@@ -1226,7 +1226,7 @@ namespace SolitaireCollection
                             stacks[hintDestX][hintDestY].Glowing = true;
 
                     }
-                    else if (hintDestX == -55) // hole
+                    else if (hintDestX == HOLE_HINT_CONST) // hole
                     {
                         stacks[hintSourceX][hintSourceY].Glowing = true;
                         if (holes[hintDestY].Count > 0)
@@ -1292,7 +1292,7 @@ namespace SolitaireCollection
                     {
                         // Vegas scoring allows 3 passes through the deck. After that, a tap on the
                         // deck only plays the no-hint sound.
-                        if (Salad.AppSettingsManager.AppSettings.KlondikeScoring == KlondikeScoringMode.VegasScoring && vegasDecks >= 3)
+                        if (Salad.AppSettingsManager.AppSettings.KlondikeScoring == KlondikeScoringMode.VegasScoring && vegasDecks >= MAX_VEGAS_DECKS)
                         {
                             //disable dragging, you're out of decks
                             saladGame.SoundsEngine.PlaySoundEffect("sounds/nohint");
@@ -1322,7 +1322,7 @@ namespace SolitaireCollection
                         }
                     }
 
-                    for (int holeIndex = 0; holeIndex < 4; holeIndex++)
+                    for (int holeIndex = 0; holeIndex < HOLES; holeIndex++)
                     {
                         Rectangle holeRect = new Rectangle(HoleLeftMargin + HoleSpacing * holeIndex, HoleTopMargin, CurrentCardWidth, CurrentCardHeight);
                         if (holeRect.Contains((int)curPos.X, (int)curPos.Y))
@@ -1359,7 +1359,7 @@ namespace SolitaireCollection
 
                     // The stack scan is skipped once a move has been made this touch, so the same
                     // touch cannot then select a stack card.
-                    for (int stack = 0; stack < 7 && !doDoubleTapAction; stack++)
+                    for (int stack = 0; stack < STACKS && !doDoubleTapAction; stack++)
                     {
                         // The stack position formula must match UpdateCards so the tap rectangle
                         // sits on the drawn top card.
@@ -1473,7 +1473,7 @@ namespace SolitaireCollection
                                             selectedStackIndex = stackReveals[stack];
                                             for (int j = stackReveals[stack]; j <= i; j++)
                                             {
-                                                for (int y = 0; y < 7; y++)
+                                                for (int y = 0; y < STACKS; y++)
                                                 {
                                                     if (y != stack && this.CanMoveMultiStack(
                                                         stack, j, y))
@@ -1535,7 +1535,7 @@ namespace SolitaireCollection
                             // it, then to the first stack that takes it.
                             if (dealtCardSelected)
                             {
-                                for (int i = 0; !doDoubleTapAction && i < 4; i++)
+                                for (int i = 0; !doDoubleTapAction && i < HOLES; i++)
                                 {
                                     if (this.MoveDeckToHole(i))
                                     {
@@ -1545,7 +1545,7 @@ namespace SolitaireCollection
                                     }
                                 }
 
-                                for (int i = 0; !doDoubleTapAction && i < 7; i++)
+                                for (int i = 0; !doDoubleTapAction && i < STACKS; i++)
                                 {
                                     if (this.MoveDeckToStack(i))
                                     {
@@ -1562,7 +1562,7 @@ namespace SolitaireCollection
                                     (selectedStack != -1 && stacks[selectedStack].Count - 1 == selectedStackIndex)) &&
                                     !holeCardSelected)
                                 {
-                                    for (int i = 0; !doDoubleTapAction && i < 4; i++)
+                                    for (int i = 0; !doDoubleTapAction && i < HOLES; i++)
                                     {
                                         if (this.CanMoveStackToHole(selectedStack, i) &&
                                             this.MoveStackToHole(selectedStack, i))
@@ -1571,7 +1571,7 @@ namespace SolitaireCollection
                                         }
                                     }
 
-                                    for (int i = 0; !doDoubleTapAction && i < 7; i++)
+                                    for (int i = 0; !doDoubleTapAction && i < STACKS; i++)
                                     {
                                         if (selectedStack != i &&
                                             this.CanMoveStackToStack(selectedStack, i) &&
@@ -1585,7 +1585,7 @@ namespace SolitaireCollection
                                     (selectedStack != -1 && stacks[selectedStack].Count - 1 != selectedStackIndex)) &&
                                     !holeCardSelected)
                                 {
-                                    for (int i = 0; !doDoubleTapAction && i < 7; i++)
+                                    for (int i = 0; !doDoubleTapAction && i < STACKS; i++)
                                     {
                                         if (selectedStack != i &&
                                             this.CanMoveMultiStack(selectedStack, selectedStackIndex, i) &&
@@ -1679,7 +1679,7 @@ namespace SolitaireCollection
                                 //dest is hole (first check cards aligned with holes, then see if hole is ok)
                                 float holeDistance = float.PositiveInfinity;
                                 int closestHole = 0;
-                                for (int holeIndex = 0; holeIndex < 4; holeIndex++)
+                                for (int holeIndex = 0; holeIndex < HOLES; holeIndex++)
                                 {
                                     // The hole drop zone is wider than the hole by
                                     // DROP_TARGET_EXPAND on each side and twice the card height
@@ -1722,7 +1722,7 @@ namespace SolitaireCollection
                             {
                                 float moveDistance = float.PositiveInfinity;
                                 int closestStack = 0;
-                                for (int i = 0; i < 7; i++)
+                                for (int i = 0; i < STACKS; i++)
                                 {
                                     // A stack accepts a drop when the dragged card's centre lies
                                     // within its widened column. Among the accepting stacks, the
@@ -1793,7 +1793,7 @@ namespace SolitaireCollection
                                 int closestStack = 0;
                                 int closestStackIndex = selectedStackIndex;
 
-                                for (int i = 0; i < 7; i++)
+                                for (int i = 0; i < STACKS; i++)
                                 {
                                     if (curPos.Y > -StackTopMargin &&
                                         curPos.X + CurrentCardWidth / 2 >= StackLeftMargin + StackSpacing * i - DROP_TARGET_EXPAND &&
@@ -1965,13 +1965,13 @@ namespace SolitaireCollection
             {
                 float scale = 1f;
 
-                if (this.showHint && this.hintSourceX == -88)
+                if (this.showHint && this.hintSourceX == DECK_HINT_CONST)
                 {
                     // The hint pulse scales between 1.0 and 1.2. |sin(1.5πt)| repeats every 2/3 s.
                     scale = (float)(System.Math.Abs(System.Math.Sin(this.hintTime.TotalSeconds * Math.PI * 1.5)) * 0.2 + 1f);
                 }
 
-                if (Salad.AppSettingsManager.AppSettings.KlondikeScoring == KlondikeScoringMode.VegasScoring && vegasDecks >= 3)
+                if (Salad.AppSettingsManager.AppSettings.KlondikeScoring == KlondikeScoringMode.VegasScoring && vegasDecks >= MAX_VEGAS_DECKS)
                 {
                     Texture2D emptyDeck = AssetHelper.GetTexture("deckover");
                     batch.Draw(emptyDeck, DeckPos + new Vector2(emptyDeck.Width / 2, emptyDeck.Height / 2), null, Color.White, 0f, new Vector2(emptyDeck.Width / 2, emptyDeck.Height / 2), scale, SpriteEffects.None, 1.0f);
@@ -1994,19 +1994,19 @@ namespace SolitaireCollection
             {
                 holeBorder = AssetHelper.GetTexture("themes/holeborder54");
             }
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < HOLES; i++)
             {
                 Vector2 pos = new Vector2(this.HoleLeftMargin + i * this.HoleSpacing, this.HoleTopMargin);
 
                 float scale = 1f;
-                if (this.showHint && this.hintDestX == -55 && this.holes[this.hintDestY].Count == 0 && i == this.hintDestY)
+                if (this.showHint && this.hintDestX == HOLE_HINT_CONST && this.holes[this.hintDestY].Count == 0 && i == this.hintDestY)
                 {
                     scale = (float)(System.Math.Abs(System.Math.Sin(this.hintTime.TotalSeconds * Math.PI * 1.5)) * 0.2 + 1f);
                 }
                 
                 // Border textures hold four theme variants side by side. The source rectangle
                 // picks the quarter for BackgroundTheme, so the theme index must stay within 0..3.
-                batch.Draw(holeBorder, pos + new Vector2(holeBorder.Width / 8, holeBorder.Height / 2), new Rectangle?(new Rectangle(Salad.AppSettingsManager.AppSettings.BackgroundTheme * (holeBorder.Width / 4), 0, holeBorder.Width / 4, holeBorder.Height)), Microsoft.Xna.Framework.Color.White, 0f, new Vector2(holeBorder.Width / 8, holeBorder.Height / 2), scale, SpriteEffects.None, 1.0f);
+                batch.Draw(holeBorder, pos + new Vector2(holeBorder.Width / 8, holeBorder.Height / 2), new Rectangle(Salad.AppSettingsManager.AppSettings.BackgroundTheme * (holeBorder.Width / 4), 0, holeBorder.Width / 4, holeBorder.Height), Color.White, 0f, new Vector2(holeBorder.Width / 8, holeBorder.Height / 2), scale, SpriteEffects.None, 1.0f);
             }
             Texture2D stackBorder;
             if (this.DrawMode == this.portraitDraw)
@@ -2017,15 +2017,15 @@ namespace SolitaireCollection
             {
                 stackBorder = AssetHelper.GetTexture("themes/stackborder71");
             }
-            for (int i = 0; i < 7; i++)
+            for (int i = 0; i < STACKS; i++)
             {
                 Vector2 pos = new Vector2(this.StackLeftMargin + this.StackSpacing * i, this.StackTopMargin);
                 float scale = 1f;
-                if (this.showHint && this.hintDestX != -55 && this.hintDestY < 0 && i == this.hintDestX)
+                if (this.showHint && this.hintDestX != HOLE_HINT_CONST && this.hintDestY < 0 && i == this.hintDestX)
                 {
                     scale = (float)(System.Math.Abs(System.Math.Sin(this.hintTime.TotalSeconds * Math.PI * 1.5)) * 0.2 + 1f);
                 }
-                batch.Draw(stackBorder, pos + new Vector2(stackBorder.Width / 8, stackBorder.Height / 2), new Rectangle?(new Rectangle(Salad.AppSettingsManager.AppSettings.BackgroundTheme * (stackBorder.Width / 4), 0, stackBorder.Width / 4, stackBorder.Height)), Microsoft.Xna.Framework.Color.White, 0f, new Vector2(stackBorder.Width / 8, stackBorder.Height / 2), scale, SpriteEffects.None, 1.0f);
+                batch.Draw(stackBorder, pos + new Vector2(stackBorder.Width / 8, stackBorder.Height / 2), new Rectangle(Salad.AppSettingsManager.AppSettings.BackgroundTheme * (stackBorder.Width / 4), 0, stackBorder.Width / 4, stackBorder.Height), Color.White, 0f, new Vector2(stackBorder.Width / 8, stackBorder.Height / 2), scale, SpriteEffects.None, 1.0f);
             }
 
             // The dealt-pile border reuses stackBorder unless three-card draw swaps in its own
@@ -2041,7 +2041,7 @@ namespace SolitaireCollection
                     stackBorder = AssetHelper.GetTexture("themes/threecard71");
                 }
             }
-            batch.Draw(stackBorder, Salad.AppSettingsManager.AppSettings.KlondikeDraw == KlondikeDrawMode.OneCard ? this.DealtPilePos : this.ThreeCardDealtPilePos, new Rectangle?(new Rectangle(Salad.AppSettingsManager.AppSettings.BackgroundTheme * (stackBorder.Width / 4), 0, stackBorder.Width / 4, stackBorder.Height)), Microsoft.Xna.Framework.Color.White);
+            batch.Draw(stackBorder, Salad.AppSettingsManager.AppSettings.KlondikeDraw == KlondikeDrawMode.OneCard ? this.DealtPilePos : this.ThreeCardDealtPilePos, new Rectangle(Salad.AppSettingsManager.AppSettings.BackgroundTheme * (stackBorder.Width / 4), 0, stackBorder.Width / 4, stackBorder.Height), Color.White);
             #endregion
             #region Draw Unmarked Cards
             if (GameInProgress)
@@ -2101,35 +2101,34 @@ namespace SolitaireCollection
                 // Shows whole minutes:seconds with seconds zero-padded, e.g. 3 min 7 s gives "3:07"
                 // and 1 h 0 min 5 s gives "60:05".
                 string time = minutes + ":" + seconds.ToString("00", System.Globalization.CultureInfo.InvariantCulture);
-                Vector2 pos1 = new Vector2();
-                Vector2 pos2 = new Vector2();
+                Vector2 scorePos = new Vector2();
+                Vector2 timePos = new Vector2();
                 FontMode mode = FontMode.LeftJustify;
                 int width = 0;
                 if (this.DrawMode == this.portraitDraw)
                 {
                     batch.Draw(AssetHelper.GetTexture("scoring/scoretimelarge"), new Vector2(30, 600), Color.White);
-                    pos2.X = 80;
-                    pos2.Y = 604;
-                    pos1.X = 406;
-                    pos1.Y = 604;
+                    timePos.X = 80;
+                    timePos.Y = 604;
+                    scorePos.X = 406;
+                    scorePos.Y = 604;
                     mode = FontMode.RightJustify;
                     width = LARGE_INFO_WIDTH;
                 }
                 else
                 {
                     batch.Draw(AssetHelper.GetTexture("scoring/scoretimesmall"), new Vector2(16, 116), Color.White);
-                    pos2.X = 50;
-                    pos2.Y = 118;
-                    pos1.X = 50;
-                    pos1.Y = 145;
+                    timePos.X = 50;
+                    timePos.Y = 118;
+                    scorePos.X = 50;
+                    scorePos.Y = 145;
                     width = INFO_WIDTH;
                 }
-                batch.DrawFittedString(time, pos2, FontMode.LeftJustify, width, Color.Black, AssetHelper.GetFont("fonts/Consolas22"), AssetHelper.GetFont("fonts/Consolas16"), AssetHelper.GetFont("fonts/Consolas12"));
+                batch.DrawFittedString(time, timePos, FontMode.LeftJustify, width, Color.Black, AssetHelper.GetFont("fonts/Consolas22"), AssetHelper.GetFont("fonts/Consolas16"), AssetHelper.GetFont("fonts/Consolas12"));
                 string scoreString = "";
                 if (Salad.AppSettingsManager.AppSettings.KlondikeScoring == KlondikeScoringMode.StandardScoring)
                 {
-                    int score = FinalScore;
-                    scoreString = score.ToString();
+                    scoreString = FinalScore.ToString();
                 }
                 else
                 {
@@ -2139,7 +2138,7 @@ namespace SolitaireCollection
                     else
                         scoreString = "$" + FinalScore;
                 }
-                batch.DrawFittedString(scoreString, pos1, mode, width, Color.Black, AssetHelper.GetFont("fonts/Consolas22"), AssetHelper.GetFont("fonts/Consolas16"), AssetHelper.GetFont("fonts/Consolas12"));
+                batch.DrawFittedString(scoreString, scorePos, mode, width, Color.Black, AssetHelper.GetFont("fonts/Consolas22"), AssetHelper.GetFont("fonts/Consolas16"), AssetHelper.GetFont("fonts/Consolas12"));
             }
             this.batch.RestoreContext();
             #endregion
