@@ -159,7 +159,7 @@ namespace SolitaireCollection
                     new Deck(),
                     new Deck()
                 };
-                for (int i = 0; i < 2; i++)
+                for (int i = 0; i < NUM_DECKS; i++)
                 {
                     // Each deck gets its own seed, so the two decks come out in different orders.
                     decks[i].Shuffle(Environment.TickCount + i);
@@ -422,8 +422,8 @@ namespace SolitaireCollection
             int topIndex = stacks[sourceStack].Count - 1;
 
             // Each card must be face up, and the card above it (the next index) must be one rank
-            // lower... wait: the next index must be one rank higher in the enum order, in the same
-            // suit. With an empty run, or sourceIndex at the top, this returns true.
+            // higher in the enum order, in the same suit. With an empty run, or sourceIndex at the
+            // top, this returns true.
             for (int i = sourceIndex; i < topIndex; i++)
             {
                 if (!stacks[sourceStack][i].Revealed)
@@ -506,7 +506,7 @@ namespace SolitaireCollection
                 }
 
                 // The count reaches Rank count - 1 - cardsMoving when the destination already
-                // ends... in a suited run that, together with the moving cards, could make a whole
+                // ends in a suited run that, together with the moving cards, could make a whole
                 // set. That set would then be cleared by RemoveCards, which a light undo cannot
                 // put back, so a full snapshot is taken. Example with 13 ranks moving 3 cards: 9
                 // links means 10 cards are in the run.
@@ -663,33 +663,33 @@ namespace SolitaireCollection
 
             // get a list of the largest consecutive and suited slice for each stack, we'll need
             // both of these in later hint attempts
-            int[] largestConsecutiveSet = new int[NumStacks];
             int[] largestSuitedSet = new int[NumStacks];
+            int[] largestConsecutiveSet = new int[NumStacks];
             for (int curStack = 0; curStack < NumStacks; curStack++)
             {
-                largestConsecutiveSet[curStack] = (stacks[curStack].Count == 0 ? 0 : 1);
                 largestSuitedSet[curStack] = (stacks[curStack].Count == 0 ? 0 : 1);
+                largestConsecutiveSet[curStack] = (stacks[curStack].Count == 0 ? 0 : 1);
                 for (int curCard = 0; curCard < stacks[curStack].Count - 1; curCard++)
                 {
                     if (stacks[curStack][curCard].Revealed &&
                         ((stacks[curStack][curCard + 1].Rank == stacks[curStack][curCard].Rank + 1) &&
                         (stacks[curStack][curCard + 1].Suit == stacks[curStack][curCard].Suit)))
                     {
-                        largestConsecutiveSet[curStack]++;
-                    }
-                    else
-                    {
-                        largestConsecutiveSet[curStack] = 1;
-                    }
-
-                    if (stacks[curStack][curCard].Revealed &&
-                        ((stacks[curStack][curCard + 1].Rank == stacks[curStack][curCard].Rank + 1)))
-                    {
                         largestSuitedSet[curStack]++;
                     }
                     else
                     {
                         largestSuitedSet[curStack] = 1;
+                    }
+
+                    if (stacks[curStack][curCard].Revealed &&
+                        ((stacks[curStack][curCard + 1].Rank == stacks[curStack][curCard].Rank + 1)))
+                    {
+                        largestConsecutiveSet[curStack]++;
+                    }
+                    else
+                    {
+                        largestConsecutiveSet[curStack] = 1;
                     }
                 }
             }
@@ -699,7 +699,7 @@ namespace SolitaireCollection
             for (int sourceStack = 0; sourceStack < NumStacks; sourceStack++)
             {
                 // Tries every start position inside the suited top run, so partial runs count too.
-                for (int curCard = stacks[sourceStack].Count - largestConsecutiveSet[sourceStack]; curCard < stacks[sourceStack].Count; curCard++)
+                for (int curCard = stacks[sourceStack].Count - largestSuitedSet[sourceStack]; curCard < stacks[sourceStack].Count; curCard++)
                 {
                     int cardsMoving = stacks[sourceStack].Count - curCard;
 
@@ -708,7 +708,7 @@ namespace SolitaireCollection
                         if ((targetStack != sourceStack) && (stacks[targetStack].Count != 0) &&
                             CanMoveStack(sourceStack, curCard, targetStack))
                         {
-                            if ((largestConsecutiveSet[targetStack] + cardsMoving > largestConsecutiveSet[sourceStack]) &&
+                            if ((largestSuitedSet[targetStack] + cardsMoving > largestSuitedSet[sourceStack]) &&
                                 (stacks[sourceStack].Last().Suit == stacks[targetStack].Last().Suit))
                             {
                                 hints.Add(
@@ -730,7 +730,7 @@ namespace SolitaireCollection
             //	  see if any set in a stack can be moved to the top of a set, so long as the stack happens to be the largest set size
             for (int sourceStack = 0; sourceStack < NumStacks; sourceStack++)
             {
-                for (int curCard = stacks[sourceStack].Count - largestSuitedSet[sourceStack]; curCard < stacks[sourceStack].Count; curCard++)
+                for (int curCard = stacks[sourceStack].Count - largestConsecutiveSet[sourceStack]; curCard < stacks[sourceStack].Count; curCard++)
                 {
                     int cardsMoving = stacks[sourceStack].Count - curCard;
 
@@ -741,8 +741,8 @@ namespace SolitaireCollection
                         {
                             // Moves the whole suited run at least, so a suited group is not split
                             // up.
-                            if ((cardsMoving >= largestConsecutiveSet[sourceStack]) &&
-                                (largestSuitedSet[targetStack] + cardsMoving > largestSuitedSet[sourceStack]))
+                            if ((cardsMoving >= largestSuitedSet[sourceStack]) &&
+                                (largestConsecutiveSet[targetStack] + cardsMoving > largestConsecutiveSet[sourceStack]))
                             {
                                 hints.Add(
                                     new KeyValuePair<KeyValuePair<int, int>, KeyValuePair<int, int>>(
@@ -774,12 +774,12 @@ namespace SolitaireCollection
                 // Skips stacks that are already one consecutive run from the bottom, since moving
                 // them would just empty one stack and fill another.
                 if ((emptyStack != -1) && (stacks[curStack].Count > 0) &&
-                    (stacks[curStack].Count != largestSuitedSet[curStack]) &&
-                    CanMoveStack(curStack, stacks[curStack].Count - largestConsecutiveSet[curStack], emptyStack))
+                    (stacks[curStack].Count != largestConsecutiveSet[curStack]) &&
+                    CanMoveStack(curStack, stacks[curStack].Count - largestSuitedSet[curStack], emptyStack))
                 {
                     hints.Add(
                         new KeyValuePair<KeyValuePair<int, int>, KeyValuePair<int, int>>(
-                        new KeyValuePair<int, int>(curStack, stacks[curStack].Count - largestConsecutiveSet[curStack]),
+                        new KeyValuePair<int, int>(curStack, stacks[curStack].Count - largestSuitedSet[curStack]),
                         new KeyValuePair<int, int>(emptyStack, stacks[emptyStack].Count - 1)));
                 }
             }

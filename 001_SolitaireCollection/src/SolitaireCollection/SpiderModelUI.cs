@@ -153,7 +153,7 @@ namespace SolitaireCollection
         int SpiderFrame = 0;
         SpiderAnimState SpiderAnim = SpiderAnimState.SpiderComingIn;
 
-        int HintSourceDeck;
+        int HintSourceStack;
         int HintSourceIndex;
         int HintDestStack;
         int HintDestIndex;
@@ -263,7 +263,7 @@ namespace SolitaireCollection
             HintTime = TimeSpan.Zero;
             GameOverTime = TimeSpan.Zero;
 
-            HintSourceDeck = -1;
+            HintSourceStack = -1;
             HintSourceIndex = -1;
             HintDestStack = -1;
             HintDestIndex = -1;
@@ -471,7 +471,7 @@ namespace SolitaireCollection
             {
                 GamePage.Current.HideAd();
             }
-            instructionsDialog.SetGameIndex(1);
+            instructionsDialog.SetGameIndex(InstructionsDialog.SPIDER_INDEX);
             instructionsDialog.ChildFadeIn();
         }
 
@@ -683,7 +683,7 @@ namespace SolitaireCollection
                 }
                 else
                 {
-                    HintSourceDeck = hint.Key.Key;
+                    HintSourceStack = hint.Key.Key;
                     HintSourceIndex = hint.Key.Value;
                     HintDestStack = hint.Value.Key;
                     HintDestIndex = hint.Value.Value;
@@ -769,7 +769,7 @@ namespace SolitaireCollection
                 {
                     AnimatingHint = false;
                     HintDestStack = -1;
-                    HintSourceDeck = -1;
+                    HintSourceStack = -1;
                     HintSourceIndex = -1;
                     HintDestIndex = -1;
                 }
@@ -982,7 +982,7 @@ namespace SolitaireCollection
                                     // An empty stack is targeted at its slot centre on the top
                                     // margin. closestStackIndex is set to -1 so that this slot can
                                     // only be a move destination and never becomes a selection.
-                                    float dist = (touchPos - new Vector2(Spacing + i * (Spacing + CurrentCardWidth) + CurrentCardWidth / 2, TOP_MARGIN + 0)).Length();
+                                    float dist = (touchPos - new Vector2(Spacing + i * (Spacing + CurrentCardWidth) + CurrentCardWidth / 2, TOP_MARGIN)).Length();
 
                                     if (Math.Abs(touchPos.X - (Spacing + i * (Spacing + CurrentCardWidth) + CurrentCardWidth / 2)) > CurrentCardWidth)
                                     {
@@ -1222,11 +1222,9 @@ namespace SolitaireCollection
                             }
                         }
 
-                        int num2 = 0;
                         for (int i = selectedStackIndex; i < stacks[selectedStack].Count; i++)
                         {
                             stacks[selectedStack][i].Dragging = false;
-                            num2++;
                         }
 
                         // Card is near the center of a pile, and can be moved there
@@ -1265,9 +1263,6 @@ namespace SolitaireCollection
             // Flag indicating if there are any animations currently going on
             bool anyoneMarked = false;
 
-            // lowestPoint is calculated and never read.
-            float lowestPoint = 0;
-
             // First, set the size and hint glow of the stack cards
             for (int i = 0; i < NumStacks; i++)
             {
@@ -1279,7 +1274,7 @@ namespace SolitaireCollection
                     
                     // The cards glow from the hinted card to the end of the pile, in both the
                     // source stack and the destination stack.
-                    if (AnimatingHint && ((i == HintSourceDeck && j >= HintSourceIndex) ||
+                    if (AnimatingHint && ((i == HintSourceStack && j >= HintSourceIndex) ||
                         (i == HintDestStack && j >= HintDestIndex)))
                     {
                         c.Glowing = true;
@@ -1310,7 +1305,7 @@ namespace SolitaireCollection
             // The value -2 in all four hint fields marks a "deal from the stock" hint. In that
             // case only the top stock card glows, because the loop below runs from the top down
             // and turns the flag off after the first card.
-            bool animateHintsForDeck = AnimatingHint && HintSourceIndex == -2 && HintSourceDeck == -2
+            bool animateHintsForDeck = AnimatingHint && HintSourceIndex == -2 && HintSourceStack == -2
                 && HintDestIndex == -2 && HintDestStack == -2;
 
             // Animate deck into position
@@ -1379,7 +1374,7 @@ namespace SolitaireCollection
                     // overrides the darkening from the selection just above.
                     if (AnimatingHint)
                     {
-                        if ((i != HintSourceDeck || j < HintSourceIndex) &&
+                        if ((i != HintSourceStack || j < HintSourceIndex) &&
                             (i != HintDestStack || j < HintDestIndex))
                         {
                             c.Darkened = true;
@@ -1406,11 +1401,6 @@ namespace SolitaireCollection
                     {
                         c.Revealed = true;
                     }
-                }
-
-                if (currentHeight > lowestPoint)
-                {
-                    lowestPoint = currentHeight;
                 }
             }
 
@@ -1638,7 +1628,7 @@ namespace SolitaireCollection
 
             #region Draw Score
 
-            Vector2 titlePos = Vector2.Zero, scorePos = Vector2.Zero;
+            Vector2 movesPos = Vector2.Zero, scorePos = Vector2.Zero;
             FontMode scoreMode = FontMode.LeftJustify;
             int infoWidth = 0; 
             
@@ -1647,8 +1637,8 @@ namespace SolitaireCollection
                 // Info area image
                 batch.Draw(AssetHelper.GetTexture("scoring/scoremoveslarge"), new Vector2(30, 600), Color.White);
 
-                titlePos.X = 80;
-                titlePos.Y = 604;
+                movesPos.X = 80;
+                movesPos.Y = 604;
                 scorePos.X = 406;
                 scorePos.Y = 604;
                 scoreMode = FontMode.RightJustify;
@@ -1658,14 +1648,14 @@ namespace SolitaireCollection
             {
                 batch.Draw(AssetHelper.GetTexture("scoring/scoremovessmall"), new Vector2(488, 400), Color.White);
 
-                titlePos.X = 522;
-                titlePos.Y = 401;
+                movesPos.X = 522;
+                movesPos.Y = 401;
                 scorePos.X = 522;
                 scorePos.Y = 429;
                 infoWidth = INFO_WIDTH;
             }
 
-            batch.DrawFittedString(MovesMade.ToString(), titlePos, FontMode.LeftJustify, infoWidth,
+            batch.DrawFittedString(MovesMade.ToString(), movesPos, FontMode.LeftJustify, infoWidth,
                 Color.Black, AssetHelper.GetFont("fonts/Consolas22"), AssetHelper.GetFont("fonts/Consolas16"),
                 AssetHelper.GetFont("fonts/Consolas12"));
 
@@ -1679,7 +1669,7 @@ namespace SolitaireCollection
             if (!saladGame.IsTransitioning && AnimatingSpider)
             {
                 Texture2D spiderAsset = AssetHelper.GetTexture("spider/spiderwalk");
-                int numFrames = 4;
+                int numFrames = WALK_FRAMES;
 
                 Vector2 position = Vector2.Zero;
 
@@ -1695,7 +1685,7 @@ namespace SolitaireCollection
                     {
                         position = new Vector2(20, 110);
                         spiderAsset = AssetHelper.GetTexture("spider/spiderblink");
-                        numFrames = 5;
+                        numFrames = BLINK_FRAMES;
                     }
                     else if (SpiderAnim == SpiderAnimState.SpiderGoingOut)
                     {
@@ -1712,7 +1702,7 @@ namespace SolitaireCollection
                     {
                         position = new Vector2(300, 110);
                         spiderAsset = AssetHelper.GetTexture("spider/spiderblink");
-                        numFrames = 5;
+                        numFrames = BLINK_FRAMES;
                     }
                     else if (SpiderAnim == SpiderAnimState.SpiderGoingOut)
                     {
@@ -1739,7 +1729,7 @@ namespace SolitaireCollection
                         (CANNOT_DECK_TIME.TotalMilliseconds / 8.0f)) / (CANNOT_DECK_TIME.TotalMilliseconds / 8.0f)));
                 }
 
-                alpha = (float)Math.Pow((double)alpha, (double)(3));
+                alpha = (float)Math.Pow(alpha, 3);
 
                 if (DrawMode == landscapeDraw)
                 {
