@@ -425,20 +425,20 @@ namespace SolitaireCollection
                 if (i == 0)
                 {
                     //which peaks are not cleared?
-                    int num = 0;
+                    int peaksLeft = 0;
                     if (row[0][0] != null)
                     {
-                        num++;
+                        peaksLeft++;
                     }
                     if (row[0][1] != null)
                     {
-                        num++;
+                        peaksLeft++;
                     }
                     if (row[0][2] != null)
                     {
-                        num++;
+                        peaksLeft++;
                     }
-                    BaseScore += (PEAKS - num + 1) * (PEAKS - num + 1) * PEAK_BONUS;
+                    BaseScore += (PEAKS - peaksLeft + 1) * (PEAKS - peaksLeft + 1) * PEAK_BONUS;
                 }
 
                 // Index 0 is the top of the dealt pile. The removed card becomes the card the next
@@ -457,31 +457,31 @@ namespace SolitaireCollection
         protected static Card[][] DeserializeCardListArray(string data)
         {
             int ci = 0;
-            string[] dim = data.Split(TriPeaksModel.SERIALIZE_DELIM);
-            if (dim.Length == 0)
+            string[] tokens = data.Split(TriPeaksModel.SERIALIZE_DELIM);
+            if (tokens.Length == 0)
             {
                 return null;
             }
             //rows
-            int dataLength = int.Parse(dim[ci++]);
+            int dataLength = int.Parse(tokens[ci++]);
             Card[][] retList = new Card[dataLength][];
             for (int i = 0; i < dataLength; i++)
             {
                 //each row
-                int rowLength = int.Parse(dim[ci++]);
+                int rowLength = int.Parse(tokens[ci++]);
                 retList[i] = new Card[rowLength];
                 for (int j = 0; j < rowLength; j++)
                 {
                     // An empty slot is written as the single token "null". A card takes two
                     // tokens, rank then suit, so ci advances by one or two.
-                    if (dim[ci].Equals("null"))
+                    if (tokens[ci].Equals("null"))
                     {
                         ci++;
                     }
                     else
                     {
-                        retList[i][j] = new Card((Rank)int.Parse(dim[ci++]),
-                                                 (Suit)int.Parse(dim[ci++]));
+                        retList[i][j] = new Card((Rank)int.Parse(tokens[ci++]),
+                                                 (Suit)int.Parse(tokens[ci++]));
                     }
                 }
             }
@@ -515,17 +515,17 @@ namespace SolitaireCollection
         protected static List<Card> DeserializeCardList(string data)
         {
             int ci = 0;
-            string[] dim = data.Split(TriPeaksModel.SERIALIZE_DELIM);
-            if (dim.Length == 0)
+            string[] tokens = data.Split(TriPeaksModel.SERIALIZE_DELIM);
+            if (tokens.Length == 0)
             {
                 return null;
             }
             //rows
-            int dataLength = int.Parse(dim[ci++]);
+            int dataLength = int.Parse(tokens[ci++]);
             List<Card> retList = new List<Card>();
             for (int i = 0; i < dataLength; i++)
             {
-                retList.Add(new Card((Rank)int.Parse(dim[ci++]), (Suit)int.Parse(dim[ci++])));
+                retList.Add(new Card((Rank)int.Parse(tokens[ci++]), (Suit)int.Parse(tokens[ci++])));
             }
             return retList;
         }

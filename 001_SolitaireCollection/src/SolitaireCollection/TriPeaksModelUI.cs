@@ -124,7 +124,7 @@ namespace SolitaireCollection
             // Every card starts at the deck position and is Marked, except those still in the
             // deck. UpdateCards then moves them to their slots, and this gives the deal animation.
             playDealAnim = true;
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < ROWS; i++)
             {
                 for (int j = 0; j < row[i].Length; j++)
                 {
@@ -371,7 +371,7 @@ namespace SolitaireCollection
             {
                 GamePage.Current.HideAd();
             }
-            instructionsDialog.SetGameIndex(2);
+            instructionsDialog.SetGameIndex(InstructionsDialog.TRIPEAKS_INDEX);
             instructionsDialog.ChildFadeIn();
         }
 
@@ -680,7 +680,7 @@ namespace SolitaireCollection
             {
                 // Each of the first three rows is split evenly across the three peaks. Row 3 is a
                 // single run, so it is laid out separately below.
-                int cardsPerBump = row[i].Length / 3;
+                int cardsPerBump = row[i].Length / PEAKS;
                 int totalWidth = (cardsPerBump - 1) * hSpace + CurrentCardWidth;
                 for (int j = 0; j < row[i].Length; j++)
                 {
@@ -801,7 +801,7 @@ namespace SolitaireCollection
                 {
                     // Finds the row and slot of the selected card. The break only leaves the inner
                     // loop. This is harmless because each card object appears in only one slot.
-                    for (int j = 0; j < 4; j++)
+                    for (int j = 0; j < ROWS; j++)
                     {
                         for (int k = 0; k < row[j].Length; k++)
                         {
@@ -993,7 +993,7 @@ namespace SolitaireCollection
                     // The time bonus is inversely proportional to the play time. For example, 170
                     // seconds gives 1000. The clock starts with the first deck tap, so a game won
                     // without one has 0 seconds; times under a second count as one second.
-                    TimeBonus = (int)(170000 / Math.Max(1, ElapsedTime.TotalSeconds));
+                    TimeBonus = (int)(BONUS_CONST / Math.Max(1, ElapsedTime.TotalSeconds));
                     AppSettingsManager.AppSettings.TriPeaksGamesWon++;
                     // The high score uses FinalScore, which is taken after the bonuses above are
                     // set.
