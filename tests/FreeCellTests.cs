@@ -97,7 +97,7 @@ namespace Tests
                 running.AppBar(2);
             var dialog = (FreeCellNewGame)F.ActiveChild;
             running.TapButton(dialog, dialog.CUSTOM_BUTTON);
-            dialog.CurrentGame = number;
+            dialog.GameNumber = number;
             running.TapButton(dialog, dialog.START_BUTTON);
             Assert.True(running.RunUntil(() => F.ActiveChild == null && !Field<bool>("playDealAnim")));
         }
@@ -120,18 +120,18 @@ namespace Tests
             var dialog = (FreeCellNewGame)F.ActiveChild;
 
             running.TapButton(dialog, dialog.EASY_BUTTON);
-            Assert.Contains(dialog.CurrentGame, FreeCellLevelData.EASY_LEVELS);
+            Assert.Contains(dialog.GameNumber, FreeCellLevelData.EASY_LEVELS);
             running.TapButton(dialog, dialog.HARD_BUTTON);
-            Assert.Contains(dialog.CurrentGame, FreeCellLevelData.HARD_LEVELS);
+            Assert.Contains(dialog.GameNumber, FreeCellLevelData.HARD_LEVELS);
             running.TapButton(dialog, dialog.CUSTOM_BUTTON);
             Assert.Equal(FreeCellDifficulty.Custom, dialog.CurrentDifficulty);
 
             TypeGameNumber(dialog, "1\n");
-            Assert.Equal(1, dialog.CurrentGame);
+            Assert.Equal(1, dialog.GameNumber);
             TypeGameNumber(dialog, "\n");
             TypeGameNumber(dialog, "next\n");
             TypeGameNumber(dialog, "");
-            Assert.Equal(1, dialog.CurrentGame);
+            Assert.Equal(1, dialog.GameNumber);
 
             int played = Settings.FreeCellGamesPlayed;
             running.TapButton(dialog, dialog.START_BUTTON);

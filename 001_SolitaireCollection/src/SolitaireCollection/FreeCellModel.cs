@@ -58,8 +58,8 @@ namespace SolitaireCollection
         /// </summary>
         public virtual void Deal(int game)
         {
-            foreach (List<Card> hole in stacks)
-                hole.Clear();
+            foreach (List<Card> column in stacks)
+                column.Clear();
             foreach (List<Card> hole in holes)
                 hole.Clear();
 
@@ -110,21 +110,19 @@ namespace SolitaireCollection
                 holes = new List<Card>[model.holes.Length];
                 freecells = new Card[model.freecells.Length];
 
-                // The loops use fixed bounds of 8 and 4 rather than the array lengths, so they
-                // assume NUM_STACKS is 8 and NUM_HOLES and NUM_FREECELLS are 4.
-                for (int x = 0; x < 8; x++)
+                for (int x = 0; x < NUM_STACKS; x++)
                 {
                     stacks[x] = new List<Card>();
                     for (int y = 0; y < model.stacks[x].Count; y++)
                         stacks[x].Add(new Card(model.stacks[x][y].Rank, model.stacks[x][y].Suit));
                 }
-                for (int x = 0; x < 4; x++)
+                for (int x = 0; x < NUM_HOLES; x++)
                 {
                     holes[x] = new List<Card>();
                     for (int y = 0; y < model.holes[x].Count; y++)
                         holes[x].Add(new Card(model.holes[x][y].Rank, model.holes[x][y].Suit));
                 }
-                for (int x = 0; x < 4; x++)
+                for (int x = 0; x < NUM_FREECELLS; x++)
                 {
                     if (model.freecells[x] != null)
                         freecells[x] = new Card(model.freecells[x].Rank, model.freecells[x].Suit);
@@ -191,12 +189,12 @@ namespace SolitaireCollection
         {
             allCards.Clear();
             // Order of allCards: free cells first, then stacks, then foundations.
-            for (int x = 0; x < 4; x++)
+            for (int x = 0; x < NUM_FREECELLS; x++)
                 if (freecells[x] != null)
                     allCards.Add(freecells[x]);
-            for (int x = 0; x < 8; x++)
+            for (int x = 0; x < NUM_STACKS; x++)
                 allCards.AddRange(stacks[x]);
-            for (int x = 0; x < 4; x++)
+            for (int x = 0; x < NUM_HOLES; x++)
                 allCards.AddRange(holes[x]);
             foreach (Card c in allCards)
                 c.Marked = false;
@@ -711,7 +709,7 @@ namespace SolitaireCollection
         /// <summary>
         /// Moves the last card in a freecell to another freecell if possible
         /// </summary>
-        protected bool MoveFreeCelltoFreeCell(int start, int end)
+        protected bool MoveFreeCellToFreeCell(int start, int end)
         {
             if (CanMoveFreeCellToFreeCell(start, end))
             {

@@ -105,8 +105,8 @@ namespace SolitaireCollection
             get
             {
                 if (this.DrawMode == portraitDraw)
-                    return (DrawMode.BaseWidth - CurrentCardWidth * 8) / 9;
-                return (DrawMode.BaseWidth - SolitaireGame.APP_BAR_WIDTH - CurrentCardWidth * 8) / 9;
+                    return (DrawMode.BaseWidth - CurrentCardWidth * NUM_STACKS) / (NUM_STACKS + 1);
+                return (DrawMode.BaseWidth - SolitaireGame.APP_BAR_WIDTH - CurrentCardWidth * NUM_STACKS) / (NUM_STACKS + 1);
             }
         }
 
@@ -217,7 +217,7 @@ namespace SolitaireCollection
         {
             if (GamePage.Current != null)
                 GamePage.Current.HideAd();
-            this.instructionsDialog.SetGameIndex(3);
+            this.instructionsDialog.SetGameIndex(InstructionsDialog.FREECELL_INDEX);
             this.instructionsDialog.ChildFadeIn();
         }
 
@@ -252,12 +252,13 @@ namespace SolitaireCollection
         // Custom Appbar Buttons.
         private void hintButton_Click(object sender, System.EventArgs e)
         {
-            // A new hint is fetched only when hintSourceX is -1, which KillHint sets. Pressing
-            // again during a live hint keeps the same target instead of picking a different one.
+            // A new hint is fetched only when hintSourceX is NO_HINT_CONST, which KillHint sets.
+            // Pressing again during a live hint keeps the same target instead of picking a
+            // different one.
             if (this.ActiveChild == null && HasHint(this.playWinAnim))
             {
                 this.showHint = true;
-                if (this.hintSourceX == -1)
+                if (this.hintSourceX == NO_HINT_CONST)
                 {
                     // The hint packs the source (column, index) as the first pair and the
                     // destination (column, index) as the second.
@@ -437,14 +438,14 @@ namespace SolitaireCollection
 
             // In landscape, if the last card of any column reaches into the bottom 80 pixels, the
             // ad is hidden so it does not cover that card.
-            bool drewItAll = false;
+            bool stackUnderAd = false;
             if (DrawMode == landscapeDraw)
             {
                 for (int i = 0; i < stacks.Length; i++)
                 {
                     if (stacks[i].Count > 0 && stacks[i].Last().RenderPos.Y + CurrentCardHeight > DrawMode.BaseHeight - 80)
                     {
-                        drewItAll = true;
+                        stackUnderAd = true;
                         break;
                     }
                 }
@@ -452,12 +453,12 @@ namespace SolitaireCollection
 
             // The ad is shown only when nothing needs the space: no dialog, no overlong column, no
             // transition and no paused auto-move.
-            if (!GamePage.Current.AdVisible && !drewItAll && !PauseAutoMove && !saladGame.IsTransitioning &&
+            if (!GamePage.Current.AdVisible && !stackUnderAd && !PauseAutoMove && !saladGame.IsTransitioning &&
                 !newGameDialog.Visible && !themeDialog.Visible && !instructionsDialog.Visible && !restartDialog.Visible &&
                 !statsDialog.Visible)
                 SetupAdvertising();
             else if (newGameDialog.Visible || themeDialog.Visible || instructionsDialog.Visible || restartDialog.Visible ||
-                statsDialog.Visible || drewItAll)
+                statsDialog.Visible || stackUnderAd)
             {
                 if(GamePage.Current != null && GamePage.Current.AdVisible)
                     GamePage.Current.HideAd();
@@ -502,7 +503,7 @@ namespace SolitaireCollection
                     // Cards are taken round-robin across the 4 foundations, from the top down.
                     // Card 0 is foundation 0 index 12, card 1 is foundation 1 index 12, card 4 is
                     // foundation 0 index 11. Each foundation must hold 13 cards.
-                    Card c = holes[winAnimCard % 4][12 - winAnimCard / 4];
+                    Card c = holes[winAnimCard % NUM_HOLES][12 - winAnimCard / NUM_HOLES];
                     // Starting velocity: 2.5 to 7 pixels per frame to the left, and 1.25 to 2.25
                     // pixels per frame downward.
                     winAnimVels[c] = new Vector2((float)rand.NextDouble() * -4.5f - 2.5f, (float)rand.NextDouble() + 1.25f);
@@ -558,7 +559,7 @@ namespace SolitaireCollection
         public void UpdateCards(GameTime gameTime)
         {
             bool markedCards = false;
-            for (int stack = 0; stack < 8; stack++)
+            for (int stack = 0; stack < NUM_STACKS; stack++)
             {
                 int dispHeight = getDispHeight(stack);
 
@@ -603,9 +604,9 @@ namespace SolitaireCollection
                 }
             }
 
-            for (int stack = 0; stack < 4; stack++)
+            for (int cell = 0; cell < NUM_FREECELLS; cell++)
             {
-                Card card = freecells[stack];
+                Card card = freecells[cell];
                 if (card == null)
                     continue;
                 card.Revealed = true;
@@ -614,28 +615,28 @@ namespace SolitaireCollection
                 if (showHint)
                     card.Darkened = !card.Glowing && allCards.Any(c => c.Glowing);
                 else
-                    card.Darkened = (selectedCard != null && !selectedCard.Equals(freecells[stack])) || selectedStack != -1;
-                Vector2 loc = new Vector2(Spacing + (Spacing + CurrentCardWidth) * stack, 4);
+                    card.Darkened = (selectedCard != null && !selectedCard.Equals(freecells[cell])) || selectedStack != -1;
+                Vector2 loc = new Vector2(Spacing + (Spacing + CurrentCardWidth) * cell, 4);
                 card.Update(gameTime, loc);
             }
 
-            for (int stack = 0; stack < 4; stack++)
+            for (int hole = 0; hole < NUM_HOLES; hole++)
             {
                 // Normally each foundation is walked from its top card down and each card is moved
                 // to the front of the list, so the top card ends up drawn first. After a win the
                 // walk runs from the bottom up instead.
-                int firstCard = holes[stack].Count - 1;
+                int firstCard = holes[hole].Count - 1;
                 Predicate<int> predicate = j => j >= 0;
                 Func<int, int> step = j => j - 1;
                 if (GameWon)
                 {
                     firstCard = 0;
-                    predicate = j => j < holes[stack].Count;
+                    predicate = j => j < holes[hole].Count;
                     step = j => j + 1;
                 }
                 for (int i = firstCard; predicate(i); i = step(i))
                 {
-                    Card card = holes[stack][i];
+                    Card card = holes[hole][i];
                     card.Size = CurrentCardSize;
                     card.Revealed = true;
 
@@ -643,7 +644,7 @@ namespace SolitaireCollection
                         card.Darkened = !card.Glowing && allCards.Any(c => c.Glowing);
                     else
                         card.Darkened = selectedCard != null || selectedStack != -1;
-                    Vector2 loc = new Vector2(Spacing + (Spacing + CurrentCardWidth) * (stack + 4), 4);
+                    Vector2 loc = new Vector2(Spacing + (Spacing + CurrentCardWidth) * (hole + NUM_FREECELLS), 4);
                     // After a win, unmarked foundation cards go to the back of allCards so they
                     // draw over everything. Otherwise foundation cards go to the front so other
                     // cards paint over them.
@@ -679,9 +680,9 @@ namespace SolitaireCollection
             TouchCollection touches = GetTrueTouchState();  // touch position accounting for screen/view rotation
 
             TouchLocation touch;
-            // Despite the name, this flag means a move succeeded in this frame. It triggers the
-            // sit sound, ends any auto-move pause, and stops later drop targets from being tried.
-            bool tryScroll = false;
+            // Set when a move succeeded in this frame. It triggers the sit sound, ends any
+            // auto-move pause, and stops later drop targets from being tried.
+            bool moveMade = false;
             Vector2 offset = Vector2.Zero;
             if (DrawMode == landscapeDraw && GamePage.Current.Orientation == PageOrientation.LandscapeRight)
             {
@@ -762,11 +763,11 @@ namespace SolitaireCollection
 
                                 // Drop targets are tried in order: free cells, then foundations,
                                 // then columns. The first one that accepts the move wins.
-                                if (!tryScroll)
+                                if (!moveMade)
                                 {
                                     float minDist = float.PositiveInfinity;
                                     int minFreecell = 0;
-                                    for (int i = 0; i < 4; i++)
+                                    for (int i = 0; i < NUM_FREECELLS; i++)
                                     {
                                         // The drop areas are widened by DROP_TARGET_EXPAND (40) on
                                         // each side. Where two overlap, the target whose centre is
@@ -803,24 +804,24 @@ namespace SolitaireCollection
                                         if (selectedStack != -1)
                                         {
                                             if (MoveStackToFreeCell(selectedStack, minFreecell))
-                                                tryScroll = true;
+                                                moveMade = true;
                                         }
                                         else if (selectedCard != null && selectedStack == -1)
                                         {
                                             int foundFreeCellFrom = GetSelectedFreecell();
-                                            if (foundFreeCellFrom != -1 && MoveFreeCelltoFreeCell(foundFreeCellFrom, minFreecell))
-                                                tryScroll = true;
+                                            if (foundFreeCellFrom != -1 && MoveFreeCellToFreeCell(foundFreeCellFrom, minFreecell))
+                                                moveMade = true;
                                         }
                                     }
                                 }
 
-                                if (!tryScroll)
+                                if (!moveMade)
                                 {
                                     float minDist = float.PositiveInfinity;
                                     int minHole = 0;
-                                    for (int i = 0; i < 4; i++)
+                                    for (int i = 0; i < NUM_HOLES; i++)
                                     {
-                                        Rectangle holeRect = new Rectangle(Spacing + (Spacing + CurrentCardWidth) * (i + 4) - DROP_TARGET_EXPAND, 0, 
+                                        Rectangle holeRect = new Rectangle(Spacing + (Spacing + CurrentCardWidth) * (i + NUM_FREECELLS) - DROP_TARGET_EXPAND, 0, 
                                             CurrentCardWidth + DROP_TARGET_EXPAND * 2, CurrentCardHeight);
                                         if (holeRect.Contains((int)pos.X, (int)pos.Y))
                                         {
@@ -850,22 +851,22 @@ namespace SolitaireCollection
                                         if (selectedStack != -1)
                                         {
                                             if (MoveStackToHole(selectedStack, minHole))
-                                                tryScroll = true;
+                                                moveMade = true;
                                         }
                                         else if (selectedCard != null && selectedStack == -1)
                                         {
                                             int foundFreeCellFrom = GetSelectedFreecell();
                                             if (foundFreeCellFrom != -1 && MoveFreeCellToHole(foundFreeCellFrom, minHole))
-                                                tryScroll = true;
+                                                moveMade = true;
                                         }
                                     }
                                 }
 
-                                if (!tryScroll)
+                                if (!moveMade)
                                 {
                                     float minDist = float.PositiveInfinity;
                                     int minStack = 0;
-                                    for (int i = 0; i < 8; i++)
+                                    for (int i = 0; i < NUM_STACKS; i++)
                                     {
                                         // A column's drop band spans 40 to the left of the column
                                         // and 80 to its right, tested against the card centre
@@ -888,7 +889,7 @@ namespace SolitaireCollection
                                             }
                                             else
                                             {
-                                                if (selectedStack != -1 && !tryScroll && CanMoveStackToStack(selectedStack, i) && dist < minDist)
+                                                if (selectedStack != -1 && !moveMade && CanMoveStackToStack(selectedStack, i) && dist < minDist)
                                                 {
                                                     minDist = dist;
                                                     minStack = i;
@@ -902,14 +903,14 @@ namespace SolitaireCollection
                                         {
                                             int foundFreeCellAt = GetSelectedFreecell();
                                             if (foundFreeCellAt != -1 && MoveFreeCellToStack(foundFreeCellAt, minStack))
-                                                tryScroll = true;
+                                                moveMade = true;
                                         }
-                                        else if (selectedStack != -1 && !tryScroll && MoveStackToStack(selectedStack, minStack))
-                                            tryScroll = true;
+                                        else if (selectedStack != -1 && !moveMade && MoveStackToStack(selectedStack, minStack))
+                                            moveMade = true;
                                     }
                                 }
 
-                                if (tryScroll)
+                                if (moveMade)
                                     saladGame.SoundsEngine.PlaySoundEffect("sounds/cardsit");
                                 // Selection is always cleared after a drop, whether or not the
                                 // move happened, so a failed drop is not kept as a tap selection.
@@ -922,11 +923,11 @@ namespace SolitaireCollection
                                     stacks[selectedStack][i].Dragging = false;
                                 }
 
-                                if (!tryScroll)
+                                if (!moveMade)
                                 {
                                     float minDist = float.PositiveInfinity;
                                     int minStack = 0;
-                                    for (int i = 0; i < 8; i++)
+                                    for (int i = 0; i < NUM_STACKS; i++)
                                     {
                                         if (pos.Y > -STACK_TOP_MARGIN && pos.X + CurrentCardWidth / 2 >= Spacing + (Spacing + CurrentCardWidth) * i - DROP_TARGET_EXPAND &&
                                             pos.X + CurrentCardWidth / 2 <= Spacing + (Spacing + CurrentCardWidth) * i + CurrentCardWidth + DROP_TARGET_EXPAND * 2)
@@ -958,11 +959,11 @@ namespace SolitaireCollection
                                     if (!float.IsPositiveInfinity(minDist))
                                     {
                                         if (MoveMultiStack(selectedStack, selectedStackIndex, minStack))
-                                            tryScroll = true;
+                                            moveMade = true;
                                     }
                                 }
 
-                                if (tryScroll)
+                                if (moveMade)
                                     saladGame.SoundsEngine.PlaySoundEffect("sounds/cardsit");
 
                                 Deselect(false);
@@ -1011,22 +1012,22 @@ namespace SolitaireCollection
 
                     // Tap on a free cell: move the selected column card or free-cell card there if
                     // allowed. Otherwise select the free cell's card, even when the cell is empty.
-                    for (int i = 0; i < 4; i++)
+                    for (int i = 0; i < NUM_FREECELLS; i++)
                     {
                         Rectangle freecellRect = new Rectangle(Spacing + (Spacing + CurrentCardWidth) * i, 0, CurrentCardWidth, CurrentCardHeight);
                         if (freecellRect.Contains((int)pos.X, (int)pos.Y))
                         {
                             if (selectedStack != -1 && MoveStackToFreeCell(selectedStack, i))
                             {
-                                tryScroll = true;
+                                moveMade = true;
                                 Deselect(true);
                             }
                             else if (selectedCard != null && selectedStack == -1)
                             {
                                 int foundFreeCellFrom = GetSelectedFreecell();
-                                if (foundFreeCellFrom != -1 && MoveFreeCelltoFreeCell(foundFreeCellFrom, i))
+                                if (foundFreeCellFrom != -1 && MoveFreeCellToFreeCell(foundFreeCellFrom, i))
                                 {
-                                    tryScroll = true;
+                                    moveMade = true;
                                     Deselect(true);
                                 }
                                 else if (foundFreeCellFrom == i)
@@ -1048,14 +1049,14 @@ namespace SolitaireCollection
                         }
                     }
 
-                    for (int i = 0; i < 4; i++)
+                    for (int i = 0; i < NUM_HOLES; i++)
                     {
-                        Rectangle holeRect = new Rectangle(Spacing + (Spacing + CurrentCardWidth) * (i + 4), 0, CurrentCardWidth, CurrentCardHeight);
+                        Rectangle holeRect = new Rectangle(Spacing + (Spacing + CurrentCardWidth) * (i + NUM_FREECELLS), 0, CurrentCardWidth, CurrentCardHeight);
                         if (holeRect.Contains((int)pos.X, (int)pos.Y))
                         {
                             if (selectedStack != -1 && MoveStackToHole(selectedStack, i))
                             {
-                                tryScroll = true;
+                                moveMade = true;
                                 Deselect(true);
                             }
                             else if (selectedCard != null && selectedStack == -1)
@@ -1063,7 +1064,7 @@ namespace SolitaireCollection
                                 int foundFreeCellFrom = GetSelectedFreecell();
                                 if (foundFreeCellFrom != -1 && MoveFreeCellToHole(foundFreeCellFrom, i))
                                 {
-                                    tryScroll = true;
+                                    moveMade = true;
                                     Deselect(true);
                                 }
                             }
@@ -1071,7 +1072,7 @@ namespace SolitaireCollection
                     }
 
                     // HACK to disable touches on spaces between stacks
-                    for (int i = 0; i < 8; i++)
+                    for (int i = 0; i < NUM_STACKS; i++)
                     {
                         int dispHeight = getDispHeight(i);
 
@@ -1095,7 +1096,7 @@ namespace SolitaireCollection
                             if (selectedCard != null && selectedStack != -1 && CanMoveStackToStack(selectedStack, i))
                             {
                                 MoveStackToStack(selectedStack, i);
-                                tryScroll = true;
+                                moveMade = true;
                                 Deselect(true);
                                 handled = true;
                             }
@@ -1104,7 +1105,7 @@ namespace SolitaireCollection
                                 int foundFreeCellAt = GetSelectedFreecell();
                                 if (foundFreeCellAt != -1 && MoveFreeCellToStack(foundFreeCellAt, i))
                                 {
-                                    tryScroll = true;
+                                    moveMade = true;
                                     Deselect(true);
                                     handled = true;
                                 }
@@ -1114,7 +1115,7 @@ namespace SolitaireCollection
                             {
                                 if (MoveMultiStack(selectedStack, selectedStackIndex, i))
                                 {
-                                    tryScroll = true;
+                                    moveMade = true;
                                     Deselect(true);
                                     handled = true;
                                 }
@@ -1173,65 +1174,65 @@ namespace SolitaireCollection
                             if (selectedCard != null && selectedStack == -1)  // from free cell
                             {
                                 int foundFreeCellFrom = GetSelectedFreecell();
-                                for (int i = 0; !tryScroll && i < 4; i++)
+                                for (int i = 0; !moveMade && i < NUM_HOLES; i++)
                                 {
                                     if (CanMoveFreeCellToHole(foundFreeCellFrom, i))
                                     {
                                         MoveFreeCellToHole(foundFreeCellFrom, i);
-                                        tryScroll = true;
+                                        moveMade = true;
                                     }
                                 }
-                                for (int i = 0; !tryScroll && i < 8; i++)
+                                for (int i = 0; !moveMade && i < NUM_STACKS; i++)
                                 {
                                     if (CanMoveFreeCellToStack(foundFreeCellFrom, i))
                                     {
                                         MoveFreeCellToStack(foundFreeCellFrom, i);
-                                        tryScroll = true;
+                                        moveMade = true;
                                     }
                                 }
                             }
                             else if (selectedCard != null && selectedStack != -1)  // from single or multi stack
                             {
-                                for (int i = 0; !tryScroll && i < 4; i++)
+                                for (int i = 0; !moveMade && i < NUM_HOLES; i++)
                                 {
                                     if (CanMoveStackToHole(selectedStack, i))
                                     {
                                         MoveStackToHole(selectedStack, i);
-                                        tryScroll = true;
+                                        moveMade = true;
                                     }
                                 }
-                                for (int i = 0; !tryScroll && i < 8; i++)
+                                for (int i = 0; !moveMade && i < NUM_STACKS; i++)
                                 {
                                     if (selectedStack != i && CanMoveStackToStack(selectedStack, i))
                                     {
                                         MoveStackToStack(selectedStack, i);
-                                        tryScroll = true;
+                                        moveMade = true;
                                     }
                                 }
-                                for (int i = 0; !tryScroll && i < 4; i++)
+                                for (int i = 0; !moveMade && i < NUM_FREECELLS; i++)
                                 {
                                     if (CanMoveStackToFreeCell(selectedStack, i))
                                     {
                                         MoveStackToFreeCell(selectedStack, i);
-                                        tryScroll = true;
+                                        moveMade = true;
                                     }
                                 }
                             }
                         }
                         else if (gState == FreeCellGestureState.PressedStack)
                         {
-                            for (int i = 0; !tryScroll && i < 8; i++)
+                            for (int i = 0; !moveMade && i < NUM_STACKS; i++)
                             {
                                 if (selectedStack != i && CanMoveMultiStack(selectedStack, selectedStackIndex, i))
                                 {
                                     MoveMultiStack(selectedStack, selectedStackIndex, i);
-                                    tryScroll = true;
+                                    moveMade = true;
                                 }
                             }
                         }
                         just_tapped = true;
 
-                        if (tryScroll)
+                        if (moveMade)
                             Deselect(true);
                     }
                 }
@@ -1246,7 +1247,7 @@ namespace SolitaireCollection
             {
                 DoAutoMoves();
             }
-            if (PauseAutoMove && tryScroll)
+            if (PauseAutoMove && moveMade)
             {
                 PauseAutoMove = false;
             }
@@ -1309,12 +1310,12 @@ namespace SolitaireCollection
             if (selectedStack == -1 && selectedCard != null)
             {
                 int freecellIndex = 0;
-                for (freecellIndex = 0; freecellIndex < 4; freecellIndex++)
+                for (freecellIndex = 0; freecellIndex < NUM_FREECELLS; freecellIndex++)
                 {
                     if (freecells[freecellIndex] != null && freecells[freecellIndex].Equals(selectedCard))
                         break;
                 }
-                if (freecellIndex < 4)
+                if (freecellIndex < NUM_FREECELLS)
                     return freecellIndex;
                 return -1;
             }
@@ -1344,8 +1345,8 @@ namespace SolitaireCollection
         {
             base.KillHint();
             showHint = false;
-            // -1 in hintSourceX is what makes hintButton_Click fetch a new hint.
-            hintSourceX = hintSourceY = hintDestX = hintDestY = -1;
+            // NO_HINT_CONST in hintSourceX is what makes hintButton_Click fetch a new hint.
+            hintSourceX = hintSourceY = hintDestX = hintDestY = NO_HINT_CONST;
             hintTime = TimeSpan.Zero;
             foreach (Card c in allCards)
             {
@@ -1364,23 +1365,23 @@ namespace SolitaireCollection
                 {
                     KillHint();
                 }
-                else if (hintDestX == 222)
+                else if (hintDestX == HOLE_HINT_CONST)
                 {
-                    if(hintSourceX == 111)
+                    if(hintSourceX == FREE_CELL_HINT_CONST)
                         freecells[hintSourceY].Glowing = true;
                     else
                         stacks[hintSourceX][hintSourceY].Glowing = true;
                     if(holes[hintDestY].Count > 0)
                         holes[hintDestY][holes[hintDestY].Count - 1].Glowing = true;
                 }
-                else if (hintSourceX == 111)
+                else if (hintSourceX == FREE_CELL_HINT_CONST)
                 {
                     // A negative hintDestY is an empty column, shown by its pulsing border.
                     freecells[hintSourceY].Glowing = true;
                     if (hintDestY >= 0)
                         stacks[hintDestX][hintDestY].Glowing = true;
                 }
-                else if (hintDestX == 111)
+                else if (hintDestX == FREE_CELL_HINT_CONST)
                 {
                     stacks[hintSourceX][hintSourceY].Glowing = true;
                 }
@@ -1412,16 +1413,16 @@ namespace SolitaireCollection
             {
                 batch.TranslateContext(new Vector2(SolitaireGame.APP_BAR_WIDTH, 0));
             }
-            Texture2D stackBord;
+            Texture2D border;
             if (DrawMode == landscapeDraw)
-                stackBord = AssetHelper.GetTexture("themes/stackborder62");
+                border = AssetHelper.GetTexture("themes/stackborder62");
             else
-                stackBord = AssetHelper.GetTexture("themes/stackborder54");
+                border = AssetHelper.GetTexture("themes/stackborder54");
 
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < NUM_STACKS; i++)
             {
                 float scale = 1f;
-                if (showHint && hintDestX != 111 && i == hintDestX && hintDestY < 0)
+                if (showHint && hintDestX != FREE_CELL_HINT_CONST && i == hintDestX && hintDestY < 0)
                 {
                     // The border pulse scales between 1.0 and 1.2. abs(sin) repeats every 1/1.5 s,
                     // about 0.67 s.
@@ -1430,41 +1431,41 @@ namespace SolitaireCollection
                 // The border texture holds 4 theme cells side by side. BackgroundTheme picks the
                 // cell, which must be 0 to 3. The sprite is drawn from its centre so it grows
                 // evenly when pulsing.
-                batch.Draw(stackBord, new Vector2(Spacing + (Spacing + CurrentCardWidth) * i, STACK_TOP_MARGIN) + 
-                    new Vector2(stackBord.Width / 8, stackBord.Height / 2), new Rectangle(AppSettingsManager.AppSettings.BackgroundTheme * 
-                        (stackBord.Width / 4), 0, stackBord.Width / 4, stackBord.Height), Color.White, 
-                        0f, new Vector2(stackBord.Width / 8, stackBord.Height / 2), scale, SpriteEffects.None, 1f);
+                batch.Draw(border, new Vector2(Spacing + (Spacing + CurrentCardWidth) * i, STACK_TOP_MARGIN) + 
+                    new Vector2(border.Width / 8, border.Height / 2), new Rectangle(AppSettingsManager.AppSettings.BackgroundTheme * 
+                        (border.Width / 4), 0, border.Width / 4, border.Height), Color.White, 
+                        0f, new Vector2(border.Width / 8, border.Height / 2), scale, SpriteEffects.None, 1f);
             }
 
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < NUM_FREECELLS; i++)
             {
                 float scale = 1f;
-                if (showHint && hintDestX == 111 && i == hintDestY)
+                if (showHint && hintDestX == FREE_CELL_HINT_CONST && i == hintDestY)
                 {
                     scale = (float)(Math.Abs(Math.Sin(hintTime.TotalSeconds * Math.PI * 1.5)) * 0.2 + 1);
                 }
-                batch.Draw(stackBord, new Vector2(Spacing + (Spacing + CurrentCardWidth) * i, 4) + 
-                    new Vector2(stackBord.Width / 8, stackBord.Height / 2),
-                    new Rectangle(AppSettingsManager.AppSettings.BackgroundTheme * (stackBord.Width / 4), 0, stackBord.Width / 4, stackBord.Height),
-                    Color.White, 0f, new Vector2(stackBord.Width / 8, stackBord.Height / 2), scale, SpriteEffects.None, 1f);
+                batch.Draw(border, new Vector2(Spacing + (Spacing + CurrentCardWidth) * i, 4) + 
+                    new Vector2(border.Width / 8, border.Height / 2),
+                    new Rectangle(AppSettingsManager.AppSettings.BackgroundTheme * (border.Width / 4), 0, border.Width / 4, border.Height),
+                    Color.White, 0f, new Vector2(border.Width / 8, border.Height / 2), scale, SpriteEffects.None, 1f);
             }
 
             if (DrawMode == landscapeDraw)
-                stackBord = AssetHelper.GetTexture("themes/holeborder62");
+                border = AssetHelper.GetTexture("themes/holeborder62");
             else
-                stackBord = AssetHelper.GetTexture("themes/holeborder54");
+                border = AssetHelper.GetTexture("themes/holeborder54");
 
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < NUM_HOLES; i++)
             {
                 float scale = 1f;
-                if (showHint && hintDestX == 222 && i == hintDestY)
+                if (showHint && hintDestX == HOLE_HINT_CONST && i == hintDestY)
                 {
                     scale = (float)(Math.Abs(Math.Sin(hintTime.TotalSeconds * Math.PI * 1.5)) * 0.2 + 1);
                 }
-                batch.Draw(stackBord, new Vector2(Spacing + (Spacing + CurrentCardWidth) * (i + 4), 4) + 
-                    new Vector2(stackBord.Width / 8, stackBord.Height / 2),
-                    new Rectangle(AppSettingsManager.AppSettings.BackgroundTheme * (stackBord.Width / 4), 0, stackBord.Width / 4, stackBord.Height),
-                    Color.White, 0f, new Vector2(stackBord.Width / 8, stackBord.Height / 2), scale, SpriteEffects.None, 1f);
+                batch.Draw(border, new Vector2(Spacing + (Spacing + CurrentCardWidth) * (i + NUM_FREECELLS), 4) + 
+                    new Vector2(border.Width / 8, border.Height / 2),
+                    new Rectangle(AppSettingsManager.AppSettings.BackgroundTheme * (border.Width / 4), 0, border.Width / 4, border.Height),
+                    Color.White, 0f, new Vector2(border.Width / 8, border.Height / 2), scale, SpriteEffects.None, 1f);
             }
 
 

@@ -23,7 +23,7 @@ namespace SolitaireCollection {
 
         public Random rand = new Random();
 
-        public int CurrentGame;
+        public int GameNumber;
         public FreeCellDifficulty CurrentDifficulty;
         /// <summary>
         /// Positions duplicate the easy, hard and custom button centers in Initialize for each
@@ -108,11 +108,11 @@ namespace SolitaireCollection {
                 // dialog can offer a different game.
                 CurrentDifficulty = AppSettingsManager.AppSettings.FreeCellDifficulty;
                 if ( CurrentDifficulty == FreeCellDifficulty.Easy ) {
-                    CurrentGame = GetEasyGame();
+                    GameNumber = GetEasyGame();
                 } else if ( CurrentDifficulty == FreeCellDifficulty.Hard ) {
-                    CurrentGame = GetHardGame();
+                    GameNumber = GetHardGame();
                 } else {
-                    CurrentGame = GetRandomGame();
+                    GameNumber = GetRandomGame();
                 }
             }
         }
@@ -172,7 +172,7 @@ namespace SolitaireCollection {
                 // Fails on an empty string or on digits too long for an int, leaving the current
                 // number as it was; otherwise the value is clamped to 0 through 1000000.
                 if ( Int32.TryParse( builder.ToString(), out gameResult ) ) {
-                    CurrentGame = ( int )MathHelper.Clamp( gameResult, 0, 1000000 );
+                    GameNumber = ( int )MathHelper.Clamp( gameResult, 0, 1000000 );
                 }
             }
         }
@@ -185,7 +185,7 @@ namespace SolitaireCollection {
                 Guide.BeginShowKeyboardInput( PlayerIndex.One,
                     "Enter a game number",
                     "ranging from 1 - 1000000",
-                    CurrentGame.ToString(),
+                    GameNumber.ToString(),
                     new AsyncCallback( GuideDoneCallback ),
                     false );
             }
@@ -197,28 +197,28 @@ namespace SolitaireCollection {
             // games still count as played.
             if ( button == START_BUTTON ) {
                 // Start a new game with the current game number and difficulty mode.
-                AppSettingsManager.AppSettings.FreeCellGameNumber = CurrentGame;
+                AppSettingsManager.AppSettings.FreeCellGameNumber = GameNumber;
                 AppSettingsManager.AppSettings.FreeCellDifficulty = CurrentDifficulty;
                 AppSettingsManager.AppSettings.FreeCellGamesPlayed++;
                 // Settings are saved before dealing so the stored number and difficulty match the
                 // deal now being played.
-                Model.Deal( CurrentGame );
+                Model.Deal( GameNumber );
                 ChildPopOut();
             } else if ( button == EASY_BUTTON ) {
                 // If Easy is hit, then calculate an easy level, and change back to
                 // the main dialog.
                 CurrentDifficulty = FreeCellDifficulty.Easy;
-                CurrentGame = GetEasyGame();
+                GameNumber = GetEasyGame();
             } else if ( button == HARD_BUTTON ) {
                 // If Hard is hit, then calculate a hard level, and change back to
                 // the main dialog.
                 CurrentDifficulty = FreeCellDifficulty.Hard;
-                CurrentGame = GetHardGame();
+                GameNumber = GetHardGame();
             } else if ( button == CUSTOM_BUTTON ) {
                 CurrentDifficulty = FreeCellDifficulty.Custom;
                 // Switching to custom also picks a fresh random number, which the player can then
                 // replace with the number button.
-                CurrentGame = GetRandomGame();
+                GameNumber = GetRandomGame();
             } else if ( button == NUMBER_BUTTON ) {
                 InputGameNumber();
             }
@@ -266,7 +266,7 @@ namespace SolitaireCollection {
                 // difficulty is not custom.
                 batch.DrawCenteredString(
                     AssetHelper.GetFont( "fonts/Segoe48Number" ),
-                    CurrentGame.ToString(),
+                    GameNumber.ToString(),
                     new Vector2( 480 * 0.5f, 495 ), Color.Black );
             } else {
                 if ( CurrentDifficulty != FreeCellDifficulty.Custom ) {
@@ -277,7 +277,7 @@ namespace SolitaireCollection {
 
                 batch.DrawCenteredString(
                     AssetHelper.GetFont( "fonts/Segoe48Number" ),
-                    CurrentGame.ToString(),
+                    GameNumber.ToString(),
                     new Vector2( 800 * 0.5f, 335 ), Color.Black );
             }
         }
