@@ -371,8 +371,7 @@ namespace SolitaireCollection
         }
         public void Shuffle(int seed)
         {
-            SeededRandom rd = new SeededRandom(
-                 seed);
+            SeededRandom random = new SeededRandom(seed);
             cards.Clear();
             // Rebuilds a full ordered deck before shuffling, so the same seed always gives the
             // same deal.
@@ -382,7 +381,7 @@ namespace SolitaireCollection
 
             for (int i = 0; i < cards.Count; i++)
             {
-                int j = rd.Next(cards.Count);
+                int j = random.Next(cards.Count);
                 Card temp = cards[j];
                 cards[j] = cards[i];
                 cards[i] = temp;

@@ -129,7 +129,7 @@ namespace SolitaireCollection
 
             // Texture row to start from: with the initial offset of -65 this is 20 + 65 = 85, as
             // the scroll offset is subtracted.
-            float startingOffsetLocation = (float)LEFT_MARGIN - GetScrollOffset();
+            float startingOffsetLocation = LEFT_MARGIN - GetScrollOffset();
             int height = DrawMode.BaseHeight;
             if (height > 0)
                 batch.Draw(text, new Vector2((DrawMode.BaseWidth - text.Width)/2 - 10, getBackButtonMargin()), new Rectangle(0, (int) (-startingOffsetLocation), text.Width, height), Color.White);
@@ -138,7 +138,7 @@ namespace SolitaireCollection
 
             // The second texture continues where the first ends, so its start row is shifted by
             // the first texture's height.
-            startingOffsetLocation += (float)offset;
+            startingOffsetLocation += offset;
             offset += text.Height;
 
             if (height > 0)

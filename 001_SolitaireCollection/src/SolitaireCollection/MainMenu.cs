@@ -168,7 +168,6 @@ namespace SolitaireCollection
 
    DrawAllButtons();
 
-   var h = TouchPanel.DisplayHeight;
    if (DrawMode == portraitDraw)
    {
     batch.DrawAssetCentered(AssetHelper.GetTexture("mainmenu/title"), new Vector2(240, 100), Color.White);

@@ -199,7 +199,7 @@ namespace SolitaireCollection
                 GamePage.Current.Orientation == Microsoft.Phone.Controls.PageOrientation.PortraitDown ||
                 GamePage.Current.Orientation == Microsoft.Phone.Controls.PageOrientation.PortraitUp)
             {
-                gameBatch.Draw(AssetHelper.GetTexture(themePath), new Vector2((float)(480), 0.0f), null, Color.White, (float)Math.PI / 2.0f, new Vector2(0, 0), 1.0f, SpriteEffects.None, 1.0f);
+                gameBatch.Draw(AssetHelper.GetTexture(themePath), new Vector2(480, 0.0f), null, Color.White, (float)Math.PI / 2.0f, new Vector2(0, 0), 1.0f, SpriteEffects.None, 1.0f);
             }
             else
             {

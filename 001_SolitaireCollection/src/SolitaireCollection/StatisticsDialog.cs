@@ -231,7 +231,7 @@ namespace SolitaireCollection {
                 }
 
                 batch.DrawFittedString(
-                  vegasLabel.ToString(),
+                  vegasLabel,
                   origin + new Vector2(  166, 3 ), FontMode.RightJustify, 120, Color.Black,
                   AssetHelper.GetFont( "fonts/Segoe24" ),
                   AssetHelper.GetFont( "fonts/Segoe16" ) );
