@@ -346,9 +346,9 @@ namespace Salad
                     case PageOrientation.Landscape:
                     case PageOrientation.LandscapeLeft:
                     case PageOrientation.LandscapeRight:
-                        int customTemp = screenWidth;
+                        int swap = screenWidth;
                         screenWidth = screenHeight;
-                        screenHeight = customTemp;
+                        screenHeight = swap;
                         break;
                 }
             }
@@ -359,9 +359,9 @@ namespace Salad
                     case PageOrientation.Portrait:
                     case PageOrientation.PortraitDown:
                     case PageOrientation.PortraitUp:
-                        int customTemp = screenWidth;
+                        int swap = screenWidth;
                         screenWidth = screenHeight;
-                        screenHeight = customTemp;
+                        screenHeight = swap;
                         break;
                 }
             }
