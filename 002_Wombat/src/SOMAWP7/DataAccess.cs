@@ -38,7 +38,6 @@ namespace Wombat.SOMAWP7
             somaAd.errorMessage2 = "";
             somaAd.errorMessage3 = "";
 
-            HttpWebResponse httpResponse = null;
             // A null or empty url never starts a request, so ResponseReceived and NewFileAvailable
             // do not fire for it; the caller sees only errorMessage1.
             if ((fileUrl != null) && (fileUrl != ""))
@@ -62,13 +61,13 @@ namespace Wombat.SOMAWP7
                     // so the exception text and status name are kept in its place.
                     if ((we.Status.ToString() == "Timeout") || (we.Response == null))
                     {
-                        somaAd.errorMessage1 = we.Message.ToString();
+                        somaAd.errorMessage1 = we.Message;
                         somaAd.errorMessage3 = we.Status.ToString();
                     }
                     else
                     {
                         HttpWebResponse response = (HttpWebResponse)we.Response;
-                        somaAd.errorMessage3 = response.StatusDescription.ToString();
+                        somaAd.errorMessage3 = response.StatusDescription;
                         somaAd.errorMessage1 = response.StatusCode.ToString();
                     }
                 }
@@ -83,16 +82,6 @@ namespace Wombat.SOMAWP7
                 catch (Exception ex)
                 {
                     somaAd.errorMessage1 = ex.Message;
-                }
-                finally
-                {
-                    // httpResponse is never assigned in this method, so this close never runs; the
-                    // response belongs to the callback.
-                    if (httpResponse != null)
-                    {
-                        httpResponse.Close();
-                    }
-
                 }
             }
             else
@@ -113,8 +102,8 @@ namespace Wombat.SOMAWP7
                 /// Extract the RequestState state object that we passed
                 /// in the call to BeginGetResponse
                 RequestState requestState = (RequestState)ar.AsyncState;
-                somaAd = (SomaAd)requestState.somaAd;
-                HttpWebRequest httpRequest = (HttpWebRequest)requestState.httpRequest;
+                somaAd = requestState.somaAd;
+                HttpWebRequest httpRequest = requestState.httpRequest;
 
                 httpResponse = (HttpWebResponse)httpRequest.EndGetResponse(ar);
                 // Setting the error here does not stop the method; the StatusCode read below would
@@ -135,7 +124,6 @@ namespace Wombat.SOMAWP7
                 }
 
                 somaAd.returnContentType = httpResponse.ContentType;
-                Uri myUri = httpResponse.ResponseUri;
                 responseStream =  httpResponse.GetResponseStream();
                 // returnStream is the same stream closed at the end of this method, so it can be
                 // read only inside NewFileAvailable handlers.
@@ -146,13 +134,13 @@ namespace Wombat.SOMAWP7
                 somaAd.errorMessage2 = "Get File Failed";
                 if ((we.Status.ToString() == "Timeout") || (we.Response == null))
                 {
-                    somaAd.errorMessage1 = we.Message.ToString();
+                    somaAd.errorMessage1 = we.Message;
                     somaAd.errorMessage3 = we.Status.ToString();
                 }
                 else
                 {
                     HttpWebResponse response = (HttpWebResponse)we.Response;
-                    somaAd.errorMessage3 = response.StatusDescription.ToString();
+                    somaAd.errorMessage3 = response.StatusDescription;
                     somaAd.errorMessage1 = response.StatusCode.ToString();
                     response.Close();
                 }
@@ -204,7 +192,6 @@ namespace Wombat.SOMAWP7
             somaAd.errorMessage2 = "";
             somaAd.errorMessage3 = "";
 
-            HttpWebResponse httpResponse = null;
             // Beacons use the same empty-url rule as GetFile, and failures only fill the error
             // fields; no event is raised for beacons.
             if ((beaconUrl != null) && (beaconUrl != ""))
@@ -224,27 +211,19 @@ namespace Wombat.SOMAWP7
                     somaAd.errorMessage2 = "Get File Failed";
                     if ((we.Status.ToString() == "Timeout") || (we.Response == null))
                     {
-                        somaAd.errorMessage1 = we.Message.ToString();
+                        somaAd.errorMessage1 = we.Message;
                         somaAd.errorMessage3 = we.Status.ToString();
                     }
                     else
                     {
                         HttpWebResponse response = (HttpWebResponse)we.Response;
-                        somaAd.errorMessage3 = response.StatusDescription.ToString();
+                        somaAd.errorMessage3 = response.StatusDescription;
                         somaAd.errorMessage1 = response.StatusCode.ToString();
                     }
                 }
                 catch (Exception ex)
                 {
                     somaAd.errorMessage1 = ex.Message;
-                }
-                finally
-                {
-                    if (httpResponse != null)
-                    {
-                        httpResponse.Close();
-                    }
-
                 }
             }
             else
@@ -265,7 +244,7 @@ namespace Wombat.SOMAWP7
 
             try
             {
-                HttpWebRequest httpRequest = (HttpWebRequest)requestState.httpRequest;
+                HttpWebRequest httpRequest = requestState.httpRequest;
                 httpResponse = (HttpWebResponse)httpRequest.EndGetResponse(ar);
             }
             catch (WebException we)
@@ -273,13 +252,13 @@ namespace Wombat.SOMAWP7
                 somaAd.errorMessage2 = "Get File Failed";
                 if ((we.Status.ToString() == "Timeout") || (we.Response == null))
                 {
-                    somaAd.errorMessage1 = we.Message.ToString();
+                    somaAd.errorMessage1 = we.Message;
                     somaAd.errorMessage3 = we.Status.ToString();
                 }
                 else
                 {
                     HttpWebResponse response = (HttpWebResponse)we.Response;
-                    somaAd.errorMessage3 = response.StatusDescription.ToString();
+                    somaAd.errorMessage3 = response.StatusDescription;
                     somaAd.errorMessage1 = response.StatusCode.ToString();
                     response.Close();
                 }

@@ -48,10 +48,9 @@ namespace Wombat.SOMAWP7
             MyFullName = Assembly.GetExecutingAssembly().FullName;
             int indx = MyFullName.IndexOf("Version");
 
-            version = MyFullName.Substring(indx + 8, 14);
-            // This replaces the line above; only the major digit and, two places later, the minor
-            // digit are kept, so "Version=1.2..." yields "120". A major or minor of two or more
-            // digits would be cut short.
+            // Only the major digit and, two places later, the minor digit are kept, so
+            // "Version=1.2..." yields "120". A major or minor of two or more digits would be cut
+            // short.
             version = MyFullName.Substring(indx + 8, 1);
             version = version + MyFullName.Substring(indx + 10, 1);
             version = version + "0";
@@ -71,24 +70,16 @@ namespace Wombat.SOMAWP7
             DeviceFirmwareVersion = DeviceExtendedProperties.GetValue("DeviceFirmwareVersion").ToString();
             DeviceHardwareVersion = DeviceExtendedProperties.GetValue("DeviceHardwareVersion").ToString();
 
-            Version OsVer = System.Environment.OSVersion.Version;
-            string mmm = OsVer.ToString();
-            int revision = OsVer.Build;
-            string rrr = revision.ToString();
-            int major = OsVer.Major;
-            string mmm1 = major.ToString();
-            int minor = OsVer.Minor;
-            string MMM1 = minor.ToString();
-            String mmm2 = OsVer.Revision.ToString();
+            Version osVersion = System.Environment.OSVersion.Version;
             // Major 8 gets the Windows Phone 8 browser identity; otherwise minor 0 means 7.0, and
             // any other minor is reported as 7.5.
-            if ((OsVer.Major == 8))
+            if ((osVersion.Major == 8))
             {
                 userAgent = "Mozilla/5.0 (compatible; MSIE 10.0; Windows Phone OS 8.0; Trident/6.0; IEMobile/10.0; ARM; Touch; "
                              + DeviceManufacturer + "; " + DeviceName + ")";
                 client = "sdkwp8-110";
             }
-            else if ((OsVer.Minor== 0))
+            else if ((osVersion.Minor== 0))
             {
                 userAgent = "Mozilla/4.0 (compatible; MSIE 7.0; Windows Phone OS 7.0; Trident/3.1; IEMobile/7.0; "
                              + DeviceManufacturer + "; " + DeviceName + ")";
