@@ -138,7 +138,7 @@ namespace Wombat
         /// <summary>
         /// Holds one prefetched Regular480x80 ad; a newer result replaces any unused one.
         /// </summary>
-        internal static void StoredCachedAdData(AdData data)
+        internal static void StoreCachedAdData(AdData data)
         {
             lock (adRequestLock)
             {
@@ -162,9 +162,9 @@ namespace Wombat
                     dataReceiver(cachedAdData);
                     cachedAdData = null;
                     // This recursion happens while adRequestLock is held; the lock is reentrant on
-                    // the same thread, and StoredCachedAdData takes it again when the reply
+                    // the same thread, and StoreCachedAdData takes it again when the reply
                     // arrives later.
-                    RequestAd(StoredCachedAdData, CustomType.Regular480x80);
+                    RequestAd(StoreCachedAdData, CustomType.Regular480x80);
                     return;
                 }
                 // sessionId is UNKNOWN_SESSION (0) until the session reply arrives,
@@ -527,7 +527,7 @@ namespace Wombat
 
                 if (mode == ElbeRexMode.Advertising)
                 {
-                    EventWaitHandle Wait = new AutoResetEvent(false);
+                    EventWaitHandle wait = new AutoResetEvent(false);
                     // AdComponent has to be initialized on the UI thread. This network thread
                     // blocks until that is done, so sessionId is never published before the
                     // component exists.
@@ -535,9 +535,9 @@ namespace Wombat
                     {
                         if (!AdComponent.Initialized)
                             AdComponent.Initialize(pubCenterAppId);
-                        Wait.Set();
+                        wait.Set();
                     });
-                    Wait.WaitOne();
+                    wait.WaitOne();
 
                     List<AdRequestQueueObject> requestQueue = null;
                     lock (adRequestLock)
@@ -558,7 +558,7 @@ namespace Wombat
                     // can come from the cache.
                     if (!didRequest)
                     {
-                        RequestAd(StoredCachedAdData, CustomType.Regular480x80);
+                        RequestAd(StoreCachedAdData, CustomType.Regular480x80);
                     }
                 }
             }
@@ -567,14 +567,14 @@ namespace Wombat
                 sessionError = GENERAL_SESSION_ERROR;
                 if (mode == ElbeRexMode.Advertising)
                 {
-                    EventWaitHandle Wait = new AutoResetEvent(false);
+                    EventWaitHandle wait = new AutoResetEvent(false);
                     Deployment.Current.Dispatcher.BeginInvoke(() =>
                     {
                         if (!AdComponent.Initialized)
                             AdComponent.Initialize(pubCenterAppId);
-                        Wait.Set();
+                        wait.Set();
                     });
-                    Wait.WaitOne();
+                    wait.WaitOne();
 
                     List<AdRequestQueueObject> requestQueue = null;
                     lock (adRequestLock)

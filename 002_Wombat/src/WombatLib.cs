@@ -1026,40 +1026,40 @@ namespace Wombat
 		{
 			Texture2D image = null;
 			Texture2D nextImage = null;
-			bool drawnTextures = false;
+			bool texturesReady = false;
 			
 			lock (dataLock)
 			{
 				// Need to check whether we're drawing the image or not
-				drawnTextures = data != null;
-				if (drawnTextures)
+				texturesReady = data != null;
+				if (texturesReady)
 				{
 					image = data.Image;
 					// Both checks lead to the same result. Any null or disposed texture, in the
 					// current ad or the queued ad, stops the whole frame from being drawn.
 					if (image != null && image.IsDisposed)
 					{
-						drawnTextures = false;
+						texturesReady = false;
 					}
 					
 					if (image == null || image.IsDisposed)
 					{
-						drawnTextures = false;
+						texturesReady = false;
 					}
 				}
-				if (drawnTextures && nextData != null)
+				if (texturesReady && nextData != null)
 				{
 					nextImage = nextData.Image;
 					if (nextImage == null || nextImage.IsDisposed)
 					{
-						drawnTextures = false;
+						texturesReady = false;
 					}
 				}
 			}
 			
 			if (Visible)
 			{
-				if (drawnTextures && !showingPubcenter && !showingInneractive && !showingSoma)
+				if (texturesReady && !showingPubcenter && !showingInneractive && !showingSoma)
 				{
 					Color colorToDraw = Color.White;
 					
@@ -1101,20 +1101,20 @@ namespace Wombat
 							// full strength after FADE_TIME. Example: 250 ms into a 500 ms fade
 							// gives percent 0.5 and a colour of (0.5, 0.5, 0.5, 0.5) when
 							// untapped.
-							Color fadeFadeColorToDraw = new Color(colorToDraw.ToVector4() * percent);
+							Color fadeColorToDraw = new Color(colorToDraw.ToVector4() * percent);
 							
 							// Use seperate if statements here to catch any garbage values of AnimationState
 							if (animState == AnimationState.FadingToPage1)
 							{
 								// Fade from page 2 to page 1
 								batch.Draw(image, rect, PAGE_2_RECT, colorToDraw);
-								batch.Draw(image, rect, PAGE_1_RECT, fadeFadeColorToDraw);
+								batch.Draw(image, rect, PAGE_1_RECT, fadeColorToDraw);
 							}
 							else if (animState == AnimationState.FadingToPage2)
 							{
 								// Fade from page 1 to page 2
 								batch.Draw(image, rect, PAGE_1_RECT, colorToDraw);
-								batch.Draw(image, rect, PAGE_2_RECT, fadeFadeColorToDraw);
+								batch.Draw(image, rect, PAGE_2_RECT, fadeColorToDraw);
 							}
 							else if (nextImage != null)
 							{
@@ -1122,13 +1122,13 @@ namespace Wombat
 								{
 									// Fade from page 1 to page 1 of new ad
 									batch.Draw(image, rect, PAGE_1_RECT, colorToDraw);
-									batch.Draw(nextImage, rect, PAGE_1_RECT, fadeFadeColorToDraw);
+									batch.Draw(nextImage, rect, PAGE_1_RECT, fadeColorToDraw);
 								}
 								else if (animState == AnimationState.FadingToNewAdFromPage2)
 								{
 									// Fade from page 2 to page 1 of new ad
 									batch.Draw(image, rect, PAGE_2_RECT, colorToDraw);
-									batch.Draw(nextImage, rect, PAGE_1_RECT, fadeFadeColorToDraw);
+									batch.Draw(nextImage, rect, PAGE_1_RECT, fadeColorToDraw);
 								}
 							}
 							else
